@@ -1,37 +1,21 @@
-using ATR_Remote.Core;
-using ATR_Remote.MachineManagement.Bixolon;
-using ATR_Remote.MachineManagement.IntegerSense;
-using ATR_Remote.MachineManagement.SerialParser;
 using log4net;
 using log4net.Appender;
-using ProfitSolutions.RFID;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using ValviVik.ATR.BOL.Dialogs;
-using ValviVik.ATR.BOL.PrinterManagement;
 using ValviVik.ATR.BOL.Properties;
 using ValviVik.ATR.Data;
-using ValviVik.ATR.Hardware.MachineManager;
-using ValviVik.ATR.MachineManagement;
+using static ValviVik.ATR.Hardware.MachineManager;
 using ValviVik.ATR.MachineManagement.MachineSpecificBL;
-using ValviVik.ATR.MachineManagement.TechnaModelService;
-using ValviVik.ATR.MachineManagement.ZebraRFID;
-using ValviVik.CribArms.Data;
 using ValviVik.CribMaster.BOL.Managers.IssueManager;
 using ValviVik.CribMaster.Data;
 using ValviVik.CribMaster.Data.Machines.Remote;
-using ValviVik.CribMaster.Data.PrintLabels;
 using ValviVik.CribMaster.Data.Util;
-using ValviVik.CribMaster.Hardware;
-using ValviVik.CribMaster.Hardware.StationManager;
-using ValviVik.CribMaster.ResourcesClass;
 using Csla;
 using Csla.WORMapper;
-using ValviVik.CribMaster.BOL.Managers.MaterialRequestManager;
 
 namespace ValviVik.ATR.BOL
 {

@@ -2,16 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using CommonResources;
 using Csla;
-using Csla.Core;
 using Csla.WORMapper;
 using ValviVik.ATR.Data;
-using ValviVik.ATR.MachineManagement.Hardware;
 using ValviVik.CribMaster.Data;
-using ValviVik.CribMaster.Data.RFID;
 using ValviVik.CribMaster.Util;
-using ValviVik.CribMaster.Util.DataAccess;
 
 namespace ValviVik.ATR.BOL
 {

@@ -1,15 +1,10 @@
 using System.Linq;
 using Csla;
-using Csla.Core;
 using Csla.WORMapper;
-using Csla.WORMapper.Util;
 using ValviVik.ATR.Data;
 using ValviVik.ATR.Hardware;
-using ValviVik.ATR.MachineManagement.Hardware;
 using ValviVik.CribMaster.Data;
-using ValviVik.CribMaster.Data.RFID;
 using ValviVik.CribMaster.Util;
-using ValviVik.CribMaster.Util.DataAccess;
 
 namespace ValviVik.ATR.BOL
 {

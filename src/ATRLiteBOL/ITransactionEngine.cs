@@ -1,10 +1,5 @@
-using CribMaster.Entity;
-using CribMaster.Entity.Util;
 using System;
-using WilsonORMapper;
 using ValviVik.ATR.Data;
-using ValviVik.ATR.Data.Adapter;
-using ValviVik.Common;
 using ValviVik.CribMaster.Data.Util;
 namespace ValviVik.ATR.BOL
 {

@@ -6,10 +6,6 @@ using System.Threading.Tasks;
 
   
 using ValviVik.ATR.Data;
-using CribMaster.Entity;
-using ValviVik.ATR.Data.Adapter;
-using WilsonORMapper;
-using ValviVik.Common;
 using System.Diagnostics;
 
 namespace ValviVik.ATR.BOL

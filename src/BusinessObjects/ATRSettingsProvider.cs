@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Text;
-using Csla.Core;
-using Csla.DataPortalClient;
 using Csla.WORMapper;
 using ValviVik.ATR.Data;
 using ValviVik.ATR.Hardware;

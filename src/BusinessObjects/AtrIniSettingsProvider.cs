@@ -8,7 +8,6 @@ using System.Text;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using ValviVik.CribMaster.Data.Util;
 
 namespace ValviVik.ATR.BOL
 {

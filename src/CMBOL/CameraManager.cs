@@ -11,6 +11,7 @@ using System.IO;
 using System.Threading;
 using System.Timers;
 using log4net;
+using BinaryImage = ValviVik.ATR.Data.BinaryImage;
 
 namespace ValviVik.ATR.BOL
 {

@@ -4,6 +4,12 @@ using ValviVik.ATR.Data;
 using ValviVik.CribMaster.Data;
 using Csla.WORMapper;
 using ValviVik.CribMaster.Data.Util;
+using User1 = ValviVik.CribMaster.Data.User1;
+using User2 = ValviVik.CribMaster.Data.User2;
+using User3 = ValviVik.CribMaster.Data.User3;
+using User4 = ValviVik.CribMaster.Data.User4;
+using User5 = ValviVik.CribMaster.Data.User5;
+using User6 = ValviVik.CribMaster.Data.User6;
 
 namespace ValviVik.ATR.BOL
 {

@@ -6,14 +6,10 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using ATRLiteManager = ValviVik.ATR.Data.ATRLiteManager;
-using ATRMachineManager = ValviVik.ATR.ATRMachineManagement.ATRMachineManager;
-using CribMasterUtil = ValviVik.TDI.Util.CribMasterUtil;
 using Data = ValviVik.ATR.Data;
 using GlobalSettingsCache = ValviVik.CribMaster.Data.Util.GlobalSettingsCache;
 using Hardware = ValviVik.ATR.Hardware;
 using Properties = ValviVik.ATR.BOL.Properties;
-using ValviVik.ATR.Data.Util;
 using log4net.Appender;
 using log4net;
 

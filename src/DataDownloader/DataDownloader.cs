@@ -5,7 +5,6 @@ using System.Text;
 
 using System.Collections;
 
-using CPPNativeProxy;
 
 using System.Data.Common;
 

@@ -4,16 +4,12 @@ using Csla;
 using Csla.Validation;
 using Csla.WORMapper;
 
-using ValviVik.ATR.BOL.LotRecords;
 using CommonResources;
 using System.Collections.Generic;
-using ValviVik.ATR.Hardware;
 using System.Windows.Forms;
 using System;
 using System.Linq;
 using System.ComponentModel;
-using ValviVik.ATR.Hardware.Properties;
-using ValviVik.Util.Helper;
 using ValviVik.CribMaster.Data;
 using ValviVik.CribMaster.BOL.Managers.IssueManager;
 using ValviVik.ATR.Data.BOL.Managers.WitWorkSheetManager;
@@ -21,6 +17,7 @@ using System.Text;
 using System.IO;
 
 using MachineManager = ValviVik.ATR.Hardware.MachineManager;
+using STATION = ValviVik.ATR.Data.STATION;
 
 namespace ValviVik.ATR.BOL
 {
@@ -95,10 +92,16 @@ public partial class ATRLiteManager : IComponent
 		return qj(askText);
 	}
 
+	private Func<ItemLimitOverride, string, bool> ql;
 	public event Func<ItemLimitOverride, string, bool> ItemLimitOverrideRequested
 	{
 		add { ql += value; }
 		remove { ql -= value; }
+	}
+
+	private Func<ItemLimitOverride, string, bool> PromptForIssueOverride
+	{
+		get { return ql; }
 	}
 
 	/// <summary>

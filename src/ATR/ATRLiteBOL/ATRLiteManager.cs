@@ -7,30 +7,19 @@ using System.Threading;
 using System.Windows.Forms;
 using Csla;
 using Csla.WORMapper;
-using CribMaster.ConnectAPI.Classes.BOL;
-using CribMaster.ConnectAPI.Serialization;
-using DevExpress.XtraWaitForm;
 using log4net;
-using MachineProfile;
-using MachineProfile.ATRConfig;
-using Miss.ATR.WCF;
 using ValviVik.ATR.BOL;
 using ValviVik.ATR.BOL.Properties;
-using ValviVik.ATR.BOL.Util;
 using ValviVik.ATR.Data;
 using ValviVik.ATR.Hardware;
 using ValviVik.ATR.MachineManagement.MachineSpecificBL;
-using ValviVik.ATR.MachineManagement.ModuleConfiguration;
 using ValviVik.CribMaster.BOL;
 using ValviVik.CribMaster.BOL.Managers;
 using ValviVik.CribMaster.BOL.Managers.IssueManager;
 using ValviVik.CribMaster.BOL.Managers.Receiving;
-using ValviVik.CribMaster.BOL.Managers.ReceivingManagers;
 using ValviVik.CribMaster.BOL.Util;
 using ValviVik.CribMaster.Data;
-using ValviVik.CribMaster.Data.Criteria;
-using ValviVik.CribMaster.KittingBOL;
-using ValviVik.PostRec.BOL.Util;
+using STATION = ValviVik.ATR.Data.STATION;
 
 namespace ValviVik.ATR.BOL
 {
@@ -304,18 +293,6 @@ namespace ValviVik.ATR.BOL
 			return strList.Distinct().ToList();
 		}
 
-		/// <summary>
-		/// Gets the issue crib bins.
-		/// </summary>
-		/// <param name="inv">The inventory item.</param>
-		/// <param name="interrogateDb">if set to <c>true</c> [interrogate db].</param>
-		/// <param name="kitIssue">if set to <c>true</c> [kit issue].</param>
-		/// <returns></returns>
-		public IEnumerable<STATION> GetIssueCribBins(Inventry inv, bool interrogateDb, bool kitIssue)
-		{
-			return GetLocalIssueCribBins(inv, kitIssue);
-		}
-
 		private IEnumerable<STATION> GetLocalIssueCribBins(Inventry inv, bool kitIssue)
 		{
 			bool checkSecurity = false;
@@ -550,22 +527,6 @@ namespace ValviVik.ATR.BOL
 				}
 
 				return cribFromConfig;
-			}
-		}
-
-		private IEnumerable<STATION> ReworkAlternate(IEnumerable<STATION> selectedBin, bool kitIssue)
-		{
-			if (selectedBin == null) yield break;
-
-			var iterBin = selectedBin.Select((a, i) => new { station = a, index = i });
-
-			foreach (var v in iterBin)
-			{
-				if (v.index == 0)
-					AddPendingTransaction(IssueMulti(v.station, false, true));
-				else
-					AddPendingTransaction(IssueMulti(v.station, true, true));
-				yield return v.station;
 			}
 		}
 

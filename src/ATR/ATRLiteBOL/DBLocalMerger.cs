@@ -4,7 +4,6 @@ using System.Linq;
 using Csla.WORMapper;
 using ValviVik.ATR;
 using ValviVik.ATR.Data;
-using ValviVik.ATR.MachineManagement;
 using ValviVik.CribMaster.Data;
 using ValviVik.CribMaster.Util;
 
@@ -215,8 +214,8 @@ namespace ValviVik.ATR.BOL {
         {
             int? assign = rightItem.HOMECRIB ?? rightItem.CRIB
                 ?? (string.IsNullOrEmpty(rightItem.CRIBBIN)
-                    ? (string.IsNullOrEmpty(rightItem.SERIALIDCRIBBIN) ? (int?)null : (int?)Utilities.CribOf(rightItem.SERIALIDCRIBBIN))
-                    : (int?)Utilities.CribOf(rightItem.CRIBBIN)
+                    ? (string.IsNullOrEmpty(rightItem.SERIALIDCRIBBIN) ? (int?)null : (int?)MachineManagement.Utilities.CribOf(rightItem.SERIALIDCRIBBIN))
+                    : (int?)MachineManagement.Utilities.CribOf(rightItem.CRIBBIN)
                     );
             return assign;
         }

@@ -6,17 +6,19 @@ using System.Linq;
 using System.Text;
 using ValviVik.CribMaster.Data;
 using ValviVik.ATR.BOL.Properties;
-using ValviVik.CribMaster.Data.MergeItem;
 using log4net;
 using System.Reflection;
 using Csla;
 using Csla.WORMapper;
 using System.Configuration;
-using ValviVik.ATR.Sync;
 using ValviVik.ATR.Data;
 using ValviVik.CribMaster.Data.Options;
 using ValviVik.CribMaster.BOL;
 using ValviVik.ATR.Hardware;
+using LinkedFiles = ValviVik.CribMaster.Data.LinkedFiles;
+using LinkedKeyword = ValviVik.CribMaster.Data.LinkedKeyword;
+using ToolBag = ValviVik.CribMaster.Data.ToolBag;
+using ToolBagDetail = ValviVik.CribMaster.Data.ToolBagDetail;
 
 namespace ValviVik.ATR.BOL
 {

@@ -1,7 +1,7 @@
 using CommonResources;
 using ValviVik.ATR.Data;
 using ValviVik.CribMaster.Data;
-using ValviVik.CribMaster.Data.RFID;
+using static ValviVik.CribMaster.Data.RFID;
 
 namespace ValviVik.ATR.BOL.DataIntegrity
 {

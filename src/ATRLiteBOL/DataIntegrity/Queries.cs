@@ -5,12 +5,11 @@ using System.Text;
 using System.Threading;
 using CommonResources;
 using Csla.WORMapper;
-using Csla.WORMapper.Util;
 using ValviVik.ATR.Data;
 using ValviVik.ATR.Hardware;
-using ValviVik.ATR.MachineManagement.Hardware;
 using ValviVik.CribMaster.Data;
-using ValviVik.CribMaster.Data.RFID;
+using static ValviVik.CribMaster.Data.RFID;
+using STATION = ValviVik.CribMaster.Data.STATION;
 
 namespace ValviVik.ATR.BOL.DataIntegrity
 {

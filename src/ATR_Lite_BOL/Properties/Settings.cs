@@ -19,8 +19,6 @@ using System.Reflection;
 using log4net.Core;
 using log4net.Repository.Hierarchy;
 using System.Data;
-using ValviVik.ATR.Data.BOL;
-using ValviVik.ATR.Data.DAL;
 
 namespace ValviVik.ATR.BOL.Properties
 {

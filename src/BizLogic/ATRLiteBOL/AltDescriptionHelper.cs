@@ -1,4 +1,3 @@
-using ATRLiteManager = ValviVik.ATR.Data.ATRLiteManager;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,27 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Csla.WORMapper.Util;
 using ValviVik.ATR.Data;
 using ValviVik.ATR.BOL.Properties;
 using ValviVik.ATR.BOL;
-using ValviVik.ATR.BOL.Shared.Exceptions;
 using Csla.WORMapper;
-using ATRLiteRFID;
 using Csla;
-using ValviVik.ATR.Hardware.MachineManager;
-using ValviVik.ATR.Hardware.MachineSpecificBL;
 using System.Diagnostics;
 using CommonResources;
 using ValviVik.CribMaster.BOL.Managers.IssueManager;
 using ValviVik.CribMaster.BOL;
-using ValviVik.CribMaster.Data.Trigger;
 using CMAppSync;
 using System.Windows.Forms;
 using ValviVik.CribMaster.Data;
-using Csla.WORMapper.Serialization;
 using System.IO;
-using ValviVik.ATR.MachineManagement;
 using ValviVik.ATR.MachineManagement.Hardware;
 using System.Collections;
 using System.Globalization;
@@ -30,17 +22,15 @@ using System.Runtime.CompilerServices;
 using ValviVik.CribMaster.Data.Util;
 using System.Windows.Forms;
 using ValviVik.ATR.Data;
-using ValviVik.ATR.Hardware.MachineManager;
-using ValviVik.ATR.Data.ErrorLog;
-using ValviVik.Common.Shared;
 using ValviVik.CribMaster.Util;
-using ValviVik.CribMaster.Data.CrossLinking;
+using STATION = ValviVik.ATR.Data.STATION;
 
 
 namespace ValviVik.ATR.BOL
 {
     public partial class ATRLiteManager : System.ComponentModel.IComponent
     {
+        private Action<string> qa;
         public event Action<String> CurrentEmployeeValueChanged
         {
             add { qa += value; }
@@ -263,6 +253,7 @@ namespace ValviVik.ATR.BOL
             UserManager.Global.Logout();
         }
 
+        private Func<Settings> qb;
         public event Func<Settings> OptionsRequired
         {
             add { qb += value; }

@@ -7,15 +7,13 @@ using System.Threading;
 using System.Windows.Forms;
 
 using ValviVik.ATR.Data;
-using CommonResources = ValviVik.ATR.Resources.Resources;
 
 using ValviVik.ATR.Hardware;
-using ValviVik.ATR.MachineManagement;
-using ValviVik.ATR.MachineManagement.DataManagement;
 using ValviVik.ATR.MachineManagement.Hardware;
 using ValviVik.ATR.MachineManagement.MachineSpecificBL;
 using ValviVik.CribMaster.Data;
 using ValviVik.CribMaster.BOL.ATR;
+using STATION = ValviVik.ATR.Data.STATION;
 
 namespace ValviVik.ATR.BOL
 {

@@ -8,10 +8,7 @@ using System.Windows.Forms;
 using Csla;
 using Csla.WORMapper;
 using log4net;
-using ValviVik.ATR.BOL.Properties;
 using ValviVik.ATR.Data;
-using ValviVik.ATR.MachineManagement;
-using ValviVik.CribMaster.BOL.CoreManagers;
 using ValviVik.CribMaster.BOL.Managers.IssueManager;
 using ValviVik.CribMaster.Data;
 using ValviVik.CribMaster.Data.Util;
@@ -86,7 +83,7 @@ namespace ValviVik.ATR.BOL
 
             EMPLOYEE.CurrentUserIDProvider = idProvider;
             Data.Logger.LogMessage += new EventHandler<Data.Logger.LogEvent>(Logger_LogMessage);
-            Utilities.Skip = ATRLiteOptions.Skip;
+            MachineManagement.Utilities.Skip = ATRLiteOptions.Skip;
             AtrLiteTrans.ReasonCodeRequired = ReasonCodeRequired;
             AuthorizePayment = (t) => { return null; };
             VoidPayment = (t) => { };

@@ -18,7 +18,8 @@ using ValviVik.CribMaster.Util;
 using ValviVik.CribMaster.BOL.Util;
 using ValviVik.CribMaster.Data;
 using ValviVik.ATR.Data;
-using ValviVik.CribMaster.Util.ADODotNetMapper;
+using WORMapper = Csla.WORMapper;
+using LinkedFiles = ValviVik.ATR.Data.LinkedFiles;
 
 namespace ValviVik.ATR.BOL
 {

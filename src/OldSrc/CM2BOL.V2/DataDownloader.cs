@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Csla.Data;
 using System.Data;
 using System.IO;
 

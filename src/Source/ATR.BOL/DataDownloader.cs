@@ -13,14 +13,12 @@ using System.IO;
 using ValviVik.CribMaster.Data;
 using ErikEJ.SqlCe;
 using System.Reflection;
-using Utilities;
 using System.Linq;
-using CribMasterUtil;
 using CommonResources;
 using ValviVik.CribMaster.Util;
-using Date = ValviVik.ATR.Data.Date;
 using ValviVik.CribMaster.Data.Util;
-using ValviVik.ATR.BOL.Utilities;
+using static ValviVik.ATR.BOL.Utilities;
+using WORMapper = Csla.WORMapper;
 
 
 namespace ValviVik.ATR.BOL

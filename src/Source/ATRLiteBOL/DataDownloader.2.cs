@@ -10,7 +10,8 @@ using ValviVik.CribMaster.Data.Util;
 using ValviVik.CribMaster.Util;
 using CommonResources;
 using ValviVik.ATR.BOL.Properties;
-using ValviVik.ATR.BOL.Utilities;
+using static ValviVik.ATR.BOL.Utilities;
+using STATION = ValviVik.ATR.Data.STATION;
 
 namespace ValviVik.ATR.BOL
 {

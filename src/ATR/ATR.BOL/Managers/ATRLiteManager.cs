@@ -10,17 +10,17 @@ using System.Windows.Forms;
 using CommonResources;
 using Csla;
 using ValviVik.ATR.BOL;
-using ValviVik.ATR.BOL.Managers;
 using ValviVik.ATR.Data;
 using ValviVik.ATR.Hardware;
-using ValviVik.ATR.MachineManagement;
-using ValviVik.ATR.MachineManagement.ControlBoards.Interfaces;
 using ValviVik.ATR.MachineManagement.MachineSpecificBL;
 using ValviVik.ATRLite.BOL;
 using ValviVik.CribMaster.BOL.Managers.IssueManager;
 using ValviVik.CribMaster.Data;
 using IssueManager = ValviVik.CribMaster.BOL.Managers.IssueManager.IssueManager;
 using Resources = ValviVik.CribMaster.BOL.Properties.Resources;
+using STATION = ValviVik.ATR.Data.STATION;
+using ToolBag = ValviVik.ATR.Data.ToolBag;
+using ToolBagDetail = ValviVik.ATR.Data.ToolBagDetail;
 
 namespace ValviVik.ATR.BOL {
     public partial class ATRLiteManager : System.ComponentModel.IComponent, IDisposable {
@@ -93,6 +93,7 @@ namespace ValviVik.ATR.BOL {
 
         public Func<SynchronizationContext> SyncContextGetter { get; set; }
 
+        private Action qh;
         public event Action PendingTransactionAdded {
             add { qh += value; }
             remove { if (qh != null) { qh -= value; } }
@@ -108,6 +109,7 @@ namespace ValviVik.ATR.BOL {
             return new DisconnectedEngine();
         }
 
+        private Action<string> qi;
         public event Action<string> ActionMessage {
             add { qi += value; }
             remove { if (qi != null) { qi -= value; } }
@@ -292,9 +294,10 @@ namespace ValviVik.ATR.BOL {
             }
 
             var item = Inventry.Get(cribBin.Item);
-            Issue(ReworkAlternate(new List<STATION>(new[] { cribBin }), issuingItem: false), item);
+            Issue(ReworkAlternate(new List<STATION>(new[] { cribBin }), kitIssue: false), item);
         }
 
+        private Func<string, int> qj;
         public event Func<string, int> AskQuantity {
             add { qj += value; }
             remove { if (qj != null) { qj -= value; } }
@@ -352,6 +355,7 @@ namespace ValviVik.ATR.BOL {
             }
         }
 
+        private EventHandler<MultiIssueEventargs> qk;
         public event EventHandler<MultiIssueEventargs> MultiIssueEvent {
             add { qk += value; }
             remove { if (qk != null) { qk -= value; } }
@@ -456,6 +460,10 @@ namespace ValviVik.ATR.BOL {
             }
 
             return removed;
+        }
+
+        private IEnumerable<KIT> KitItems(string kitItemNumber) {
+            return KIT.GetReadOnlyList("KITNUMBER = {0}", "ITEMNUMBER", new object[] { kitItemNumber });
         }
 
         private void IssueKit(STATION cribBin, Inventry inv, int quantity, ref List<string> itemsAlreadyPrompted) {

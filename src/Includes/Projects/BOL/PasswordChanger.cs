@@ -2,8 +2,6 @@ using System;
 using ValviVik.CribMaster.Data.Util;
 using Csla;
 using Csla.Validation;
-using Csla.Data;
-using ValviVik.CribMaster.Data;
 using Csla.WORMapper;
 using log4net;
 

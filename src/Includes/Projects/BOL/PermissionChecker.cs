@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Security.Principal;
 using ValviVik.CribMaster.BOL;
-using ValviVik.CribMaster.Data.TS;
-using ValviVik.CribMaster.Data.Util;
 using ValviVik.CribMaster.Data;
 using ValviVik.CribMaster.BOL.WxUser;
 using Csla.WORMapper;

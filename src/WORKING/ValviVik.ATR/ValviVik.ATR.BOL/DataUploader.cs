@@ -19,7 +19,6 @@ using ValviVik.CribMaster.BOL.Managers;
 using ValviVik.CribMaster.Data;
 using ValviVik.CribMaster.Data.Options;
 using ValviVik.CribMaster.Util;
-using WilsonORMapper;
 using ItemSerial = ValviVik.CribMaster.Data.ItemSerial;
 using ValviVik.ATR.BOL.Properties;
 using BOLResources = ValviVik.CribMaster.BOL.Properties.Resources;

@@ -6,7 +6,6 @@ using System.Text;
 using ValviVik.ATR.Data;
 using ValviVik.CribMaster.Data;
 using ValviVik.ATR.BOL.Properties;
-using ValviVik.ATR.BOL.SimpleMessageDialogs;
 using System.Windows.Forms;
 using log4net;
 using ValviVik.CribMaster.BOL.Managers.IssueManager;

@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 
-using CommonResources;
 
 namespace ValviVik.ATR.BOL
 {

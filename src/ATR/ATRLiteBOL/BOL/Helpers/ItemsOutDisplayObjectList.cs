@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ValviVik.ATR.Data;
 using Csla.WORMapper;
-using Csla.WORMapper.Util;
 using ValviVik.ATR.BOL.Properties;
 using ValviVik.CribMaster.Data;
 

@@ -79,7 +79,7 @@ namespace ValviVik.ATR.BOL
                         // Take off connote transfer
                         if (rfid.SERIALSTATUS == (int)GaugeStatuses.TransferInProgress)
                         {
-                            var serialStatusSetSetter = SerialItemManager.StatusSetter.Create(rfid.SERIALID, GaugeStatuses.HomeCribIn);
+                            var serialStatusSetSetter = CribMaster.BOL.Managers.SerialItemManager.StatusSetter.Create(rfid.SERIALID, GaugeStatuses.HomeCribIn);
                             serialStatusSetSetter.Save();
                         }
                         TransferRequestList transferRequestList = TransferRequestList.GetList("SERIALID = {0}", "", serialid);

@@ -1,10 +1,9 @@
 using System;
 using Csla.WORMapper;
-using Csla.WORMapper.Util;
 using ValviVik.ATR.Data;
 using ValviVik.ATR.BOL.Properties;
 using ValviVik.CribMaster.Data;
-using CommonResources;
+using STATION = ValviVik.ATR.Data.STATION;
 
 namespace ValviVik.ATR.BOL
 {

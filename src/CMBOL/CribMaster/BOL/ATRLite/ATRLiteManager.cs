@@ -10,36 +10,17 @@ using System.ComponentModel;
 using System.Data;
 using CommonResources;
 using Csla;
+using Csla.WORMapper;
 using log4net;
 using ValviVik.ATR.Data;
 using ValviVik.CribMaster.BOL;
-using ValviVik.CribMaster.BOL.AS400;
 using ValviVik.CribMaster.BOL.Managers;
-using ValviVik.CribMaster.BOL.Managers.InventoryManager;
 using ValviVik.CribMaster.BOL.Managers.IssueManager;
-using ValviVik.CribMaster.BOL.Managers.RfidManager;
-using ValviVik.CribMaster.BOL.Params;
-using ValviVik.CribMaster.BOL.Printing;
-using ValviVik.CribMaster.BOL.Progress;
-using ValviVik.CribMaster.BOL.Sync.Importers;
-using ValviVik.CribMaster.BOL.Sync.ExportOnly;
-using ValviVik.CribMaster.BOL.Sync.Exporters;
-using ValviVik.CribMaster.BOL.Sync.Providers;
-using ValviVik.CribMaster.BOL.Sync.WithCommit;
-using ValviVik.CribMaster.BOL.VirtualCribSync;
-using ValviVik.CribMaster.BOL.WebService;
 using ValviVik.CribMaster.Data;
-using ValviVik.CribMaster.Data.LowLevel;
-using ValviVik.CribMaster.Data.LowLevelDataContext;
 using ValviVik.CribMaster.Data.Util;
 using ValviVik.ATR.BOL;
-using ValviVik.ATR.Data.MachineSpecificBL;
 using ValviVik.ATR.Hardware;
-using ValviVik.ATR.Hardware.DeviceChange;
-using ValviVik.ATR.MachineManagement;
-using ValviVik.ATR.MachineManagement.Config;
 using ValviVik.ATR.MachineManagement.MachineSpecificBL;
-using CommonResources.Util;
 using STATION = ValviVik.ATR.Data.STATION;
 
 namespace ValviVik.ATR.BOL
@@ -166,6 +147,7 @@ namespace ValviVik.ATR.BOL
         }
 
         #endregion
+        private EventHandler qm;
         public event EventHandler Disposed
         {
             add { qm += value; }

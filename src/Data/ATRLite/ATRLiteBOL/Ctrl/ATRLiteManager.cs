@@ -11,31 +11,19 @@ using System.Threading;
 using System.Timers;
 using System.Windows.Forms;
 using Csla.WORMapper;
-using Csla.WORMapper.Util;
 using log4net;
 using ValviVik.ATR.Data;
 using ValviVik.ATR.Hardware;
-using ValviVik.ATR.MachineManagement;
-using ValviVik.ATR.MachineManagement.AntennaControllers;
 using ValviVik.ATR.MachineManagement.Hardware;
-using ValviVik.ATR.MachineManagement.CarouselConfiguration;
-using ValviVik.ATR.MachineManagement.NinetyLight;
 using ValviVik.ATR.BOL;
-using ValviVik.ATR.NonPersistent;
 using ValviVik.CribMaster.BOL.Managers.IssueManager;
 using ValviVik.CribMaster.Data;
-using ValviVik.CribMaster.Data.Interfaces;
-using ValviVik.CribMaster.Data.Objects;
-using ValviVik.CribMaster.Data.OptionClasses;
-using ValviVik.CribMaster.Data.Reporting;
-using ValviVik.CribMaster.Data.Security;
 using ValviVik.CribMaster.Data.Util;
-using ValviVik.CribMaster.RFIDPrinter;
 using ValviVik.CribMaster.Util;
 using ATRMessage = CommonResources.ATRMessage;
-using DataSyncException = ErikEJ.SqlCe.DataSyncException;
 using Settings = ValviVik.ATR.BOL.Properties.Settings;
 using Timer = System.Timers.Timer;
+using BinaryImage = ValviVik.ATR.Data.BinaryImage;
 
 namespace ValviVik.ATR.BOL
 {
@@ -138,6 +126,7 @@ namespace ValviVik.ATR.BOL
             OnActionMessage("");
         }
 
+        private Func<int, bool> qc;
         public event Func<int, bool> SignalImminentUpgrade
         {
             add
@@ -304,6 +293,7 @@ namespace ValviVik.ATR.BOL
             }
         }
 
+        private Action<bool> qd;
         public event Action<bool> CurrentlyDownloadingStateChanged
         {
             add
@@ -347,6 +337,7 @@ namespace ValviVik.ATR.BOL
             }
         }
 
+        private Func<ATRLiteManager, SyncState, Action> qe;
         public event Func<ATRLiteManager, SyncState, Action> Syncing
         {
             add
@@ -526,7 +517,7 @@ namespace ValviVik.ATR.BOL
         {
             if (!Connected || PingWhenConnected)
             {
-                var response = ATRLiteManager.PingService(Settings.Default.PingTimeout);
+                var response = PingService(Settings.Default.PingTimeout);
                 if (response == -1 || response > Settings.Default.PingTimeout)
                 {
                     if (Connected)
@@ -710,6 +701,7 @@ namespace ValviVik.ATR.BOL
 
         }
 
+        private static Action<DataPortalAccessException> qf;
         public static event Action<DataPortalAccessException> DataPortalAccessExceptionReceived
         {
             add
@@ -816,6 +808,7 @@ namespace ValviVik.ATR.BOL
                 }
             }
         }
+        private static Action<bool> qg;
         public static event Action<bool> ConnectedStateChanged
         {
             add

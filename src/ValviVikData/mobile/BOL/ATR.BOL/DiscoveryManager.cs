@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ValviVik.ATR.Hardware;
-using ValviVik.ATR.MachineManagement;
 using ValviVik.ATR.MachineManagement.Hardware;
 using ValviVik.ATR.Hardware.Hardware;
 using ValviVik.CribMaster.BOL.ATR;

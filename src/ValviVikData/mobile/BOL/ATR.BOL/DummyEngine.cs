@@ -1,6 +1,5 @@
 using System;
 
-using CommonResources;
 
 namespace ValviVik.ATR.BOL
 {

@@ -1,10 +1,7 @@
 using System;
-using ValviVik.ATR.MachineManagement;
 using ValviVik.CribMaster.Data;
 using ValviVik.CribMaster.Util;
 using System.Data.SqlClient;
-using Csla.WORMapper.Util;
-using System.Data.SqlServerCe;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 
@@ -116,7 +113,7 @@ namespace ValviVik.ATR.BOL
             }
 
             // If there is no crib number defined, use the current client crib
-            int cribNumber = string.IsNullOrEmpty(crib) ? ATRLiteManager.Global.ClientCrib : Utilities.CribOf(crib);
+            int cribNumber = string.IsNullOrEmpty(crib) ? ATRLiteManager.Global.ClientCrib : MachineManagement.Utilities.CribOf(crib);
 
             if (!string.IsNullOrEmpty(Properties.Settings.Default.StoreStockoutsInEventLog))
             {

@@ -7,31 +7,17 @@ using System.Text;
 using System.Windows.Forms;
 using log4net;
 using ValviVik.ATR.Data;
-using ValviVik.CribMaster.Data;
-using ValviVik.CribMaster.Data.LinkedFiles;
-using ValviVik.LiteSync;
-using ValviVik.LiteSync.Management;
-using ValviVik.RFIDPrinter;
-using ValviVik.RFIDPrinter.Management;
-using ValviVik.RFIDPrinter.Model;
-using ValviVik.UHF.Management;
-using ValviVik.LiteSync.VUHF;
+using static ValviVik.CribMaster.Data.LinkedFiles;
 using Csla.WORMapper;
 using Csla;
 using ValviVik.CribMaster.BOL;
+using STATION = ValviVik.ATR.Data.STATION;
+using LinkedFiles = ValviVik.ATR.Data.LinkedFiles;
 
 namespace ValviVik.ATR.BOL
 {
     public partial class ATRLiteManager : IComponent
     {
-        #region SyncState enum
-        public enum SyncState
-        {
-            PreUpload,
-            PreDownload,
-            Complete
-        }
-        #endregion
         #region Private Methods
 
         private IEnumerable<string> GetRelatedFiles(string keyName, TableTypes tableType, bool imagesOnly)
