@@ -73,9 +73,25 @@ namespace CMAppSync
             return !string.IsNullOrEmpty(url) && UpdateAvailable(url, ApplicationDirectory, ApplicationDirectory);
         }
 
+        public event Action<string> ErrorMessage;
+        public event EventHandler UpdaterReady;
+        public event Action<object, string> Logging;
+        public event Action<object, string> LoggingExtended;
+
         public void DownloadUpdate()
         {
-            FetchUpdate(SyncSettings.Default.ProgramUpdateURL, ApplicationDirectory, Path.Combine(ApplicationDirectory, StagingFolder));
+            string url = SyncSettings.Default.ProgramUpdateURL;
+            try
+            {
+                Logging?.Invoke(this, "Fetching the application update from " + url);
+                FetchUpdate(url, ApplicationDirectory, Path.Combine(ApplicationDirectory, StagingFolder));
+                LoggingExtended?.Invoke(this, "Update staged in " + Path.Combine(ApplicationDirectory, StagingFolder));
+                UpdaterReady?.Invoke(this, EventArgs.Empty);
+            }
+            catch (Exception e)
+            {
+                ErrorMessage?.Invoke(e.Message);
+            }
         }
 
         public void RestartApplication()

@@ -2,7 +2,9 @@
 // stand-in machine per crib, handed to it by the library's start, and vends, returns and adjusts with no device I/O.
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
+using System.Windows.Forms;
 using log4net;
 using ValviVik.ATR.MachineManagement;
 using ValviVik.ATR.MachineManagement.Hardware;
@@ -52,8 +54,22 @@ namespace ValviVik.ATR.Hardware
             {
                 ClientMachine = machine;
             }
+            ApplicationSettingsBase settings = GetCribSettings?.Invoke(crib);
+            Log.InfoFormat("Crib {0}: {1} ({2}) at station address {3}", crib, machineType.Name, settings?["HardwareType"], GetStationAddress?.Invoke(crib));
             return machine;
         }
+
+        /// <summary>Raised for what the machines report to the central event log.</summary>
+        public event EventHandler<EventLogEventArgs> EventLog;
+
+        /// <summary>Asks the user about a machine error; true when the user answered OK.</summary>
+        public event Func<string, string, MessageBoxButtons, Exception, bool> MachineError;
+
+        /// <summary>Supplies the settings of a crib's machine.</summary>
+        public event Func<int, ApplicationSettingsBase> GetCribSettings;
+
+        /// <summary>Supplies the station address of a crib's machine.</summary>
+        public event Func<int, int> GetStationAddress;
 
         public IEnumerable<IRFIDMachine> GetRfidMachines()
         {
@@ -98,17 +114,25 @@ namespace ValviVik.ATR.Hardware
 
         public bool Issue(string cribBin, int quantity, int binQuantity)
         {
-            return MachineOf(cribBin) != null;
+            return HasMachine(cribBin);
         }
 
         public bool Return(string cribBin, int quantity)
         {
-            return MachineOf(cribBin) != null;
+            return HasMachine(cribBin);
         }
 
         public bool Adjust(string cribBin, int newBinQuantity)
         {
-            return MachineOf(cribBin) != null;
+            return HasMachine(cribBin);
+        }
+
+        private bool HasMachine(string cribBin)
+        {
+            if (MachineOf(cribBin) != null)
+                return true;
+            MachineError?.Invoke(string.Format("No machine serves bin {0}", cribBin), "", MessageBoxButtons.OK, null);
+            return false;
         }
 
         public HardwareStatus QueryStatus(string cribBin)
@@ -129,7 +153,7 @@ namespace ValviVik.ATR.Hardware
 
         public void Redo(string cribBin)
         {
-            Log.InfoFormat("Re-opening {0}", cribBin);
+            EventLog?.Invoke(this, new EventLogEventArgs { MsgFormat = "Re-opening {0}", Action = "REDO", Key = cribBin, MsgFormatParams = new object[] { cribBin } });
         }
 
         public void Dispose()

@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using ValviVik.ATR.BOL;
+using ValviVik.ATR.BOL.Properties;
+using ValviVik.ATR.Hardware;
+using ValviVik.ATR.MachineManagement.Hardware;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValviVik.ATR.BOL.Tests
+{
+    /// <summary>
+    /// The caller's part for the tests: fresh local and central stores for each test, one vending crib (1),
+    /// the UI callbacks collected into lists, and the library started once per test run.
+    /// </summary>
+    public static class Kiosk
+    {
+        public const string VendingMachine = "ValviVik.ATR.MachineManagement.VendingMachine, Stubs";
+        public static readonly List<string> Errors = new List<string>();
+        public static readonly List<string> Warnings = new List<string>();
+        private static bool _started;
+
+        public static ATRLiteManager Start()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "atr-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            PointStore("ATR", Path.Combine(folder, "ATRLite.db"));
+            PointStore("Base", Path.Combine(folder, "CribMaster.db"));
+            Errors.Clear();
+            Warnings.Clear();
+            ATRLiteManager manager = ATRLiteManager.Global;
+            if (!_started)
+            {
+                _started = true;
+                ATRLiteRFID.GetLightBars = () => MachineManager.GlobalManager.Machines.OfType<ILightBar>();
+                ATRLiteManager.DataPortalAccessExceptionReceived += e => Errors.Add(e.Message);
+                manager.ErrorMessage = (msg, details, buttons, timeout) => { Errors.Add(msg); return DialogResult.OK; };
+                manager.WarningMessage = (msg, buttons, timeout) => { Warnings.Add(msg); return DialogResult.OK; };
+                // settings live in the local store: bring them in, then set the crib and its machine
+                manager.SyncSettings(false);
+                Settings crib = (Settings)Settings.Default.GetCribSettings(1, null);
+                ATRLiteOptions.Global.AssignProvider(crib);
+                crib.HardwareType = VendingMachine;
+                crib.Save();
+                Settings.Default.MyCribs = new StringCollection { "1" };
+                Settings.Default.Save();
+                manager.Initialize();
+            }
+            return manager;
+        }
+
+        /// <summary>Points a connection string of the app config at a new SQLite file.</summary>
+        private static void PointStore(string name, string file)
+        {
+            ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings[name];
+            typeof(ConfigurationElement).GetField("readOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
+            settings.ConnectionString = "Data Source=" + file;
+        }
+    }
+}
