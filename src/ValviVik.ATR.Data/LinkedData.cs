@@ -19,6 +19,12 @@ namespace ValviVik.ATR.Data
         {
             get { return FileName; }
         }
+
+        /// <summary>The links that match the criteria, unsorted (callers pass the criteria's parameters right after it).</summary>
+        public static WORMapperBusinessListBase<LinkedFiles> GetList(string criteria, params object[] parameters)
+        {
+            return WORMapperBusinessBase<LinkedFiles>.GetList(criteria, "", parameters);
+        }
     }
 
     /// <summary>A search keyword of the items (local table KEYWORD), downloaded from the central KEYWORD table.</summary>

@@ -131,6 +131,17 @@ namespace ValviVik.CribMaster.Data
             return GetField<int>("CRIB", cribBin);
         }
 
+        /// <summary>Applies the pending bin count change (TRANS row, new quantity and lot), then stores the bin.</summary>
+        public override STATION Save()
+        {
+            if (BinQuantityChanger != null)
+            {
+                BinQuantityChanger.Apply(this);
+                BinQuantityChanger = null;
+            }
+            return base.Save();
+        }
+
         public override string ToString()
         {
             return CribBin;

@@ -42,14 +42,6 @@ namespace ValviVik.CribMaster.Util
         }
     }
 
-    public static class LocalDateTimeHelper
-    {
-        public static DateTime CurrentTime
-        {
-            get { return DateTimeHelper.Now; }
-        }
-    }
-
     public static class Network
     {
         public static string GetDefaultMACAddress()

@@ -33,6 +33,9 @@ namespace ValviVik.ATR.BOL.Tests
             Directory.CreateDirectory(folder);
             PointStore("ATR", Path.Combine(folder, "ATRLite.db"));
             PointStore("Base", Path.Combine(folder, "CribMaster.db"));
+            // the employee merge reads the local store from the kiosk program's config, ATR.EXE.config
+            File.WriteAllText("ATR.EXE.config", string.Format("<?xml version=\"1.0\"?><configuration><connectionStrings><add name=\"ATR\" connectionString=\"{0}\" /></connectionStrings></configuration>",
+                ConfigurationManager.ConnectionStrings["ATR"].ConnectionString));
             Errors.Clear();
             Warnings.Clear();
             ATRLiteManager manager = ATRLiteManager.Global;

@@ -2208,6 +2208,7 @@ namespace ValviVik.ATR.BOL.Properties
         public Settings(string crib)
             : base(crib)
         {
+            Context["SettingsKey"] = crib; // Mono's ApplicationSettingsBase leaves the key out of the context the providers read
             this.SettingChanging += this.SettingChangingEventHandler;
         }
 

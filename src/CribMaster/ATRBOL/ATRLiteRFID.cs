@@ -145,7 +145,7 @@ namespace ValviVik.ATR.BOL {
                 l.StatusChange(LocalRFID.RFIDStatus.In, 
                     ATRLiteManager.Global.CurrentEmployeeOrDefault,
                     ATRLiteManager.Global.ClientCrib,
-                    null, ValviVik.CribMaster.Util.LocalDateTimeHelper.CurrentTime,
+                    null, LocalDateTimeHelper.CurrentTime,
                     ref connected, out x); // update status, don't save yet
                 l = LocalRFIDCache.WriteCache(l);
             }
@@ -189,7 +189,7 @@ namespace ValviVik.ATR.BOL {
             t.CribBin = rfid.EffectiveCribBin;
             t.SerialID = rfid.SerialID;
             t.WONo = (ATRLiteManager.Global.CurrentWO != null) ? (int?) ATRLiteManager.Global.CurrentWO.WONo : null;
-            t.TransTime = ValviVik.CribMaster.Util.LocalDateTimeHelper.CurrentTime;
+            t.TransTime = LocalDateTimeHelper.CurrentTime;
             t.UpdateStatus = (byte) UpdateStatus.PROCESSING;
             t.Mode = 0; // set initially as a regular issue
             STATION station = STATION.Get(rfid.EffectiveCribBin);
@@ -234,7 +234,7 @@ namespace ValviVik.ATR.BOL {
             if(rfid != null) {
                 rfid = LocalRFIDCache.WriteCache(rfid.RFID, rfid);
                 AtrLiteTrans t = null;
-                DateTime tmi = ValviVik.CribMaster.Util.LocalDateTimeHelper.CurrentTime;
+                DateTime tmi = LocalDateTimeHelper.CurrentTime;
                 if(!Properties.Settings.Default.SuppressReturns) {
                     // create the new transaction object
                     t = AtrLiteTrans.Create();
@@ -350,7 +350,7 @@ namespace ValviVik.ATR.BOL {
             if((selected is ValviVik.CribMaster.Data.INVENTRY && ((ValviVik.CribMaster.Data.INVENTRY) selected).TrackLotNumber) || 
                 (selected is ValviVik.CribMaster.Data.STATION && ((ValviVik.CribMaster.Data.STATION) selected).InventoryItem != null 
                 && ((ValviVik.CribMaster.Data.STATION) selected).InventoryItem.TrackLotNumber)) {
-                var lotnumber = ATRLiteManager.Global.GetLotNumber(((ValviVik.CribMaster.Data.INVENTRY) selected).ItemNumber, null);
+                var lotnumber = ATRLiteManager.Global.GetLotNumber(selected is ValviVik.CribMaster.Data.STATION ? ((ValviVik.CribMaster.Data.STATION) selected).Item : ((ValviVik.CribMaster.Data.INVENTRY) selected).ItemNumber, null);
                 if(lotnumber != null) {
                     GlobalManager.TagCapture.LotNo = lotnumber.LotNo;
                     GlobalManager.TagCapture.RecheckRules();
@@ -468,7 +468,7 @@ namespace ValviVik.ATR.BOL {
                         bool online = ATRLiteManager.Connected;
                         Exception x;
                         l.StatusChange(LocalRFID.RFIDStatus.In, ATRLiteManager.Global.CurrentEmployeeOrDefault, ATRLiteManager.Global.ClientCrib,
-                            null, ValviVik.CribMaster.Util.LocalDateTimeHelper.CurrentTime, ref online, out x); // update status, don't save yet
+                            null, LocalDateTimeHelper.CurrentTime, ref online, out x); // update status, don't save yet
                         if(x != null) {
                             ATRLiteManager.SetDisconnected(x);
                         }
@@ -648,7 +648,7 @@ namespace ValviVik.ATR.BOL {
                 bool connected = ATRLiteManager.Connected;
                 Exception x = null;
                 rfid.StatusChange(LocalRFID.RFIDStatus.In,
-                    rfid.LastEmployee, _myCrib, null, ValviVik.CribMaster.Util.LocalDateTimeHelper.CurrentTime,
+                    rfid.LastEmployee, _myCrib, null, LocalDateTimeHelper.CurrentTime,
                     ref connected, out x); // update status, don't save yet
                 if(x != null) {
                     ATRLiteManager.SetDisconnected(x);
@@ -1071,7 +1071,7 @@ namespace ValviVik.ATR.BOL {
                         string empl = !string.IsNullOrEmpty(ATRLiteManager.Global.CurrentEmployee) ? ATRLiteManager.Global.CurrentEmployee : ATRLiteManager.DefaultEmployee;
                         bool online = ATRLiteManager.Connected;
                         Exception x = null;
-                        rfid.StatusChange(status, empl, ATRLiteManager.Global.ClientCrib, null, ValviVik.CribMaster.Util.LocalDateTimeHelper.CurrentTime, ref online, out x);
+                        rfid.StatusChange(status, empl, ATRLiteManager.Global.ClientCrib, null, LocalDateTimeHelper.CurrentTime, ref online, out x);
                         if(x != null) {
                             ATRLiteManager.SetDisconnected(x);
                         }

@@ -181,6 +181,7 @@ namespace ValviVik.ATR.BOL
             _lastUpload = _lastDownload = _lastFullSync = _lastNetStatCheck = DateTime.Now;
 
             _timers.Add(timerUpload);
+            _timers.Add(timerPing1);
 
             foreach (Timer t in _timers)
             {
