@@ -10,6 +10,7 @@ using ValviVik.ATR.BOL;
 using ValviVik.ATR.BOL.Properties;
 using ValviVik.ATR.Hardware;
 using ValviVik.ATR.MachineManagement.Hardware;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -42,6 +43,9 @@ namespace ValviVik.ATR.BOL.Tests
             if (!_started)
             {
                 _started = true;
+                // what the .NET Framework 4.8 installer records and Mono's registry lacks; the NetStat check-in reads it
+                using (RegistryKey framework = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full"))
+                    framework.SetValue("Release", 528040);
                 ATRLiteRFID.GetLightBars = () => MachineManager.GlobalManager.Machines.OfType<ILightBar>();
                 ATRLiteManager.DataPortalAccessExceptionReceived += e => Errors.Add(e.Message);
                 manager.ErrorMessage = (msg, details, buttons, timeout) => { Errors.Add(msg); return DialogResult.OK; };

@@ -189,6 +189,17 @@ namespace ValviVik.ATR.BOL.Tests
             Assert.EndsWith("Shutdown", row.Status);
         }
 
+        [Fact]
+        public void CheckInReportsEachMachinesStatusWithTheRuntime()
+        {
+            ATRLiteManager manager = Kiosk.Start();
+            DataUploader.CheckInToNetStat();
+            CM.NetStatX row = CM.NetStatX.GetAll().Cast<CM.NetStatX>().Single();
+            Assert.Equal(new object[] { 1, 1 }, new object[] { row.StationNumber, row.CheckInCrib });
+            Assert.EndsWith("Green", row.Status);
+            Assert.StartsWith(".NET v4.7 or later - OS:", row.MachineData);
+        }
+
         // ---- job 30: upgrade and diagnostics ----
 
         [Fact]
