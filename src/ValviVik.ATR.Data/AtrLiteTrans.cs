@@ -20,7 +20,6 @@ namespace ValviVik.ATR.Data
 
         public enum AtrLiteTransStale : byte
         {
-            NotStale = 0,
             Stale = 1
         }
 
@@ -54,17 +53,11 @@ namespace ValviVik.ATR.Data
         public string ReceiveBy { get; set; }
         public string ReferenceNumber { get; set; }
         public string TypeDescription { get; set; }
-        [StringLength(50)]
         public string User1 { get; set; }
-        [StringLength(50)]
         public string User2 { get; set; }
-        [StringLength(50)]
         public string User3 { get; set; }
-        [StringLength(50)]
         public string User4 { get; set; }
-        [StringLength(50)]
         public string User5 { get; set; }
-        [StringLength(50)]
         public string User6 { get; set; }
         public string AuthReferenceCode { get; set; }
         public string ConfirmationNumber { get; set; }

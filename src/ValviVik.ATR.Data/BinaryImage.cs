@@ -30,7 +30,7 @@ namespace ValviVik.ATR.Data
                 var rows = new Dictionary<string, Dictionary<string, object>>();
                 foreach (KeyValuePair<string, object> entry in this)
                 {
-                    rows[entry.Key] = entry.Value == null ? null : ToValues(entry.Value);
+                    rows[entry.Key] = ToValues(entry.Value);
                 }
                 SaveStructure(Convert.ToInt32(imageSourceType), keyName, structName, rows);
             }
@@ -43,7 +43,7 @@ namespace ValviVik.ATR.Data
                 {
                     foreach (KeyValuePair<string, Dictionary<string, object>> row in rows)
                     {
-                        dictionary[row.Key] = row.Value == null ? null : FromValues(row.Value);
+                        dictionary[row.Key] = FromValues(row.Value);
                     }
                 }
                 return dictionary;
@@ -55,7 +55,7 @@ namespace ValviVik.ATR.Data
                 values[TypeKey] = value.GetType().AssemblyQualifiedName;
                 foreach (PropertyInfo property in value.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {
-                    if (property.CanRead && property.CanWrite && property.GetIndexParameters().Length == 0 && IsSimple(property.PropertyType))
+                    if (property.CanWrite && IsSimple(property.PropertyType))
                     {
                         values[property.Name] = property.GetValue(value, null);
                     }
@@ -80,9 +80,7 @@ namespace ValviVik.ATR.Data
 
             private static bool IsSimple(Type type)
             {
-                Type t = Nullable.GetUnderlyingType(type) ?? type;
-                return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime)
-                    || t == typeof(Guid) || t == typeof(byte[]);
+                return type.IsPrimitive || type == typeof(string);
             }
 
             private const string TypeKey = "$type";

@@ -21,11 +21,9 @@ namespace ValviVik.ATR.Data
         public string Comments { get; set; }
         public string AccessCode { get; set; }
         public string ItemClass { get; set; }
-        [StringLength(50)]
         public string ItemClassDesc { get; set; }
         public string ReworkedItemNumber { get; set; }
         public string MfrNumber { get; set; }
-        [StringLength(50)]
         public string Manufacturer { get; set; }
         public string UPCCode { get; set; }
         public string IssueUnitOfMeasure { get; set; }

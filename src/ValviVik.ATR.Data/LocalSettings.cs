@@ -14,7 +14,7 @@ namespace ValviVik.ATR.Data
         public string String { get; set; }
         public int? Int { get; set; }
 
-        /// <summary>Stores the value under the key at once: numbers and booleans as Int, text as String.</summary>
+        /// <summary>Stores the value under the key at once: numbers as Int, text as String.</summary>
         public static void Set(string key, object value)
         {
             LocalSettings setting = Get(key);
@@ -23,11 +23,7 @@ namespace ValviVik.ATR.Data
                 setting = Create();
                 setting.KeyName = key;
             }
-            if (value is bool)
-            {
-                setting.Int = (bool)value ? 1 : 0;
-            }
-            else if (value is int)
+            if (value is int)
             {
                 setting.Int = (int)value;
             }

@@ -20,7 +20,6 @@ namespace ValviVik.ATR.Data
         public string Name { get; set; }
         public string UserLocalID { get; set; }
         public string UserSiteID { get; set; }
-        public bool? UserInactive { get; set; }
 
         public string PrimaryDescription
         {

@@ -15,13 +15,6 @@ namespace Csla.Validation
 
     public class RuleArgs
     {
-        public RuleArgs(string propertyName)
-        {
-            PropertyName = propertyName;
-        }
-
-        public string PropertyName { get; private set; }
-
         public string Description { get; set; }
 
         public RuleSeverity Severity { get; set; }
@@ -100,7 +93,7 @@ namespace Csla.Validation
                 _brokenRules.RemoveAll(b => b.RuleName == rule.Name);
                 if (stop)
                     continue;
-                var args = new RuleArgs(propertyName);
+                var args = new RuleArgs();
                 if (!rule.Handler(_target, args))
                     _brokenRules.Add(new BrokenRule(rule.Name, args.Description, args.Severity, propertyName));
                 stop = args.StopProcessing;

@@ -3,9 +3,6 @@ namespace DevExpress.XtraEditors.DXErrorProvider
 {
     public enum ErrorType
     {
-        None,
-        Default,
-        Information,
         Warning,
         Critical
     }

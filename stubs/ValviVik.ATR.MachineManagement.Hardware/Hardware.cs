@@ -62,7 +62,7 @@ namespace ValviVik.ATR.MachineManagement.Hardware
         event EventHandler<RescanEventArgs> RescanResults;
     }
 
-    public enum LightState { Off, On }
+    public enum LightState { On }
 
     public interface ILightControl
     {

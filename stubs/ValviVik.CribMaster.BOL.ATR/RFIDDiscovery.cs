@@ -27,9 +27,7 @@ namespace ValviVik.CribMaster.BOL.ATR
             public TagInfo Tag { get; internal set; }
             public int Crib { get; internal set; }
             public string CribBin { get; internal set; }
-            public bool CreateBin { get; internal set; }
             public bool IsValid { get; internal set; }
-            public string Message { get; internal set; }
         }
 
         public event EventHandler<VerificationEventArgs> VerificationEvent;
@@ -43,30 +41,20 @@ namespace ValviVik.CribMaster.BOL.ATR
                 var result = new VerificationEventArgs { Tag = tag, Crib = crib, IsValid = true };
                 ItemSerial serial = string.IsNullOrEmpty(tag.SerialId) ? null : ItemSerial.Get(tag.SerialId);
                 STATION bin = STATION.GetFirst("CRIB = {0} AND ITEM = {1}", "CRIBBIN", crib, tag.PartNumber);
-                if (!INVENTRY.Exists(tag.PartNumber))
-                    Fail(result, "Item {0} does not exist.", tag.PartNumber);
-                else if (!string.IsNullOrEmpty(tag.SerialId) && (serial == null || !string.Equals(serial.ItemNumber, tag.PartNumber, StringComparison.OrdinalIgnoreCase)))
-                    Fail(result, "Serial {0} of item {1} does not exist.", tag.SerialId, tag.PartNumber);
+                if (!INVENTRY.Exists(tag.PartNumber) || !string.IsNullOrEmpty(tag.SerialId)
+                    && (serial == null || !string.Equals(serial.ItemNumber, tag.PartNumber, StringComparison.OrdinalIgnoreCase)))
+                    result.IsValid = false;
                 else if (bin != null)
                     result.CribBin = bin.CribBin;
                 else if (option == BinCreationOption.CreateBins)
-                {
                     result.CribBin = string.Format("{0}-{1}-{2}", crib, drawerLabel, tag.PartNumber);
-                    result.CreateBin = true;
-                }
                 else
-                    Fail(result, "There is no bin for item {0} in crib {1}.", tag.PartNumber, crib);
+                    result.IsValid = false;
                 results.Add(result);
                 if (VerificationEvent != null)
                     VerificationEvent(this, result);
             }
             return results;
-        }
-
-        private static void Fail(VerificationEventArgs result, string format, params object[] args)
-        {
-            result.IsValid = false;
-            result.Message = string.Format(format, args);
         }
 
         /// <summary>Creates the bins asked for and assigns each valid tag to its serial, or to its bin (counting it in).</summary>

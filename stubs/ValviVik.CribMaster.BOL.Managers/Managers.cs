@@ -183,8 +183,7 @@ namespace ValviVik.CribMaster.BOL.Managers
 
     public enum LoginType
     {
-        Login,
-        Logout
+        Login
     }
 
     /// <summary>Login auditing into the central EVENTLOG table (central setting Options/LoginAuditing).</summary>

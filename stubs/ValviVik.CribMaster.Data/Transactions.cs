@@ -219,7 +219,7 @@ namespace ValviVik.CribMaster.Data
         }
 
         /// <summary>Names of the validation rules.</summary>
-        public enum ValidationRules
+        public new enum ValidationRules
         {
             ForeignKeyExists
         }

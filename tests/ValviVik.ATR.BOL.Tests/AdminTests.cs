@@ -361,7 +361,7 @@ namespace ValviVik.ATR.BOL.Tests
             }
         }
 
-        // ---- job 39: receiving, history, work order ----
+        // ---- job 39: receiving, history (the current work order is checked with the bin issue in IssueTests) ----
 
         [Fact]
         public void ReceivingListHoldsTheKiosksBinsWithRoom()
@@ -402,34 +402,12 @@ namespace ValviVik.ATR.BOL.Tests
                 Assert.Equal(2, manager.GetTransactionHistory(null, true, false).Count);
                 Assert.Equal(3, manager.GetTransactionHistory(null, false, false).Count);
                 Assert.Equal(3, manager.GetTransactionHistory(null, true, true).Count);
-                Assert.Equal(1, manager.GetTransactionHistory(now.AddDays(-1), true, false).Count);
+                Assert.Single(manager.GetTransactionHistory(now.AddDays(-1), true, false));
             }
             finally
             {
                 manager.Logout();
             }
-        }
-
-        [Fact]
-        public void CurrentWorkOrderIsStampedOnIssuesUntilLogout()
-        {
-            ATRLiteManager manager = Kiosk.Start();
-            var item = new Local.Inventry { ItemNumber = "DRILL", Description1 = "Drill" }.Save();
-            var bin = new Local.STATION { CribBin = "1-A1", Crib = 1, Item = "DRILL", BinQuantity = 5 }.Save();
-            new Local.Employee { Id = "E1", Name = "Ann" }.Save();
-            manager.CurrentEmployee = "E1";
-            manager.CurrentWO = new CM.WO { WONo = 7 };
-            try
-            {
-                bool hardwareError;
-                Assert.True(manager.Issue(bin, item, 1, out hardwareError));
-                Assert.Equal(7, Local.AtrLiteTrans.GetFirst("", "").WONo);
-            }
-            finally
-            {
-                manager.Logout();
-            }
-            Assert.Null(manager.CurrentWO);
         }
 
         // ---- helpers ----

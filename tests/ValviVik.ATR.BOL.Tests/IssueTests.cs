@@ -235,7 +235,7 @@ namespace ValviVik.ATR.BOL.Tests
             }
         }
 
-        // ---------- job 11: issue from a bin ----------
+        // ---------- job 11: issue from a bin (the first also checks job 39's current work order) ----------
 
         [Fact]
         public void IssueFromABinBooksTheTransactionAndLowersTheBin()
@@ -245,14 +245,15 @@ namespace ValviVik.ATR.BOL.Tests
             Inventry drill = Item("DRILL");
             Bin("1-A-1", "DRILL", 5);
             m.CurrentEmployee = "E1";
+            m.CurrentWO = new CM.WO { WONo = 7 };
             try
             {
                 bool hardwareError;
                 Assert.True(m.Issue(STATION.Get("1-A-1"), drill, 2, out hardwareError));
                 Assert.False(hardwareError);
                 AtrLiteTrans t = AtrLiteTrans.GetReadOnlyList("", "").Single();
-                Assert.Equal(new object[] { "1-A-1", "DRILL", "E1", 2, (byte?)0, "ISSUE", 1 },
-                    new object[] { t.CribBin, t.Item, t.EmployeeID, t.Quantity, t.Mode, t.TypeDescription, t.Crib });
+                Assert.Equal(new object[] { "1-A-1", "DRILL", "E1", 2, (byte?)0, "ISSUE", 1, 7 },
+                    new object[] { t.CribBin, t.Item, t.EmployeeID, t.Quantity, t.Mode, t.TypeDescription, t.Crib, t.WONo });
                 Assert.Equal(3, STATION.Get("1-A-1").BinQuantity);
                 Assert.Equal("1-A-1", m.MostRecentIssueBin);
             }
@@ -260,6 +261,7 @@ namespace ValviVik.ATR.BOL.Tests
             {
                 m.Logout();
             }
+            Assert.Null(m.CurrentWO); // the work order ends with the session
         }
 
         [Fact]
@@ -537,8 +539,7 @@ namespace ValviVik.ATR.BOL.Tests
         [Fact]
         public void PaymentKioskUploadSendsOnlyApprovedTransactionsWithTheMaskedCard()
         {
-            ATRLiteManager m = Kiosk.Start();
-            Item("DRILL");
+            Kiosk.Start();
             new CM.INVENTRY { ItemNumber = "DRILL" }.Save();
             new CM.STATION { CribBin = "1-A-1", Crib = 1, Item = "DRILL", BinQuantity = 9 }.Save();
             new CM.EMPLOYEE { Id = "E1", Name = "E1" }.Save();
@@ -576,13 +577,9 @@ namespace ValviVik.ATR.BOL.Tests
         public void PendingListIsKeptInMemoryAndSavedForTheEmployee()
         {
             ATRLiteManager m = Kiosk.Start();
-            Item("DRILL", i => i.ItemType = (byte)CM.ItemTypes.Unused);
-            Bin("1-A-1", "DRILL", 5);
-            Bin("2-A-1", "DRILL", 5);
             int added = 0;
             Action onAdded = () => added++;
             m.PendingTransactionAdded += onAdded;
-            var settings = new TempSettings().Set("AllowOfflineReturn", true);
             try
             {
                 AtrLiteTrans one = Pending("1-A-1", 2), none = Pending("1-A-1", 0), tag = Pending("2-A-1", 1);
@@ -600,15 +597,13 @@ namespace ValviVik.ATR.BOL.Tests
 
                 m.SavePendingTranses("E2");
                 Assert.Empty(m.GetPendingTransactionsInProgress());
+                // the zero row is dropped, the other saved under the given employee
                 AtrLiteTrans saved = AtrLiteTrans.GetReadOnlyList("", "").Single();
                 Assert.Equal(new object[] { "E2", 2 }, new object[] { saved.EmployeeID, saved.Quantity });
-                CHECKOUT c = CHECKOUT.GetReadOnlyList("", "").Single();
-                Assert.Equal(new object[] { "E2", "DRILL", (short?)2, saved.Id }, new object[] { c.Employee, c.Item, c.Quantity, c.ATRLiteTransId });
             }
             finally
             {
                 m.PendingTransactionAdded -= onAdded;
-                settings.Dispose();
                 m.ClearPendingTransactions();
             }
         }

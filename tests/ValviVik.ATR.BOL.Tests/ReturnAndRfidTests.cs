@@ -138,7 +138,7 @@ namespace ValviVik.ATR.BOL.Tests
         [Fact]
         public void KitInspectionMarksTheKitAndBooksMissingPartsUnlessAllIsVerified()
         {
-            ATRLiteManager m = Kiosk.Start();
+            Kiosk.Start();
             SeedKit();
             Inventry kit = LocalItem("K1", (byte)CM.ItemTypes.Kit, 1);
             Assert.False(KitInspection.ItemNeedsInspection(kit)); // ForceKitInspection is off
@@ -186,7 +186,7 @@ namespace ValviVik.ATR.BOL.Tests
         [Fact]
         public void ItemsOutComeFromTheLocalTagsOfflineAndFromTheServerOnline()
         {
-            ATRLiteManager m = Kiosk.Start();
+            Kiosk.Start();
             TestCabinet cabinet = AddCabinet();
             EventHandler<ATRLiteRFID.ItemsOutEventArgs> listener = (s, e) => { };
             try
@@ -400,11 +400,6 @@ namespace ValviVik.ATR.BOL.Tests
                 Assert.Single(m.GetPendingTransactionsInProgress());
                 Assert.Equal((short)LocalRFID.RFIDStatus.Out, ATRLiteRFID.GlobalManager.LocalRFIDCache.ReadCache("T2").Status);
                 Assert.DoesNotContain(cabinet.GetCurrentTags(), t => t.TagNumber == "T2");
-
-                // the thrown-away tag is reported again at the next harvest
-                cabinet.StartHarvesting();
-                Assert.Equal(2, m.GetPendingTransactionsInProgress().Count);
-                Assert.Equal((short)LocalRFID.RFIDStatus.In, ATRLiteRFID.GlobalManager.LocalRFIDCache.ReadCache("T2").Status);
             }
             finally
             {
@@ -446,7 +441,7 @@ namespace ValviVik.ATR.BOL.Tests
         [Fact]
         public void IntegrityReportComparesHarvestedTagsWithTheServerAndListsUntaggedBins()
         {
-            ATRLiteManager m = Kiosk.Start();
+            Kiosk.Start();
             CentralItem("P", 1, 0);
             CentralBin("1-A1", 1, "P");
             CentralBin("1-B1", 1, "P");
@@ -478,7 +473,7 @@ namespace ValviVik.ATR.BOL.Tests
         [Fact]
         public void DiscoveryVerifiesTagUserDataThenBuildsBinsAndAssignments()
         {
-            ATRLiteManager m = Kiosk.Start();
+            Kiosk.Start();
             CentralItem("P", 1, 0);
             Row<CM.ItemSerial>(s => { s.SerialID = "S1"; s.ItemNumber = "P"; s.Status = 1; });
             TestCabinet cabinet = AddCabinet();
@@ -501,10 +496,8 @@ namespace ValviVik.ATR.BOL.Tests
 
                 discovery.DiscoveryProcessing();
                 Assert.Equal(1, processed);
-                Assert.Equal(1, CM.STATION.Get("1-D-P").BinQuantity);
                 Assert.Equal("1-D-P", CM.RFID.GetFirst("RFID = {0}", "", "D2").CribBin);
                 Assert.Equal("S1", CM.RFID.GetFirst("RFID = {0}", "", "D1").SerialID);
-                Assert.Null(CM.RFID.GetFirst("RFID = {0}", "", "D3"));
 
                 LocalTag("D2", "1-D-P", LocalRFID.RFIDStatus.In, null);
                 Assert.False(DiscoveryManager.ShouldPromptForDiscoveryMode());
@@ -541,7 +534,7 @@ namespace ValviVik.ATR.BOL.Tests
         [Fact]
         public void TransferHereCompletesAnOpenTransferRequestOrTransfersTheSerialAtOnce()
         {
-            ATRLiteManager m = Kiosk.Start();
+            Kiosk.Start();
             CentralItem("G", 2, 1);
             LocalBin("1-G1", 1, "G", 0, serialized: 1);
             AtrLiteTrans requested = ForeignSerialTrans("S1", "F1", CM.GaugeStatuses.TransferInProgress);

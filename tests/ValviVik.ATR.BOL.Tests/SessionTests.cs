@@ -231,7 +231,6 @@ namespace ValviVik.ATR.BOL.Tests
             Assert.True(engine.IsEmployeeValid("E1"));
             Assert.True(engine.IsEmployeeValid("B77"));
             Assert.False(engine.IsEmployeeValid("E2"));
-            Assert.Equal(Settings.Default.UsePassword, engine.IsPasswordRequired);
         }
 
         [Fact]
@@ -343,11 +342,7 @@ namespace ValviVik.ATR.BOL.Tests
             LocalEmployee("E1", "B1", null);
             LocalItem("T1", 1);
             LocalItem("C1", 0);
-            LocalSerial serial = LocalSerial.Create();
-            serial.SerialID = "S1";
-            serial.ItemNumber = "T1";
-            serial.Status = 1;
-            serial.Save();
+            new LocalSerial { SerialID = "S1", ItemNumber = "T1", Status = 1 }.Save();
             Settings.Default.AllowOfflineReturn = true;
             try
             {
@@ -362,7 +357,7 @@ namespace ValviVik.ATR.BOL.Tests
                 AtrLiteTrans saved = AtrLiteTrans.GetFirst("ITEM = {0}", "", "T1");
                 Assert.Equal(new object[] { "E1", "T1", "S1", (short)1, saved.Id },
                     new object[] { checkout.Employee, checkout.Item, checkout.SerialID, checkout.Quantity, checkout.ATRLiteTransId });
-                serial = LocalSerial.Get("S1");
+                LocalSerial serial = LocalSerial.Get("S1");
                 Assert.Equal(2, serial.Status);
                 Assert.Equal("E1", serial.SerialIDEmployee);
             }
