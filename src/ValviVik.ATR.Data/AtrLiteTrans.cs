@@ -90,18 +90,7 @@ namespace ValviVik.ATR.Data
 
         public Inventry ItemObject
         {
-            get
-            {
-                if (string.IsNullOrEmpty(Item))
-                {
-                    return null;
-                }
-                if (_item == null || !string.Equals(_item.ItemNumber, Item, StringComparison.OrdinalIgnoreCase))
-                {
-                    _item = Inventry.Get(Item);
-                }
-                return _item;
-            }
+            get { return Inventry.Lookup(ref _item, Item); }
         }
 
         public string ItemClass

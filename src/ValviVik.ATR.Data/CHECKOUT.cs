@@ -39,18 +39,7 @@ namespace ValviVik.ATR.Data
 
         public Inventry InventryObject
         {
-            get
-            {
-                if (string.IsNullOrEmpty(Item))
-                {
-                    return null;
-                }
-                if (_item == null || !string.Equals(_item.ItemNumber, Item, StringComparison.OrdinalIgnoreCase))
-                {
-                    _item = Inventry.Get(Item);
-                }
-                return _item;
-            }
+            get { return Inventry.Lookup(ref _item, Item); }
         }
 
         public static CHECKOUT Create(CM.CHECKOUT source)

@@ -126,6 +126,20 @@ namespace ValviVik.ATR.Data
             typeof(Inventry).GetProperty(propertyName).SetValue(target, TrimToFitDatabaseField(value, propertyName), null);
         }
 
+        /// <summary>The local item of that number, reusing <paramref name="cached"/> while it is that item; null for none.</summary>
+        internal static Inventry Lookup(ref Inventry cached, string itemNumber)
+        {
+            if (string.IsNullOrEmpty(itemNumber))
+            {
+                return null;
+            }
+            if (cached == null || !string.Equals(cached.ItemNumber, itemNumber, StringComparison.OrdinalIgnoreCase))
+            {
+                cached = Get(itemNumber);
+            }
+            return cached;
+        }
+
         /// <summary>A new local item copied from the central item.</summary>
         public static Inventry Create(CM.INVENTRY source, string altDescField, Dictionary<int, string> altLangs)
         {

@@ -30,18 +30,7 @@ namespace ValviVik.ATR.Data
 
         public Inventry InventryObject
         {
-            get
-            {
-                if (string.IsNullOrEmpty(ItemNumber))
-                {
-                    return null;
-                }
-                if (_item == null || !string.Equals(_item.ItemNumber, ItemNumber, StringComparison.OrdinalIgnoreCase))
-                {
-                    _item = Inventry.Get(ItemNumber);
-                }
-                return _item;
-            }
+            get { return Inventry.Lookup(ref _item, ItemNumber); }
         }
 
         public bool IsStatus(CM.GaugeStatuses status)

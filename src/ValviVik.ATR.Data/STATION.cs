@@ -39,18 +39,7 @@ namespace ValviVik.ATR.Data
         /// <summary>The local item the bin holds, or null when the item is not local.</summary>
         public Inventry InventryObject
         {
-            get
-            {
-                if (string.IsNullOrEmpty(Item))
-                {
-                    return null;
-                }
-                if (_inventry == null || !string.Equals(_inventry.ItemNumber, Item, StringComparison.OrdinalIgnoreCase))
-                {
-                    _inventry = Inventry.Get(Item);
-                }
-                return _inventry;
-            }
+            get { return Inventry.Lookup(ref _inventry, Item); }
         }
 
         public string Description1
