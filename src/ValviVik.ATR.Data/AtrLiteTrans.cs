@@ -134,18 +134,7 @@ namespace ValviVik.ATR.Data
                 LocalRFID tag = LocalRFID.Get(OtherRfidNo.Value);
                 if (tag != null)
                 {
-                    if (tag.RFIDNo.HasValue)
-                    {
-                        RFIDNo = tag.RFIDNo;
-                    }
-                    else
-                    {
-                        CM.RFID serverTag = CM.RFID.GetFirst("RFID = {0}", "", tag.RFID);
-                        if (serverTag != null)
-                        {
-                            RFIDNo = serverTag.RFIDNo;
-                        }
-                    }
+                    RFIDNo = tag.RFIDNo ?? CM.RFID.GetFirst("RFID = {0}", "", tag.RFID)?.RFIDNo;
                 }
             }
             return RFIDNo.HasValue;

@@ -148,7 +148,7 @@ namespace ValviVik.ATR.Data
                 new BinaryFormatter().Serialize(stream, structure);
                 data = stream.ToArray();
             }
-            BinaryImage row = GetFirst("FILENAME = {0} AND IMAGESOURCETYPE <> {1}", "", structName, (int)ImageSourceTypes.Images);
+            BinaryImage row = FindStructure(structName);
             if (row == null)
             {
                 row = Create();
@@ -164,7 +164,7 @@ namespace ValviVik.ATR.Data
 
         private static object LoadStructure(string structName)
         {
-            BinaryImage row = GetFirst("FILENAME = {0} AND IMAGESOURCETYPE <> {1}", "", structName, (int)ImageSourceTypes.Images);
+            BinaryImage row = FindStructure(structName);
             if (row == null || row.ImageData == null)
             {
                 return null;
@@ -173,6 +173,12 @@ namespace ValviVik.ATR.Data
             {
                 return new BinaryFormatter().Deserialize(stream);
             }
+        }
+
+        /// <summary>The row of the stored structure (any row but a captured image), or null.</summary>
+        private static BinaryImage FindStructure(string structName)
+        {
+            return GetFirst("FILENAME = {0} AND IMAGESOURCETYPE <> {1}", "", structName, (int)ImageSourceTypes.Images);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using Csla.WORMapper;
+using Csla.WORMapper.Util;
 using CM = ValviVik.CribMaster.Data;
 
 namespace ValviVik.ATR.Data
@@ -53,24 +54,17 @@ namespace ValviVik.ATR.Data
         }
     }
 
-    /// <summary>The keywords by KeywordNo.</summary>
-    public class KeywordCache
+    /// <summary>The keywords by KeywordNo, read when first used (LoadCache(true) reads them again).</summary>
+    public class KeywordCache : AutoLoadObjectCache<Keyword, int>
     {
-        private Dictionary<int, Keyword> _keywords;
-
-        /// <summary>Reads the keywords (once; again when reload).</summary>
-        public void LoadCache(bool reload)
+        protected override int GetKey(Keyword obj)
         {
-            if (_keywords != null && !reload)
-            {
-                return;
-            }
-            var keywords = new Dictionary<int, Keyword>();
-            foreach (Keyword keyword in Keyword.GetReadOnlyList("", "KeywordNo"))
-            {
-                keywords[keyword.KeywordNo] = keyword;
-            }
-            _keywords = keywords;
+            return obj.KeywordNo;
+        }
+
+        protected override IEnumerable<Keyword> LoadObjects()
+        {
+            return Keyword.GetReadOnlyList("", "KeywordNo");
         }
     }
 

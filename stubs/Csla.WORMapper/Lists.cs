@@ -21,27 +21,14 @@ namespace Csla.WORMapper
         }
     }
 
+    /// <summary>A list that owns its items: each item added or set gets the list as its parent.</summary>
     [Serializable]
-    public class WORMapperEditableRootList<T> : Collection<T>, IEditableRootList<T> where T : WORMapperBusinessBase<T>
+    public abstract class WORMapperOwningList<T> : Collection<T> where T : WORMapperBusinessBase<T>
     {
-        internal WORMapperEditableRootList(IEnumerable<T> items)
+        internal WORMapperOwningList(IEnumerable<T> items)
         {
             foreach (T item in items)
                 Add(item);
-        }
-
-        public static WORMapperEditableRootList<T> Get<K>(IEnumerable<K> keys, string keyColumn)
-        {
-            return new WORMapperEditableRootList<T>(WORMapperBusinessBase<T>.FetchByKeys(keys, keyColumn));
-        }
-
-        /// <summary>Saves item index (nothing when it is not dirty) and returns it; a deleted item stays in its place.</summary>
-        public T SaveItem(int index)
-        {
-            T item = this[index];
-            if (item.IsDirty)
-                item.SaveSelf();
-            return item;
         }
 
         protected override void InsertItem(int index, T item)
@@ -58,12 +45,34 @@ namespace Csla.WORMapper
     }
 
     [Serializable]
-    public class WORMapperBusinessListBase<T> : Collection<T> where T : WORMapperBusinessBase<T>
+    public class WORMapperEditableRootList<T> : WORMapperOwningList<T>, IEditableRootList<T> where T : WORMapperBusinessBase<T>
+    {
+        internal WORMapperEditableRootList(IEnumerable<T> items)
+            : base(items)
+        {
+        }
+
+        public static WORMapperEditableRootList<T> Get<K>(IEnumerable<K> keys, string keyColumn)
+        {
+            return new WORMapperEditableRootList<T>(WORMapperBusinessBase<T>.FetchByKeys(keys, keyColumn));
+        }
+
+        /// <summary>Saves item index (nothing when it is not dirty) and returns it; a deleted item stays in its place.</summary>
+        public T SaveItem(int index)
+        {
+            T item = this[index];
+            if (item.IsDirty)
+                item.SaveSelf();
+            return item;
+        }
+    }
+
+    [Serializable]
+    public class WORMapperBusinessListBase<T> : WORMapperOwningList<T> where T : WORMapperBusinessBase<T>
     {
         internal WORMapperBusinessListBase(IEnumerable<T> items)
+            : base(items)
         {
-            foreach (T item in items)
-                Add(item);
         }
 
         /// <summary>Saves every dirty child; deleted children are deleted and leave the list.</summary>
@@ -71,7 +80,7 @@ namespace Csla.WORMapper
         {
             T invalid = this.FirstOrDefault(i => !i.IsDeleted && !i.IsValid);
             if (invalid != null)
-                throw new ValidationException("Object is not valid and can not be saved: " + invalid.BrokenRulesCollection);
+                throw new ValidationException(invalid.ValidationMessage());
             foreach (T item in this.ToList())
             {
                 if (!item.IsDirty)
@@ -82,18 +91,6 @@ namespace Csla.WORMapper
                     Remove(item);
             }
             return this;
-        }
-
-        protected override void InsertItem(int index, T item)
-        {
-            item.SetParent(this);
-            base.InsertItem(index, item);
-        }
-
-        protected override void SetItem(int index, T item)
-        {
-            item.SetParent(this);
-            base.SetItem(index, item);
         }
     }
 }

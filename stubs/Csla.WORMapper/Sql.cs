@@ -7,7 +7,6 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using System.Text.RegularExpressions;
 using Wilson.ORMapper;
 
 namespace Csla.WORMapper
@@ -15,7 +14,6 @@ namespace Csla.WORMapper
     [Serializable]
     public class SQLFilterBuilder
     {
-        private static readonly Regex _placeholder = new Regex(@"\{(\d+)\}");
         private readonly StringBuilder _text = new StringBuilder();
         private readonly List<object> _parameters = new List<object>();
 
@@ -58,7 +56,7 @@ namespace Csla.WORMapper
         public void AppendFormat(string format, params object[] args)
         {
             int offset = _parameters.Count;
-            _text.Append(_placeholder.Replace(format, m => "{" + (int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) + offset) + "}"));
+            _text.Append(Store.Placeholder.Replace(format, m => "{" + (int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) + offset) + "}"));
             if (args != null)
                 _parameters.AddRange(args);
         }
@@ -154,18 +152,9 @@ namespace Csla.WORMapper
         {
             EntityMap map = EntityMap.Find(table, "Base") ?? EntityMap.Find(table, null);
             string storeKey = map != null ? map.StoreKey : "Base";
-            List<object[]> columns = Store.Run(storeKey, map, connection =>
-            {
-                var rows = new List<object[]>();
-                using (var command = Store.Command(connection, "PRAGMA table_info([" + table.Replace("]", "") + "])", null))
-                using (var reader = command.ExecuteReader())
-                {
-                    while (reader.Read())
-                        rows.Add(new object[] { reader["name"] });
-                }
-                return rows;
-            });
-            return columns.Select(r => (string)r[0]).FirstOrDefault(n => string.Equals(n, column, StringComparison.OrdinalIgnoreCase));
+            // table_info's rows: cid, name, type, notnull, dflt_value, pk
+            return Store.ExecuteRows(storeKey, map, "PRAGMA table_info([" + table.Replace("]", "") + "])", null)
+                .Select(r => (string)r[1]).FirstOrDefault(n => string.Equals(n, column, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>The maximum length of the property's column ([StringLength]/[MaxLength] on the property, else 50).</summary>

@@ -134,7 +134,8 @@ namespace Csla.WORMapper
     internal static class Store
     {
         private static readonly ConcurrentDictionary<string, bool> _createdTables = new ConcurrentDictionary<string, bool>();
-        private static readonly Regex _placeholder = new Regex(@"\{(\d+)\}");
+        /// <summary>A {n} placeholder: positional parameter n.</summary>
+        internal static readonly Regex Placeholder = new Regex(@"\{(\d+)\}");
         private static readonly Regex _missingTable = new Regex(@"no such table: (?:main\.)?(\w+)", RegexOptions.IgnoreCase);
         internal const string DateFormat = "yyyy-MM-dd HH:mm:ss.fff";
 
@@ -202,7 +203,7 @@ namespace Csla.WORMapper
         {
             var command = new SqliteCommand(connection);
             var bound = new HashSet<int>();
-            command.CommandText = _placeholder.Replace(sql, m =>
+            command.CommandText = Placeholder.Replace(sql, m =>
             {
                 int n = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
                 if (bound.Add(n))

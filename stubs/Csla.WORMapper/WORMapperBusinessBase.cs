@@ -210,21 +210,29 @@ namespace Csla.WORMapper
 
         // ---- reading ----
 
-        private static T FromRow(SqliteDataReader reader)
+        /// <summary>The mapped property of each of the reader's fields (null for __rowid or an unmapped field).</summary>
+        private static PropertyInfo[] FieldColumns(SqliteDataReader reader)
         {
-            WORMapperBusinessBase<T> obj = (T)Activator.CreateInstance(typeof(T), true);
-            EntityMap map = Map;
-            for (int i = 0; i < reader.FieldCount; i++)
+            var columns = new PropertyInfo[reader.FieldCount];
+            for (int i = 0; i < columns.Length; i++)
             {
                 string name = reader.GetName(i);
-                if (name == "__rowid")
-                {
-                    obj._rowId = reader.GetInt64(i);
-                    continue;
-                }
-                PropertyInfo column = map.Columns.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (name != "__rowid")
+                    columns[i] = Map.Columns.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+            }
+            return columns;
+        }
+
+        private static T FromRow(SqliteDataReader reader, PropertyInfo[] columns)
+        {
+            WORMapperBusinessBase<T> obj = (T)Activator.CreateInstance(typeof(T), true);
+            for (int i = 0; i < columns.Length; i++)
+            {
+                PropertyInfo column = columns[i];
                 if (column != null)
                     column.SetValue(obj, Store.FromDb(reader.IsDBNull(i) ? null : reader.GetValue(i), column.PropertyType), null);
+                else if (reader.GetName(i) == "__rowid")
+                    obj._rowId = reader.GetInt64(i);
             }
             obj.MarkOld();
             obj._snapshot = obj.CurrentValues();
@@ -242,8 +250,9 @@ namespace Csla.WORMapper
                 using (SqliteCommand command = Store.Command(connection, sql, args))
                 using (SqliteDataReader reader = command.ExecuteReader())
                 {
+                    PropertyInfo[] columns = FieldColumns(reader);
                     while (reader.Read())
-                        list.Add(FromRow(reader));
+                        list.Add(FromRow(reader, columns));
                 }
                 return list;
             });

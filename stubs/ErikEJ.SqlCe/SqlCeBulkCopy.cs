@@ -30,12 +30,18 @@ namespace ErikEJ.SqlCe
                     Store.EnsureTable(connection, map);
                 using (SqliteTransaction transaction = connection.BeginTransaction())
                 {
+                    // The rows are of one type: the columns and the INSERT are made from the first.
+                    PropertyInfo[] columns = null;
+                    string sql = null;
                     foreach (object row in rows)
                     {
-                        PropertyInfo[] columns = map != null ? map.Columns.Where(p => !(p == map.Key && map.HasAutoKey)).ToArray() : row.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                            .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0).ToArray();
-                        string sql = "INSERT INTO [" + DestinationTableName + "] (" + string.Join(", ", columns.Select(p => "[" + p.Name + "]"))
-                            + ") VALUES (" + string.Join(", ", columns.Select((p, i) => "{" + i + "}")) + ")";
+                        if (columns == null)
+                        {
+                            columns = map != null ? map.Columns.Where(p => !(p == map.Key && map.HasAutoKey)).ToArray() : row.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                                .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0).ToArray();
+                            sql = "INSERT INTO [" + DestinationTableName + "] (" + string.Join(", ", columns.Select(p => "[" + p.Name + "]"))
+                                + ") VALUES (" + string.Join(", ", columns.Select((p, i) => "{" + i + "}")) + ")";
+                        }
                         using (SqliteCommand command = Store.Command(connection, sql, columns.Select(p => p.GetValue(row, null)).ToArray()))
                         {
                             command.Transaction = transaction;

@@ -28,6 +28,9 @@ namespace ValviVik.CribMaster.BOL.Managers.IssueManager
             CraftCodeAccessFailure
         }
 
+        /// <summary>The TRANS rows of the issues to employee {0} since {1}; more conditions may follow with " AND ".</summary>
+        internal const string IssuesSince = "ISSUEDTO = {0} AND TYPEDESCRIPTION = 'ISSUE' AND TRANSDATE >= {1}";
+
         private string _serialID;
 
         public static IssueBin Create()
@@ -107,10 +110,10 @@ namespace ValviVik.CribMaster.BOL.Managers.IssueManager
                     return ItemLimitStatus.CraftCodeAccessFailure;
                 }
                 DateTime since = DateTimeHelper.Now.AddDays(-limit.LimitDays);
-                int issued = (forItem
-                    ? TRANS.GetReadOnlyList("ISSUEDTO = {0} AND TYPEDESCRIPTION = 'ISSUE' AND TRANSDATE >= {1} AND ITEM = {2}", "", employee, since, item)
-                    : TRANS.GetReadOnlyList("ISSUEDTO = {0} AND TYPEDESCRIPTION = 'ISSUE' AND TRANSDATE >= {1} AND EXISTS (SELECT * FROM INVENTRY WHERE INVENTRY.ITEMNUMBER = TRANS.ITEM AND INVENTRY.ITEMCLASS = {2})",
-                        "", employee, since, itemClass)).Sum(t => t.Quantity.GetValueOrDefault());
+                string scope = forItem ? " AND ITEM = {2}"
+                    : " AND EXISTS (SELECT * FROM INVENTRY WHERE INVENTRY.ITEMNUMBER = TRANS.ITEM AND INVENTRY.ITEMCLASS = {2})";
+                int issued = TRANS.GetReadOnlyList(IssuesSince + scope, "", employee, since, forItem ? item : itemClass)
+                    .Sum(t => t.Quantity.GetValueOrDefault());
                 int total = issued + (forItem ? pendingItemQty : pendingGroupQty) + quantity;
                 if (total > limit.LimitQuantity)
                 {

@@ -149,7 +149,7 @@ namespace ValviVik.CribMaster.BOL.Managers.IssueManager
                 return true;
             int days = GlobalSettingsCache.Get("Options", "RedFlagLimitDays", 1);
             DateTime since = DateTimeHelper.Now.AddDays(-days);
-            decimal value = TRANS.GetReadOnlyList("ISSUEDTO = {0} AND TYPEDESCRIPTION = 'ISSUE' AND TRANSDATE >= {1}", "", target.EmployeeID, since)
+            decimal value = TRANS.GetReadOnlyList(IssueBin.IssuesSince, "", target.EmployeeID, since)
                 .Sum(t => t.Quantity.GetValueOrDefault() * INVENTRY.GetField<decimal?>("PRICE", t.Item).GetValueOrDefault());
             e.Description = string.Format("Employee {0} has issued {1:0.00} in the last {2} day(s), over the red flag limit of {3:0.00}.",
                 target.EmployeeID, value, days, limit);
@@ -167,7 +167,6 @@ namespace ValviVik.CribMaster.BOL.Managers.IssueManager
             EMPLOYEE employee = string.IsNullOrEmpty(EmployeeID) ? null : EMPLOYEE.Get(EmployeeID);
             if (employee != null && GlobalSettingsCache.Get("Options", "ATRTransSecurity", false))
                 cribs = cribs.Where(c => employee.HasPermission("Transaction:Issue Items", c)).ToList();
-            ItemLimit.Count("1 = 0"); // the ITEMLIMIT table the filter reads exists from here on
 
             var filter = new SQLFilterBuilder();
             filter.Append("STATION.CRIB IN (");
