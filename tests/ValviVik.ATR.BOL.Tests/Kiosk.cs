@@ -5,6 +5,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using ValviVik.ATR.BOL;
 using ValviVik.ATR.BOL.Properties;
@@ -30,6 +31,13 @@ namespace ValviVik.ATR.BOL.Tests
 
         public static ATRLiteManager Start()
         {
+            // no library timer runs into a test: a settings save after a sync interval changed (an options download, say)
+            // restarts the sync timers, which would upload and ping in the middle of later tests
+            if (_started)
+            {
+                StopSync(ATRLiteManager.Global);
+                typeof(Settings).GetField("_requireTimerRestart", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Settings.Default, false);
+            }
             string folder = Path.Combine(Path.GetTempPath(), "atr-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             PointStore("ATR", Path.Combine(folder, "ATRLite.db"));
@@ -61,6 +69,14 @@ namespace ValviVik.ATR.BOL.Tests
                 manager.Initialize();
             }
             return manager;
+        }
+
+        /// <summary>Stops the library's sync timers and waits until an upload or sync that they started has ended.</summary>
+        public static void StopSync(ATRLiteManager manager)
+        {
+            typeof(ATRLiteManager).GetMethod("StopAllTimers", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(manager, null);
+            FieldInfo uploadBusy = typeof(ATRLiteManager).GetField("_uploadBusy", BindingFlags.Instance | BindingFlags.NonPublic);
+            Assert.True(SpinWait.SpinUntil(() => (int)uploadBusy.GetValue(manager) == 0 && !manager.CurrentlyDownloading, 60000));
         }
 
         /// <summary>Points a connection string of the app config at a new SQLite file.</summary>

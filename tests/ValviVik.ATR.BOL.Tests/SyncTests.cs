@@ -166,10 +166,9 @@ namespace ValviVik.ATR.BOL.Tests
             }
             finally
             {
-                typeof(ATRLiteManager).GetMethod("StopAllTimers", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(manager, null);
+                Kiosk.StopSync(manager);
                 manager.Syncing -= syncing;
                 Settings.Default.UploadInterval = 60;
-                SpinWait.SpinUntil(() => !manager.CurrentlyDownloading, 5000);
             }
         }
 
