@@ -1,5 +1,5 @@
 // Stands in for the Csla.WORMapper SQL helpers: SQLFilterBuilder (SQL text with {n} parameters, renumbered as
-// fragments are appended), raw SQL on the central "Base" store, and DatabaseHelper.
+// fragments are appended; ToString() writes the values in), raw SQL on the central "Base" store, and DatabaseHelper.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -78,9 +78,19 @@ namespace Csla.WORMapper
             return _text.ToString();
         }
 
+        /// <summary>The filter with each {n} written in as the SQL literal of parameter n, for callers that pass the text alone.</summary>
         public override string ToString()
         {
-            return GetFilterString();
+            return Store.Placeholder.Replace(GetFilterString(), m =>
+            {
+                int n = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+                object value = Store.ToDb(n < _parameters.Count ? _parameters[n] : null);
+                if (value is DBNull)
+                    return "NULL";
+                if (value is string)
+                    return "'" + ((string)value).Replace("'", "''") + "'";
+                return Convert.ToString(value, CultureInfo.InvariantCulture);
+            });
         }
 
         public override bool Equals(object obj)

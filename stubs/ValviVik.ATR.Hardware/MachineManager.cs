@@ -141,14 +141,15 @@ namespace ValviVik.ATR.Hardware
             return machine == null ? HardwareStatus.NoCompatibleMachines : machine.HardwareInterface.QueryStatus(cribBin);
         }
 
+        /// <summary>A locker's crib asks how many were taken; a vending machine vends a package at a time.</summary>
         public bool AskForIssueQuantity(string cribBin)
         {
-            return false;
+            return MachineOf(cribBin) is Locker;
         }
 
         public bool CribIsTakeAfterIssue(string cribBin)
         {
-            return false;
+            return MachineOf(cribBin) is Locker;
         }
 
         public void Redo(string cribBin)

@@ -12,7 +12,7 @@ namespace ValviVik.CribMaster.BOL.ATR
 {
     /// <summary>
     /// The kiosk's transaction codes (the local ATRLITETRANS.MODE, shared with RFIDTransType): 0 issue, 1 return,
-    /// 3 unusable (damaged) return; the other ATR return kinds from 10 on.
+    /// 3 unusable (damaged) return; the other ATR return kinds from 10 on; 20 a bulk issue (the bin down to its order point).
     /// </summary>
     public enum ATRTransType
     {
@@ -24,7 +24,8 @@ namespace ValviVik.CribMaster.BOL.ATR
         ATRSCP = 11,
         ATRREP = 12,
         ATRREPR = 13,
-        ATRTURN = 14
+        ATRTURN = 14,
+        BulkIssue = 20
     }
 
     public enum BinQuantityOption
@@ -108,6 +109,11 @@ namespace ValviVik.CribMaster.BOL.ATR
 
         internal void Book()
         {
+            if (TransType == ATRTransType.BulkIssue)
+            {
+                STATION bin = STATION.Get(CribBin);
+                Quantity = Math.Max(0, bin.BinQuantity.GetValueOrDefault() - (bin.OverrideOrderPoint ?? bin.OrderPoint).GetValueOrDefault());
+            }
             var booking = new CentralBooking.Booking
             {
                 TypeDescription = TypeDescription(TransType),
@@ -125,6 +131,7 @@ namespace ValviVik.CribMaster.BOL.ATR
             switch (TransType)
             {
                 case ATRTransType.Issued:
+                case ATRTransType.BulkIssue:
                     booking.BinChange = -Quantity;
                     booking.SerialStatus = (int)ItemSerial.SerialStatus.Out;
                     break;
@@ -147,7 +154,7 @@ namespace ValviVik.CribMaster.BOL.ATR
                     break;
             }
             TransNumber = CentralBooking.Book(booking);
-            if (TransType == ATRTransType.Issued)
+            if (TransType == ATRTransType.Issued || TransType == ATRTransType.BulkIssue)
                 CentralBooking.CheckOut(booking);
             else if (TransType != ATRTransType.Fill)
                 CentralBooking.CheckIn(CentralBooking.FindCheckOut(CribBin, SerialID, IssuedTo ?? EmployeeID), Quantity);
@@ -158,7 +165,8 @@ namespace ValviVik.CribMaster.BOL.ATR
         {
             switch (type)
             {
-                case ATRTransType.Issued: return "ISSUE";
+                case ATRTransType.Issued:
+                case ATRTransType.BulkIssue: return "ISSUE";
                 case ATRTransType.Fill: return "FILL";
                 case ATRTransType.ATRRTN: return "RTOPN";
                 case ATRTransType.ATRSCP: return "SCRPR";

@@ -5,6 +5,8 @@ using CommonResources;
 using ValviVik.ATR.BOL.Properties;
 using ValviVik.ATR.Data;
 using ValviVik.ATR.Data.BOL.Managers.WitWorkSheetManager;
+using ValviVik.ATR.Hardware;
+using ValviVik.ATR.MachineManagement;
 using ValviVik.ATRLite.BOL;
 using ValviVik.CribMaster.BOL.Managers.IssueManager;
 using ValviVik.CribMaster.Data.Util;
@@ -492,6 +494,14 @@ namespace ValviVik.ATR.BOL.Tests
             Assert.False(m.BulkIssue(null, drill));
             Assert.Equal(new[] { ATRMessage.Selected_item_unavailable }, Kiosk.Warnings);
             Assert.Equal(3, STATION.Get("1-A-2").BinQuantity);
+
+            // the upload (under the kiosk's default employee) leaves the quantity to the server, which issues its bin down to the order point
+            new CM.EMPLOYEE { Id = "KIOSK", Name = "Kiosk" }.Save();
+            new CM.STATION { CribBin = "1-A-1", Crib = 1, Item = "DRILL", BinQuantity = 12, OrderPoint = 4 }.Save();
+            using (new TempSettings().Set("DefaultEmployee", "KIOSK"))
+                DataUploader.UploadPendingTransactions(false, null);
+            CM.TRANS booked = CM.TRANS.GetAll().Cast<CM.TRANS>().Single();
+            Assert.Equal(new object[] { "ISSUE", 8, 4 }, new object[] { booked.TypeDescription, booked.Quantity, CM.STATION.Get("1-A-1").BinQuantity });
         }
 
         // ---------- job 14: payment kiosk ----------
@@ -604,6 +614,40 @@ namespace ValviVik.ATR.BOL.Tests
             finally
             {
                 m.PendingTransactionAdded -= onAdded;
+                m.ClearPendingTransactions();
+            }
+
+            // a locker: the employee is asked how many packages, takes the items after the issue and says how many;
+            // the issue waits in the list, seeded with the packages asked for, and logout books what he said
+            IMachine locker = MachineManager.GlobalManager.AddMachine(Type.GetType("ValviVik.ATR.MachineManagement.Locker, Stubs"), 3);
+            var prompts = new List<string>();
+            Func<string, int> askQuantity = prompt => { prompts.Add(prompt); return 2; };
+            m.AskQuantity += askQuantity;
+            Employee("E1");
+            Inventry drill = Item("DRILL");
+            Bin("3-A-1", "DRILL", 10, defaultQty: 2);
+            m.CurrentEmployee = "E1";
+            try
+            {
+                using (new TempSettings().Set("TakeScreenSeedQuantity", true))
+                {
+                    bool hardwareError, notEnough;
+                    Assert.True(m.Issue(STATION.Get("3-A-1"), drill, out hardwareError, out notEnough));
+                }
+                Assert.StartsWith(Keywords.Bin + ": 3-A-1", prompts.Single());
+                AtrLiteTrans taken = m.GetPendingTransactionsInProgress().Single();
+                Assert.Equal(new object[] { "3-A-1", 4 }, new object[] { taken.CribBin, taken.Quantity });
+                Assert.Empty(AtrLiteTrans.GetReadOnlyList("Crib = 3", ""));
+                taken.Quantity = 3;
+                m.Logout();
+                AtrLiteTrans booked = AtrLiteTrans.GetReadOnlyList("Crib = 3", "").Single();
+                Assert.Equal(new object[] { "3-A-1", "E1", 3 }, new object[] { booked.CribBin, booked.EmployeeID, booked.Quantity });
+            }
+            finally
+            {
+                m.AskQuantity -= askQuantity;
+                MachineManager.GlobalManager.Machines.Remove(locker);
+                m.Logout();
                 m.ClearPendingTransactions();
             }
         }

@@ -433,7 +433,8 @@ namespace ValviVik.ATR.BOL.Tests
         {
             ATRLiteManager manager = Kiosk.Start();
             DefineUser1Table();
-            LocalUser1("CC1", "Assembly", Settings.Default.MySiteId);
+            Settings.Default.MySiteId = "SITE-1";
+            LocalUser1("CC1", "Assembly", "SITE-1");
             LocalUser1("CC9", "Elsewhere", "FAR-SITE");
             LocalEmployee("E1", "B1", null);
             var helper = new UserTableHelper(manager.GetUserTableInfo(1));
@@ -444,9 +445,14 @@ namespace ValviVik.ATR.BOL.Tests
                 Assert.False(helper.IsValueValid("CC9", true));
                 Assert.True(helper.IsValueValid("CC9", false));
                 Assert.False(helper.IsValueValid("NOPE", false));
+                // online, the list filtered by site is fetched with the site values written into the filter
+                ATRLiteManager.Connected = true;
+                Assert.Equal(new[] { "CC1" }, helper.GetAll(true, false).Cast<User1>().Select(u => u.Id));
             }
             finally
             {
+                ATRLiteManager.Connected = false;
+                Settings.Default.MySiteId = "";
                 manager.ClearOutLoginValues();
             }
             // a free-text field is as long as the download said

@@ -1,8 +1,9 @@
 namespace ValviVik.ATR.Data.BOL.Managers.WitWorkSheetManager
 {
-    /// <summary>Mode codes of logged transactions; a bulk issue is stored as an issue (Mode 0).</summary>
+    /// <summary>Mode codes of logged transactions; a bulk issue has a code of its own, which the server books as an
+    /// issue of the bin down to its order point.</summary>
     public enum LOGTRANSACTIONTYPE : byte
     {
-        BULK_ISSUE = 0
+        BULK_ISSUE = 20
     }
 }
