@@ -1,3 +1,4 @@
+using System.Globalization;
 using CMAppSync;
 using ValviVik.ATR.Hardware;
 
@@ -6,11 +7,13 @@ namespace ValviVik.ATR.BOL
     public partial class ATRLiteManager
     {
         /// <summary>
-        /// Starts the back end once the UI callbacks are wired: client registration, settings, the machines of the
-        /// configured cribs with their handlers, the updater, the startup report, RFID; then lets the sync run.
+        /// Starts the back end once the UI callbacks are wired: the system language, client registration, settings, the
+        /// machines of the configured cribs with their handlers, the updater, the connection, the startup report, RFID;
+        /// then lets the sync run.
         /// </summary>
         public void Initialize()
         {
+            SystemDefaultLanguage = CultureInfo.InstalledUICulture.TwoLetterISOLanguageName;
             LoadClientRegistration();
             CheckRemoteContext();
             SyncSettings(false);
@@ -32,6 +35,10 @@ namespace ValviVik.ATR.BOL
             UpgradeChecker.Logging += m_wComm_Logging;
             UpgradeChecker.LoggingExtended += m_wComm_LoggingExtended;
 
+            // online when the server answers in time, as the ping timer decides: the startup report is sent only then
+            double response = PingService(Properties.Settings.Default.PingTimeout);
+            if (response != -1 && response <= Properties.Settings.Default.PingTimeout)
+                Connected = true;
             if (Properties.Settings.Default.LogStartup)
                 BirthAnnouncement();
             if (manager.HaveRFIDMachine())

@@ -279,7 +279,8 @@ namespace ValviVik.ATR.BOL.Tests
                 Assert.False(m.Issue(STATION.Get("1-A-1"), drill, 0, out hardwareError));
                 bool notEnough;
                 Assert.False(m.Issue(null, drill, out hardwareError, out notEnough));
-                Assert.Equal(new[] { ATRMessage.Selected_item_unavailable }, Kiosk.Warnings);
+                Assert.False(m.Issue(null, drill, 1, out hardwareError));
+                Assert.Equal(new[] { ATRMessage.Selected_item_unavailable, ATRMessage.Selected_item_unavailable }, Kiosk.Warnings);
                 Assert.False(m.Issue(STATION.Get("1-A-1"), drill, 6, out hardwareError));
                 Assert.Equal(new[] { ATRMessage.The_selected_bin_does_not_have_enough_quantity_for_issue }, Kiosk.Errors);
                 // crib 2 has no machine: the vend fails, the transaction goes and the quantity comes back

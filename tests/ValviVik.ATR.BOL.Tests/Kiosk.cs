@@ -13,6 +13,7 @@ using ValviVik.ATR.Hardware;
 using ValviVik.ATR.MachineManagement.Hardware;
 using Microsoft.Win32;
 using Xunit;
+using CM = ValviVik.CribMaster.Data;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -28,6 +29,9 @@ namespace ValviVik.ATR.BOL.Tests
         public static readonly List<string> Errors = new List<string>();
         public static readonly List<string> Warnings = new List<string>();
         private static bool _started;
+
+        /// <summary>What the library's start wrote to the central event log.</summary>
+        public static string StartupReport { get; private set; }
 
         public static ATRLiteManager Start()
         {
@@ -67,6 +71,9 @@ namespace ValviVik.ATR.BOL.Tests
                 Settings.Default.MyCribs = new StringCollection { "1" };
                 Settings.Default.Save();
                 manager.Initialize();
+                // the start went online and sent its report to the central event log; the tests begin offline
+                StartupReport = CM.EventLog.GetFirst("", "EventLogNo")?.EventLogMessage;
+                ATRLiteManager.Connected = false;
             }
             return manager;
         }

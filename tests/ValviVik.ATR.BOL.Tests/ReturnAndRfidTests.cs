@@ -302,7 +302,8 @@ namespace ValviVik.ATR.BOL.Tests
             TestCabinet cabinet = AddCabinet();
             Action<RFIDTagInfo> capture = tag => ATRLiteRFID.GlobalManager.TagCapture.AddTag(tag.TagNumber);
             string next = "A1";
-            Func<bool> approval = () => { cabinet.PutIn(next); return true; };
+            int approvals = 0;
+            Func<bool> approval = () => { approvals++; cabinet.PutIn(next); return true; };
             Func<string, int?, CM.LotNumber> lots = m.GetLotNumber;
             List<string> confirmations = new List<string>();
             ATRLiteRFID.GlobalManager.Whoops += capture;
@@ -316,7 +317,6 @@ namespace ValviVik.ATR.BOL.Tests
                 Assert.Equal("2-A1", CM.RFID.GetFirst("RFID = {0}", "", "A1").CribBin);
                 LocalRFID local = ATRLiteRFID.GlobalManager.LocalRFIDCache.ReadCache("A1");
                 Assert.Equal(new object[] { "2-A1", (short)LocalRFID.RFIDStatus.In }, new object[] { local.CribBin, local.Status });
-                ATRLiteRFID.GlobalManager.TagAssignmentApproval -= approval;
 
                 // a bin of a lot-tracked item: the tags get the lot the UI gives
                 CentralItem("L", 1, 0, trackLot: true);
@@ -326,6 +326,7 @@ namespace ValviVik.ATR.BOL.Tests
                 next = "L1";
                 Assert.Equal("L1", Assert.Single(ATRLiteRFID.Assign(CentralBin("2-L1", 2, "L"), approval)).RFID);
                 Assert.Equal(7, CM.RFID.GetFirst("RFID = {0}", "", "L1").LotNo);
+                Assert.Equal(2, approvals); // each assignment asks its own approval once
 
                 Assert.True(ATRLiteRFID.GlobalManager.Unassign(bin));
                 Assert.Null(CM.RFID.GetFirst("RFID = {0}", "", "A1").CribBin);
@@ -337,7 +338,6 @@ namespace ValviVik.ATR.BOL.Tests
             finally
             {
                 ATRLiteRFID.GlobalManager.Whoops -= capture;
-                ATRLiteRFID.GlobalManager.TagAssignmentApproval -= approval;
                 ATRLiteRFID.GlobalManager.UnassignConfirmation = null;
                 m.GetLotNumber = lots;
                 RemoveCabinet(cabinet);
@@ -458,6 +458,7 @@ namespace ValviVik.ATR.BOL.Tests
                 Assert.Equal(new object[] { "Q1", "1-A1", CM.RFID.TagTypes.Crib, true },
                     new object[] { known.Tag, known.AssignedCribBin, known.TagType, known.AssignedToThisCabinet });
                 Assert.Equal(2, Queries.Results.Count);
+                Assert.Contains(string.Format(CommonResources.ATRMessage.Tag_0_does_not_exist_in_the_database, "QX"), lines);
                 Assert.Contains(lines, l => l.Contains("1-B1"));
                 Assert.DoesNotContain(lines, l => l.StartsWith("Bin 1-A1"));
             }

@@ -325,6 +325,9 @@ namespace ValviVik.ATR.BOL.Tests
                 Assert.Equal("fr-FR", Thread.CurrentThread.CurrentUICulture.Name);
                 Assert.Equal("fr-FR", Thread.CurrentThread.CurrentCulture.Name);
                 Assert.Equal(new[] { "fr" }, languages);
+                // after logout the system's language is back for the next employee, who names none
+                manager.Logout();
+                Assert.NotEqual("fr-FR", Thread.CurrentThread.CurrentUICulture.Name);
             }
             finally
             {

@@ -14,6 +14,7 @@ namespace ValviVik.ATR.BOL.Tests
             Assert.False(manager.CurrentlyDownloading);
             Assert.Equal(1, MachineManager.GlobalManager.ClientMachine.Crib);
             Assert.Single(MachineManager.GlobalManager.Machines);
+            Assert.Equal("ATR Started, Crib 1, This is the initial report", Kiosk.StartupReport);
         }
     }
 }

@@ -258,6 +258,18 @@ namespace ValviVik.ATR.BOL.Tests
             changer.NewPasswd = new string('x', 33);
             changer.VerificationPasswd = changer.NewPasswd;
             Assert.Contains("The password must be at most 32 characters long.", changer.BrokenRulesCollection.ToString());
+
+            // when the old password is verified, it must be the employee's own
+            Employee employee = Employee.Create();
+            employee.Id = "E1";
+            employee.EmployeePassword = "oldpass";
+            employee.Save();
+            changer.NewPasswd = changer.VerificationPasswd = "secret";
+            changer.VerifyOldPassword = true;
+            changer.OldPasswd = "wrong";
+            Assert.Contains("The old password does not match.", changer.BrokenRulesCollection.ToString());
+            changer.OldPasswd = "oldpass";
+            Assert.True(changer.IsValid);
         }
 
         // ---- job 32: check permissions ----

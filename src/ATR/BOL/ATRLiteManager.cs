@@ -45,7 +45,7 @@ namespace ValviVik.ATR.BOL
 			else if (cribBin == null)
 			{
 				OnWarningMessage(CommonResources.ATRMessage.Selected_item_unavailable, MessageBoxButtons.OK);
-				successful = false;
+				return false;
 			}
 			else
 			{

@@ -23,7 +23,7 @@ namespace ValviVik.ATR.BOL.DataIntegrity
             AssignedCribBin = (!string.IsNullOrEmpty(status.CRIBBIN)) ? status.CRIBBIN : status.SERIALIDCRIBBIN;
         }
 
-        public string Tag { get; private set; }
+        public string Tag { get; internal set; }
         public bool ExistsInDatabase { get; private set; }
         public bool AssignedToThisCabinet { get { return (AssignedCrib != null) ? AssignedCrib.Value == ATRLiteManager.Global.ClientCrib : false; } }
         public TagTypes TagType { get; private set; }

@@ -123,6 +123,7 @@ namespace ValviVik.ATR.BOL.DataIntegrity
                 var result = verybadtable.Where(o => o.RFID.Equals(tag.TagNumber)).SingleOrDefault() ?? VRFIDSTATUS.GetFirst("RFID = {0}", "RFID", new object[] { tag.TagNumber });
                 PerTagResult perTag = new PerTagResult(result);
                 perTag.Replies = tag.Reply;
+                perTag.Tag = tag.TagNumber;
                 yield return perTag;
             }
         }

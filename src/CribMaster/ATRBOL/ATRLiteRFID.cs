@@ -380,7 +380,11 @@ namespace ValviVik.ATR.BOL {
 
             // now, set up the assignment and validate the data
             GlobalManager.TagAssignmentApproval += approval;
-            return GlobalManager.BeginTagAssignment();
+            try {
+                return GlobalManager.BeginTagAssignment();
+            } finally {
+                GlobalManager.TagAssignmentApproval -= approval;
+            }
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace ValviVik.ATR.BOL
             if (target.VerifyOldPassword)
             {
                 if (!ATRPasswordManager.ValidatePassword(target.UserID,
-                    target.OldPasswd, target.OldPasswd))
+                    target.OldPasswd, Data.Employee.Get(target.UserID)?.EmployeePassword))
                 {
                     e.Description = string.Format(
                         ValviVik.CribMaster.BOL.Properties.Resources.IDS_MSG_MATCHFAILEDOLD);
