@@ -35,9 +35,8 @@ namespace ValviVik.ATR.BOL
             UpgradeChecker.Logging += m_wComm_Logging;
             UpgradeChecker.LoggingExtended += m_wComm_LoggingExtended;
 
-            // online when the server answers in time, as the ping timer decides: the startup report is sent only then
-            double response = PingService(Properties.Settings.Default.PingTimeout);
-            if (response != -1 && response <= Properties.Settings.Default.PingTimeout)
+            // online when the server answers in time (PingService gives -1 otherwise): the startup report is sent only then
+            if (PingService(Properties.Settings.Default.PingTimeout) != -1)
                 Connected = true;
             if (Properties.Settings.Default.LogStartup)
                 BirthAnnouncement();
