@@ -83,6 +83,7 @@ namespace ValviVik.ATR.BOL
                 catch (Exception e)
                 {
                     ATRLiteManager.Logger.Info("LotNumberMerger-{0}", e);
+                    Utilities.PerformanceManager.TaskError++;
                 }
                 return AdvanceFlag.Both;
             }

@@ -293,6 +293,7 @@ namespace ValviVik.ATR.BOL
             else if (propType == typeof(StringCollection))
             {
                 StringCollection strings = theValue as StringCollection;
+                setting.String = string.Empty;
                 if (strings != null && strings.Count > 0)
                 {
                     var build = new StringBuilder();
@@ -303,6 +304,14 @@ namespace ValviVik.ATR.BOL
                     build = build.Remove(build.Length - 1, 1);
                     setting.String = build.ToString();
                 }
+            }
+            else if (propType.IsEnum)
+            {
+                setting.Int = Convert.ToInt32(theValue);
+            }
+            else if (propType == typeof(Color) || propType == typeof(byte) || propType == typeof(short) || propType == typeof(double))
+            {
+                setting.String = TypeDescriptor.GetConverter(propType).ConvertToString(theValue);
             }
 
             return setting;
@@ -405,6 +414,20 @@ namespace ValviVik.ATR.BOL
                     var strings = setting.String.Split(new char[] { ',' });
                     stringCollection.AddRange(strings);
                     retval = stringCollection;
+                }
+            }
+            else if (retType.IsEnum)
+            {
+                if (setting.Int != null)
+                {
+                    retval = Enum.ToObject(retType, setting.Int.Value);
+                }
+            }
+            else if (retType == typeof(Color) || retType == typeof(byte) || retType == typeof(short) || retType == typeof(double))
+            {
+                if (!string.IsNullOrEmpty(setting.String))
+                {
+                    retval = TypeDescriptor.GetConverter(retType).ConvertFromString(setting.String);
                 }
             }
 

@@ -40,7 +40,7 @@ namespace ValviVik.ATR.BOL
 
         internal static Dictionary<string,string> GetAllSettingsFromFile(ref List<string> comments)
         {
-            var settings = new Dictionary<string, string>();
+            var settings = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
             ATRLiteManager.Logger.Info("Fetching Settings from INI file");
             if (File.Exists(IniFileName))
             {
@@ -63,7 +63,7 @@ namespace ValviVik.ATR.BOL
                             if (parts.Length >= 2)
                             {
                                 //setting
-                                settings.Add(parts[0].Trim(), string.Join("=", parts, 1,parts.Length - 1).Trim());
+                                settings[parts[0].Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
                             }
                             else
                             {
@@ -96,7 +96,7 @@ namespace ValviVik.ATR.BOL
                 if (myCribs != null)
                 {
                     var index = myCribs.IndexOf(crib.ToString());
-                    return index + 1;
+                    return index < 0 ? crib : index + 1;
 
                 }
                 else

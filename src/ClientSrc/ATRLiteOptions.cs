@@ -134,7 +134,10 @@ namespace ValviVik.ATR.BOL
             int clientCrib = ATRLiteManager.Global.ClientCrib;
             if (settings.Context.ContainsKey("SettingsKey") && !string.IsNullOrEmpty(settings.Context["SettingsKey"].ToString()))
             {
-                isDefault = !int.TryParse(settings.Context["SettingsKey"].ToString(), out clientCrib);
+                int cribKey;
+                isDefault = !int.TryParse(settings.Context["SettingsKey"].ToString(), out cribKey);
+                if (!isDefault)
+                    clientCrib = cribKey;
             }
             else
             {
@@ -301,6 +304,10 @@ namespace ValviVik.ATR.BOL
                     try
                     {
                         assemblyTypes = a.GetTypes();
+                    }
+                    catch (ReflectionTypeLoadException ex)
+                    {
+                        assemblyTypes = ex.Types;
                     }
                     catch
                     {

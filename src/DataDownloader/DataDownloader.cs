@@ -179,6 +179,7 @@ namespace ValviVik.ATR.BOL
                 try
                 {
                     newStation.Save();
+                    Utilities.PerformanceManager.TaskAdd += 1;
                 }
                 catch (Exception err)
                 {
@@ -186,7 +187,6 @@ namespace ValviVik.ATR.BOL
                     Utilities.PerformanceManager.TaskError += 1;
                 }
 
-                Utilities.PerformanceManager.TaskAdd += 1;
                 return base.UnmatchedRightItem(rightItem);
             }
 
@@ -240,7 +240,7 @@ namespace ValviVik.ATR.BOL
                 leftItem.IssuePrice = price;
 
                 // Comparison of AltBinDesc column with FIELD name should be case insensitive
-                var alt = Settings.Default.AltBinDesc.ToUpper();
+                var alt = (Settings.Default.AltBinDesc ?? string.Empty).ToUpper();
                 if (DataDownloader.fStation.ContainsKey(alt))
                 {
                     leftItem.AltBinDescription = DataDownloader.GetString(rightItem[DataDownloader.fStation[alt]]);

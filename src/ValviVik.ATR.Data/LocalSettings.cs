@@ -30,6 +30,7 @@ namespace ValviVik.ATR.Data
             else
             {
                 string text = value == null ? null : value.ToString();
+                setting.Int = null;
                 setting.String = string.IsNullOrEmpty(text) ? null : text;
             }
             setting.Save();

@@ -43,6 +43,23 @@ namespace ValviVik.ATR.BOL.Tests
                 UseProvider(loaded, new ATRSettingsProvider());
                 Assert.True(loaded.SkipIssue);
                 Assert.Equal(30, loaded.Ping); // stored for the kiosk, not for crib 1
+
+                // a cleared list is stored cleared
+                loaded.MyCribs = new System.Collections.Specialized.StringCollection { "1" };
+                loaded.Save();
+                loaded.MyCribs = new System.Collections.Specialized.StringCollection();
+                loaded.Save();
+                loaded.Reload();
+                Assert.Null(loaded.MyCribs);
+
+                // a machine's settings of other types are stored and loaded too
+                var machine = new MachineSettings();
+                UseProvider(machine, new ATRSettingsProvider());
+                machine.Tint = Color.Red;
+                machine.Level = 3;
+                machine.Save();
+                machine.Reload();
+                Assert.Equal(new object[] { Color.Red, (byte)3 }, new object[] { machine.Tint, machine.Level });
             }
             finally
             {
@@ -75,6 +92,14 @@ namespace ValviVik.ATR.BOL.Tests
                 Assert.Contains("ScreenTimeout = 45", lines);
                 Assert.DoesNotContain(lines, l => l.StartsWith("Timeout"));
                 Assert.Equal(25, Local.LocalSettings.Get(Asm + "_Ping").Int); // written to the database as well
+
+                // a crib that is not in the file's crib list keeps its own number
+                var crib2 = new Settings("2");
+                UseProvider(crib2, new AtrIniSettingsProvider());
+                crib2.SkipIssue = true;
+                crib2.Save();
+                crib2.Reload();
+                Assert.True(crib2.SkipIssue);
             }
             finally
             {
@@ -422,6 +447,16 @@ namespace ValviVik.ATR.BOL.Tests
         private static void AddTrans(string type, string employee, int crib, DateTime when)
         {
             new CM.TRANS { TypeDescription = type, IssuedTo = employee, Crib = crib, CribBin = crib + "-A1", Item = "DRILL", Quantity = 1, TransDate = when }.Save();
+        }
+
+        /// <summary>Settings of a machine, with types the kiosk's own settings do not have.</summary>
+        private sealed class MachineSettings : ApplicationSettingsBase
+        {
+            [UserScopedSetting, DefaultSettingValue("Black")]
+            public Color Tint { get { return (Color)this["Tint"]; } set { this["Tint"] = value; } }
+
+            [UserScopedSetting, DefaultSettingValue("1")]
+            public byte Level { get { return (byte)this["Level"]; } set { this["Level"] = value; } }
         }
 
         /// <summary>Gives a settings object the provider, as ATRLiteOptions does, without adding it to the monitored ones.</summary>

@@ -99,12 +99,26 @@ namespace ValviVik.ATR.BOL.Tests
             Assert.Equal("Drill", Inventry.Get("I1").Description1);
             Assert.Equal(10, Data.STATION.Get("1-A1").BinQuantity);
 
-            // a later merge takes the server's changes
+            // a later merge takes the server's changes, also with no alternate bin description set
             CM.STATION bin = CM.STATION.Get("1-A1");
             bin.BinQuantity = 4;
             bin.Save();
-            DataDownloader.GetStations();
+            string altBinDesc = Settings.Default.AltBinDesc, site = Settings.Default.MySiteId;
+            Settings.Default.AltBinDesc = null;
+            try { DataDownloader.GetStations(); } finally { Settings.Default.AltBinDesc = altBinDesc; }
             Assert.Equal(4, Data.STATION.Get("1-A1").BinQuantity);
+
+            // one tool bag of the kiosk's site, fetched by its number
+            Settings.Default.MySiteId = "S1";
+            new CM.SiteProfile { SiteID = "S1" }.Save();
+            int bag = new CM.ToolBag { Description = "Kit" }.Save().ToolBagNo;
+            new CM.ToolBagDetail { ToolBagNo = bag, ItemNumber = "I1" }.Save();
+            try { Assert.Equal("Kit", DataDownloader.FetchToolBag(bag).Single().Description); }
+            finally
+            {
+                Settings.Default.MySiteId = site;
+                typeof(DataDownloader).GetField("_mySiteGroupSites", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            }
         }
 
         // ---- job 28: timed background sync ----

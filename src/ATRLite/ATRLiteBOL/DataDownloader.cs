@@ -364,7 +364,7 @@ namespace ValviVik.ATR.BOL
             Csla.WORMapper.SQLFilterBuilder filter = new SQLFilterBuilder();
             if (ToolBagNo != null)
             {
-                filter.AppendFormat("ToolBagNo={0})", ToolBagNo);
+                filter.AppendFormat("ToolBagNo={0}", ToolBagNo);
             }
             
 
@@ -482,7 +482,7 @@ namespace ValviVik.ATR.BOL
             Csla.WORMapper.SQLFilterBuilder filter = new SQLFilterBuilder();
             if (LotNumberNo != null)
             {
-                filter.AppendFormat("LotNumberNo={0})", LotNumberNo);
+                filter.AppendFormat("LotNumberNo={0}", LotNumberNo);
             }
 
 

@@ -2197,7 +2197,7 @@ namespace ValviVik.ATR.BOL.Properties
             set { this["CardLine4"] = value; }
         }
 
-        private object _syncObject = new object();
+        private static object _syncObject = new object();
 
         public Settings()
         {
@@ -2290,7 +2290,7 @@ namespace ValviVik.ATR.BOL.Properties
 
         public static bool GetSkipIssue(int crib)
         {
-            Settings cribSetting = _cribSettings[crib];
+            Settings cribSetting = _cribSettings.ContainsKey(crib) ? _cribSettings[crib] : null;
             return (cribSetting == null || cribSetting.SkipIssue);
         }
 
@@ -2302,7 +2302,7 @@ namespace ValviVik.ATR.BOL.Properties
 
         public static Type GetMachineType(int crib)
         {
-            Settings cribSetting = _cribSettings[crib];
+            Settings cribSetting = _cribSettings.ContainsKey(crib) ? _cribSettings[crib] : null;
             if (cribSetting != null)
             {
                 return Type.GetType(cribSetting.HardwareType);
@@ -2334,8 +2334,8 @@ namespace ValviVik.ATR.BOL.Properties
                     Settings cribSetting = new Settings(crib.ToString());
                     _cribSettings.Add(crib, cribSetting);
                 }
+                return _cribSettings[crib];
             }
-            return _cribSettings[crib];
         }
 
         #endregion

@@ -107,6 +107,7 @@ namespace ValviVik.ATR.BOL
                 try
                 {
                     item.Save();
+                    Utilities.PerformanceManager.TaskAdd++;
                 }
                 catch (Exception ex)
                 {
@@ -114,7 +115,6 @@ namespace ValviVik.ATR.BOL
                     Utilities.PerformanceManager.TaskError++;
                 }
 
-                Utilities.PerformanceManager.TaskAdd++;
                 return base.UnmatchedRightItem(rightItem);
             }
 
@@ -421,7 +421,7 @@ namespace ValviVik.ATR.BOL
                 catch (Exception e)
                 {
                     ATRLiteManager.SetDisconnected(e);
-                    throw e;
+                    throw;
                 }
             }
 

@@ -238,6 +238,7 @@ namespace ValviVik.ATR.BOL
 				catch (Exception ex)
 				{
                     ATRLiteManager.Logger.Info("CHECKOUTMerger-{0}", ex);
+                    Utilities.PerformanceManager.TaskError++;
 				}
                 return ListMergeEngine<CHECKOUT,  ValviVik.CribMaster.Data.CHECKOUT>.AdvanceFlag.Both;
 			}
@@ -332,6 +333,7 @@ namespace ValviVik.ATR.BOL
 				catch (Exception ex)
 				{
                     ATRLiteManager.Logger.Info("ToolBagMerger-{0}", ex);
+                    Utilities.PerformanceManager.TaskError++;
 				}
                 return ListMergeEngine<ToolBag, ValviVik.CribMaster.Data.ToolBag>.AdvanceFlag.Both;
 			}
@@ -426,6 +428,7 @@ namespace ValviVik.ATR.BOL
 				catch (Exception ex)
 				{
                     ATRLiteManager.Logger.Info("ToolBagDetailMerger-{0}", ex);
+                    Utilities.PerformanceManager.TaskError++;
 				}
                 return ListMergeEngine<ToolBagDetail, ValviVik.CribMaster.Data.ToolBagDetail>.AdvanceFlag.Both;
 			}
@@ -520,6 +523,7 @@ namespace ValviVik.ATR.BOL
 				catch (Exception ex)
 				{
                     ATRLiteManager.Logger.Info("KeywordMerger-{0}", ex);
+                    Utilities.PerformanceManager.TaskError++;
 				}
                 return ListMergeEngine<Keyword, ValviVik.CribMaster.Data.Keyword>.AdvanceFlag.Both;
 			}
@@ -614,6 +618,7 @@ namespace ValviVik.ATR.BOL
 				catch (Exception ex)
 				{
                     ATRLiteManager.Logger.Info("LinkedKeyword-{0}", ex);
+                    Utilities.PerformanceManager.TaskError++;
 				}
                 return ListMergeEngine<LinkedKeyword, ValviVik.CribMaster.Data.LinkedKeyword>.AdvanceFlag.Both;
 			}

@@ -182,7 +182,7 @@ namespace ValviVik.ATR.BOL
 
             public int GetHashCode(object[] obj)
             {
-                return obj[0].GetHashCode();
+                return StringComparer.CurrentCultureIgnoreCase.GetHashCode(obj[0].ToString());
             }
         }
 
@@ -378,6 +378,8 @@ namespace ValviVik.ATR.BOL
             {
                 Employee item = WORMapper.WORMapperBusinessBase<Employee>.Create();
                 MatchedItem(item, rightItem);
+                PerformanceManager.TaskUpdate--;
+                PerformanceManager.TaskAdd++;
                 _addList.Add(item);
                 return base.UnmatchedRightItem(rightItem);
             }
@@ -592,6 +594,7 @@ namespace ValviVik.ATR.BOL
                     }
                     catch (Exception ex)
                     {
+                        _mySiteGroupSites = null;
                         ATRLiteManager.SetDisconnected(ex);
                     }
                 }
@@ -667,6 +670,7 @@ namespace ValviVik.ATR.BOL
                     }
                     catch
                     {
+                        _changeTrackingTables = null;
                         return result;
                     }
                 }

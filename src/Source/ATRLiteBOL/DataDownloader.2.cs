@@ -343,13 +343,13 @@ namespace ValviVik.ATR.BOL
                 try
                 {
                     i.Save();
+                    PerformanceManager.TaskAdd += 1;
                 }
                 catch (Exception ex)
                 {
                     ATRLiteManager.Logger.Error(string.Format("Unable to save item {0} locally", i.ItemNumber), ex);
                     PerformanceManager.TaskError++;
                 }
-                PerformanceManager.TaskAdd += 1;
                 return base.UnmatchedRightItem(rightItem);
             }
         }
@@ -636,13 +636,13 @@ namespace ValviVik.ATR.BOL
                 try
                 {
                     i.Save();
+                    PerformanceManager.TaskAdd += 1;
                 }
                 catch (Exception ex)
                 {
                     ATRLiteManager.Logger.Error(string.Format("Unable to save station {0} locally", i.CribBin), ex);
                     PerformanceManager.TaskError++;
                 }
-                PerformanceManager.TaskAdd += 1;
                 return base.UnmatchedRightItem(rightItem);
             }
         }

@@ -306,7 +306,8 @@ namespace ValviVik.ATR.BOL
                             {
                                 cribbingClause.AppendFormat("{0},", int.Parse(s));
                             }
-                            cribbingClause.Remove(cribbingClause.Length - 1, 1);
+                            if (cribbingClause.Length > 1)
+                                cribbingClause.Remove(cribbingClause.Length - 1, 1);
                             cribbingClause.Append(")");
 
                             builder.AppendFormat("EXISTS(SELECT * FROM EMPLOYEECRIB WHERE EMPLOYEE.ID = EMPLOYEECRIB.EMPLOYEEID AND EMPLOYEECRIB.CRIB IN {0}) AND ", cribbingClause);
@@ -358,7 +359,8 @@ namespace ValviVik.ATR.BOL
                             {
                                 cribbingClause.AppendFormat("{0},", int.Parse(s));
                             }
-                            cribbingClause.Remove(cribbingClause.Length - 1, 1);
+                            if (cribbingClause.Length > 1)
+                                cribbingClause.Remove(cribbingClause.Length - 1, 1);
                             cribbingClause.Append(")");
 
                             builder.AppendFormat("EXISTS(SELECT * FROM EMPLOYEECRIB WHERE EMPLOYEE.ID = EMPLOYEECRIB.EMPLOYEEID AND EMPLOYEECRIB.CRIB IN {0}) AND ", cribbingClause);
@@ -464,9 +466,9 @@ namespace ValviVik.ATR.BOL
                         subBuilder.Append("{" + i + "},");
 
                     if (cribAccess)
-                        builder.AppendFormat(string.Format(" {3} (EXISTS (SELECT * FROM {1} WHERE {2}=1 AND EMPLOYEE.ID = {1}.EMPLOYEEID AND {1}.CRIB IN ({0})))", subBuilder.Remove(subBuilder.Length - 1, 1).ToString(), tablename, column, conditional), Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
+                        builder.AppendFormat(string.Format(" {3} (EXISTS (SELECT * FROM {1} WHERE {2}=1 AND EMPLOYEE.ID = {1}.EMPLOYEEID AND {1}.CRIB IN ({0})))", subBuilder.ToString().TrimEnd(','), tablename, column, conditional), Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
                     else
-                        builder.AppendFormat(string.Format(" {3} (EXISTS (SELECT * FROM {1} WHERE {2}<>0 AND EMPLOYEE.ID = {1}.EMPLOYEEID AND {1}.CRIB IN ({0})))", subBuilder.Remove(subBuilder.Length - 1, 1).ToString(), tablename, column,conditional), Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
+                        builder.AppendFormat(string.Format(" {3} (EXISTS (SELECT * FROM {1} WHERE {2}<>0 AND EMPLOYEE.ID = {1}.EMPLOYEEID AND {1}.CRIB IN ({0})))", subBuilder.ToString().TrimEnd(','), tablename, column,conditional), Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
                     
 
                     if (transSecurity == false && cribSecurity && Properties.Settings.Default.IsSiteFiltered() == true)

@@ -49,6 +49,7 @@ namespace ValviVik.ATR.BOL
             {
                 sbCribs1.Append("{" + i + "}" + ",");
             }
+            if (sbCribs1.Length == 0) return null;
             sbCribs1.Remove(sbCribs1.Length - 1, 1);
 
             SQLFilterBuilder sqlFilter_FetchItems = new SQLFilterBuilder();
@@ -104,7 +105,7 @@ namespace ValviVik.ATR.BOL
                     Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
                 sqlFilter_FetchItems.Append(" UNION ALL ");
                 sqlFilter_FetchItems.AppendFormat(
-                    String.Format("(SELECT ID FROM LINKEDFILES T3 INNER JOIN ITEMSERIAL ON T3.KEYNAME=ITEMSERIAL.CRIBBIN WHERE ITEMSERIAL.HOMECRIB IN ({0}) AND T3.TABLETYPE=2)", sbCribs1.ToString()),
+                    String.Format("(SELECT ID FROM LINKEDFILES T3 INNER JOIN ITEMSERIAL ON T3.KEYNAME=ITEMSERIAL.SERIALID WHERE ITEMSERIAL.HOMECRIB IN ({0}) AND T3.TABLETYPE=2)", sbCribs1.ToString()),
                     Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
                 sqlFilter_FetchItems.Append(")");
             }
@@ -141,6 +142,7 @@ namespace ValviVik.ATR.BOL
             {
                 sbCribs1.Append("{" + i + "}" + ",");
             }
+            if (sbCribs1.Length == 0) return null;
 
             SQLFilterBuilder sqlFilter_FetchItems = new SQLFilterBuilder();
             sqlFilter_FetchItems.Append(string.Format("SELECT {0} FROM ItemSerial LEFT JOIN Gauge ON ItemSerial.SerialId=Gauge.SerialId WHERE (", cols));
@@ -164,7 +166,7 @@ namespace ValviVik.ATR.BOL
             {
                 sbCribs1.Append("{" + i + "}" + ",");
             }
-            sbCribs1 = sbCribs1.Remove(sbCribs1.Length - 1, 1);
+            if (sbCribs1.Length > 0) sbCribs1 = sbCribs1.Remove(sbCribs1.Length - 1, 1);
 
             SQLFilterBuilder sqlFilter_FetchItems = new SQLFilterBuilder();
             sqlFilter_FetchItems.Append(string.Format("SELECT {0} FROM ItemSerial LEFT JOIN Gauge ON ItemSerial.SerialId=Gauge.SerialId WHERE ItemSerial.SERIALID IN (", cols));
@@ -201,6 +203,7 @@ namespace ValviVik.ATR.BOL
                 sbCribs1.Append(cribNo);
                 sbCribs1.Append(",");
             }
+            if (sbCribs1.Length == 0) return null;
             sbCribs1.Remove(sbCribs1.Length - 1, 1);
 
             string cond = string.Format(
@@ -220,6 +223,7 @@ namespace ValviVik.ATR.BOL
                 sbCribs1.Append(cribNo);
                 sbCribs1.Append(",");
             }
+            if (sbCribs1.Length == 0) return null;
             sbCribs1.Remove(sbCribs1.Length - 1, 1);
 
             string cond = string.Format(
