@@ -311,7 +311,7 @@ namespace ValviVik.ATR.BOL
             }
             else if (propType == typeof(Color) || propType == typeof(byte) || propType == typeof(short) || propType == typeof(double))
             {
-                setting.String = TypeDescriptor.GetConverter(propType).ConvertToString(theValue);
+                setting.String = TypeDescriptor.GetConverter(propType).ConvertToInvariantString(theValue);
             }
 
             return setting;
@@ -427,7 +427,7 @@ namespace ValviVik.ATR.BOL
             {
                 if (!string.IsNullOrEmpty(setting.String))
                 {
-                    retval = TypeDescriptor.GetConverter(retType).ConvertFromString(setting.String);
+                    retval = TypeDescriptor.GetConverter(retType).ConvertFromInvariantString(setting.String);
                 }
             }
 

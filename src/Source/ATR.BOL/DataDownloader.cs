@@ -377,8 +377,7 @@ namespace ValviVik.ATR.BOL
             protected override ListMergeEngine<Employee, object[]>.AdvanceFlag UnmatchedRightItem(object[] rightItem)
             {
                 Employee item = WORMapper.WORMapperBusinessBase<Employee>.Create();
-                MatchedItem(item, rightItem);
-                PerformanceManager.TaskUpdate--;
+                MatchInfo(rightItem, item);
                 PerformanceManager.TaskAdd++;
                 _addList.Add(item);
                 return base.UnmatchedRightItem(rightItem);
