@@ -339,7 +339,8 @@ namespace ValviVik.ATR.BOL.Tests
             CM.STATION bin = SeedBin(5, true);
             int newQuantity = -1;
             manager.GetBinAdjustmentInfo = (adjust, changer) => { changer.NewBinQuantity = newQuantity; return true; };
-            var lot = new CM.LotNumber { Lotnumber = "L1", LotItemNumber = "DRILL" }.Save();
+            var lot = new CM.LotNumber { Lotnumber = "L1", LotItemNumber = "DRILL", LotInactive = true }.Save();
+            new CM.Util.GlobalSettings { Section = "Options", SettingKey = "LotActivation", SettingValue = "1" }.Save();
             manager.GetLotNumber = (item, current) => lot;
             try
             {
@@ -348,6 +349,7 @@ namespace ValviVik.ATR.BOL.Tests
 
                 Settings.Default.CribBinLotNoProcess = true;
                 newQuantity = 3;
+                // the lot is inactive: agreeing to activate it does not make the refused assignment pass
                 Assert.False(manager.AdjustQuantity(CM.STATION.Get("1-A1"), true));
                 Assert.Equal(new[] { string.Format(Resources.IDS_BIN_0_MUSTBEEMPTYTOASSIGNLOTNUMBER, "1-A1") }, Kiosk.Warnings);
                 Assert.Equal(5, CM.STATION.Get("1-A1").BinQuantity);

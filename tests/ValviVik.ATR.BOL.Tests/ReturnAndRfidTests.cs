@@ -78,6 +78,12 @@ namespace ValviVik.ATR.BOL.Tests
                 List<ATRReturnDisplayObject> items = returns.GetCheckouts(true);
                 Assert.Equal(new[] { "S1", "S2" }, items.Select(i => i.SerialId).OrderBy(s => s));
 
+                // an unusable return whose required reason code nobody gave is not stored, so nothing else changes
+                Settings.Default.RetUnusableReasonRequired = true;
+                Assert.False(items.Single(i => i.SerialId == "S1").DoReturn(returns, ReturnCodes.UnusableReturn));
+                Settings.Default.RetUnusableReasonRequired = false;
+                Assert.Equal(new object[] { 0, 3, 2 }, new object[] { Data.STATION.Get("1-S1").BinQuantity, Data.CHECKOUT.Count(""), LocalSerial.Get("S1").Status });
+
                 Assert.True(items.Single(i => i.SerialId == "S1").DoReturn(returns, ReturnCodes.UnusableReturn));
                 Assert.True(items.Single(i => i.SerialId == "S2").DoReturn(returns, ReturnCodes.InRepairReturn));
 
@@ -94,6 +100,7 @@ namespace ValviVik.ATR.BOL.Tests
             }
             finally
             {
+                Settings.Default.RetUnusableReasonRequired = false;
                 m.Logout();
             }
         }
@@ -250,9 +257,25 @@ namespace ValviVik.ATR.BOL.Tests
                 LocalRFID tag = ATRLiteRFID.GlobalManager.LocalRFIDCache.ReadCache("T1");
                 Assert.Equal(new object[] { (short)LocalRFID.RFIDStatus.Out, "E1" }, new object[] { tag.Status, tag.LastEmployee });
                 Assert.Equal(2, Data.STATION.Get("2-A1").BinQuantity);
+
+                // a cabinet that cannot start ends the issue without waiting for the cabinet it left unstarted
+                MachineManager.GlobalManager.Machines.Insert(0, new StuckCabinet(3));
+                done.Reset();
+                passive = new PassiveIssueManager();
+                passive.EndPassiveIssue += p => done.Set();
+                passive.BeginPassiveIssue();
+                Assert.True(done.WaitOne(5000));
+
+                // without vending access (no offline logins) the issue does not start and the user is told
+                Settings.Default.StopLoginOnDisconnect = true;
+                new PassiveIssueManager().BeginPassiveIssue();
+                Assert.True(SpinWait.SpinUntil(() => Kiosk.Errors.Count > 0, 5000));
+                Assert.EndsWith("User does not have vending access to this machine", Kiosk.Errors.Single());
             }
             finally
             {
+                Settings.Default.StopLoginOnDisconnect = false;
+                MachineManager.GlobalManager.Machines.RemoveAll(c => c is StuckCabinet);
                 RemoveCabinet(cabinet);
             }
         }
@@ -658,6 +681,16 @@ namespace ValviVik.ATR.BOL.Tests
             Row<CM.KIT>(k => { k.KitNumber = "K1"; k.ItemNumber = "P2"; k.Description1 = "Part P2"; k.Quantity = 3; });
             Row<CM.ItemSerial>(s => { s.SerialID = "KS1"; s.ItemNumber = "K1"; s.CribBin = "1-K1"; s.HomeCrib = 1; s.Status = 1; });
             Row<CM.ItemSerial>(s => { s.SerialID = "PS1"; s.ItemNumber = "P1"; s.ParentID = "KS1"; s.CribBin = "1-K1"; s.HomeCrib = 1; s.Status = 1; });
+        }
+
+        /// <summary>An RFID cabinet whose scan does not start.</summary>
+        public class StuckCabinet : RfidCabinet, IPassiveIssue
+        {
+            public StuckCabinet(int crib) : base(crib)
+            {
+            }
+
+            bool IPassiveIssue.BeginIssue() { return false; }
         }
 
         /// <summary>The RFID cabinet stand-in with a light bar that records its calls and a discovery reader.</summary>

@@ -282,6 +282,9 @@ namespace ValviVik.ATR.BOL.Tests
             AtrLiteTrans taken = PendingIssue("1-A1", 2);
             PendingIssue("1-A2", 0);
             PendingIssue("1-A3", 0).RFIDNo = 5;
+            AtrLiteTrans noReason = PendingIssue("1-A4", 1);
+            noReason.Mode = 1; // a return without the reason code the settings ask for: it cannot be stored
+            Settings.Default.ReturnReasonCodeRequired = true;
             try
             {
                 manager.CurrentEmployee = "E1";
@@ -294,13 +297,17 @@ namespace ValviVik.ATR.BOL.Tests
                 // a row with nothing taken is dropped unless it carries a tag
                 var saved = AtrLiteTrans.GetReadOnlyList("", "CribBin").Select(t => t.CribBin + ":" + t.Quantity + ":" + t.EmployeeID);
                 Assert.Equal(new[] { "1-A1:2:E1", "1-A3:0:E1" }, saved);
-                Assert.Empty(manager.GetPendingTransactionsInProgress());
+                // what could not be stored stays pending, also when the crib's pending rows are saved
+                Assert.Same(noReason, Assert.Single(manager.GetPendingTransactionsInProgress()));
+                manager.SavePendingTranses(1, "E1");
+                Assert.Same(noReason, Assert.Single(manager.GetPendingTransactionsInProgress()));
                 Assert.Null(manager.CurrentEmployee);
                 Assert.Equal("E1", manager.PreviousEmployee);
                 Assert.Equal(string.Empty, events.Last());
             }
             finally
             {
+                Settings.Default.ReturnReasonCodeRequired = false;
                 manager.CurrentEmployeeValueChanged -= onChanged;
                 manager.ClearPendingTransactions();
                 manager.ClearOutLoginValues();

@@ -91,6 +91,7 @@ namespace ValviVik.ATR.BOL
 
             lock (_pendingTransSyncer)
             {
+                var unsaved = new List<AtrLiteTrans>();
                 if (_pendingTrans != null && _pendingTrans.Count > 0)
                 {
                     for (int o = 0; o < _pendingTrans.Count; o++)
@@ -123,6 +124,7 @@ namespace ValviVik.ATR.BOL
                                 transSave = _pendingTrans[o];
                             }
                             Logger.Error(string.Format("Unable to save transaction {0} locally", transSave), ex);
+                            unsaved.Add(_pendingTrans[o]);
                         }
                     }
                 }
@@ -131,6 +133,7 @@ namespace ValviVik.ATR.BOL
                     Logger.Info("Null or empty pending transaction list...nothing saved");
                 }
                 _pendingTrans.Clear();
+                _pendingTrans.AddRange(unsaved);
             }
             ResetIdleTime();
         }
@@ -193,8 +196,8 @@ namespace ValviVik.ATR.BOL
                     {
                         try
                         {
-                            this._pendingTrans.Remove(pt);
                             AtrLiteTrans ptSaved = pt.Save();
+                            this._pendingTrans.Remove(pt);
                             AddToCheckOut(ptSaved);
                             Logger.InfoFormat("Saved transaction {0} locally", ptSaved);
                         }

@@ -78,8 +78,11 @@ namespace ValviVik.ATR.BOL
 							}
 							if (!success)
 							{
-								_scanningWaitHandles.Remove(machine.Crib);
-								_endingWaitHandles.Remove(machine.Crib);
+								foreach (var unstarted in machines.SkipWhile(m => m != machine).OfType<IPassiveIssue>())
+								{
+									_scanningWaitHandles.Remove(unstarted.Crib);
+									_endingWaitHandles.Remove(unstarted.Crib);
+								}
 								((IPassiveIssue)machine).EndIssue -= PassiveIssueManager_EndIssue;
 								((IPassiveIssue)machine).Scan -= PassiveIssueManager_Scan;
 								break;
@@ -116,12 +119,14 @@ namespace ValviVik.ATR.BOL
 					}
 					Scanning = null;
 					EndPassiveIssue = null;
+					foreach (var handle in _scanningWaitHandles.Values.Concat(_endingWaitHandles.Values))
+						handle.Close();
 					_scanningWaitHandles.Clear();
 					_endingWaitHandles.Clear();
 				}
 				else
 				{
-					throw new Exception(String.Format(CommonResources.ATRMessage.Unable_to_begin_passive_issue_on_crib_0, ATRLiteManager.Global.ClientCrib) +
+					ATRLiteManager.Global.OnErrorMessage(String.Format(CommonResources.ATRMessage.Unable_to_begin_passive_issue_on_crib_0, ATRLiteManager.Global.ClientCrib) +
 						 "\r\nUser does not have vending access to this machine");
 				}
 			});

@@ -337,6 +337,9 @@ namespace ValviVik.ATR.BOL
                 }
                 catch (KitInspection.KitCancelException)
                 {
+                    if (setEmployeeId)
+                        ATRLiteManager.Global.CurrentEmployee = null;
+                    ContextHelper.ApplicationRole = previousRole;
                     return false;
                 }
 
@@ -364,7 +367,12 @@ namespace ValviVik.ATR.BOL
                     string message = CMBOL.Properties.Resources.IDS_KEYUSAGE;
                     int keyuage = ATRLiteManager.Global.AskUserQuantity(message);
                     if (keyuage == -1)
+                    {
+                        if (setEmployeeId)
+                            ATRLiteManager.Global.CurrentEmployee = null;
+                        ContextHelper.ApplicationRole = previousRole;
                         return false;
+                    }
                     manager._manager.ReturnList[0].Usage = keyuage;
                 }
 
@@ -474,6 +482,7 @@ namespace ValviVik.ATR.BOL
                             catch (Exception ex)
                             {
                                 ATRLiteManager.Global.OnErrorMessage(ExceptionHelper.GetInnermostMessage(ex));
+                                retVal = false;
                                 break;
                             }
                         }
@@ -660,6 +669,7 @@ namespace ValviVik.ATR.BOL
                         catch (Exception ex)
                         {
                             ATRLiteManager.Global.OnErrorMessage(ExceptionHelper.GetInnermostMessage(ex));
+                            retVal = false;
                             break;
                         }
 
@@ -694,7 +704,7 @@ namespace ValviVik.ATR.BOL
                 // Fix up the checkout
                 ATRLiteManager.Logger.InfoFormat("Adjusting/Removing Local Checkout record for {0}", checkoutno);
 
-                ATR.Data.CHECKOUT coutobj = ResolveCheckOutRecord();
+                ATR.Data.CHECKOUT coutobj = ATR.Data.CHECKOUT.Get(checkoutno) ?? ResolveCheckOutRecord();
 
                 if (coutobj != null)
                 {

@@ -114,6 +114,7 @@ namespace ValviVik.ATR.BOL
                                 ATRLiteManager.Global.OnErrorMessage(
                                     ATRMessage.Error_saving_one_transfer,
                                     e.Message, e);
+                                throw;
                             }
                         }
                         else

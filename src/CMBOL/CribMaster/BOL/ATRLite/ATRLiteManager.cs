@@ -123,7 +123,7 @@ namespace ValviVik.ATR.BOL
                 trans.ReceiveBy = "Jordan";
                 if (item.SerialNo > 0)
                 {
-                    SerialNumber serial = SerialNumber.GetListByItem(item.ItemNo)[0];
+                    SerialNumber serial = SerialNumber.GetListByItem(item.ItemNo).FirstOrDefault();
                     if (serial != null)
                     {
                         IndivItemSerial serialItem = IndivItemSerial.NewIndivItemSerial();
@@ -479,7 +479,7 @@ namespace ValviVik.ATR.BOL
                         if (AutoLocalContext<bool>.GetCurrent("SKIPLOTACTIVATIONRULE") == false)
                         {
                             //2880...lot activation/deactivation
-                            if (GlobalSettingsCache.Get("Options", "LotActivation", false) && lotNumber.LotNo != 0 && lotNumber.LotInactive == true)
+                            if (success && GlobalSettingsCache.Get("Options", "LotActivation", false) && lotNumber.LotNo != 0 && lotNumber.LotInactive == true)
                             {
                                 string msg = string.Format(ValviVik.CribMaster.BOL.Properties.Resources.IDS_LOT_0_INACTIVEWILLACTIVATELOT, lotNumber.LotNumberMember);
                                 if (OnWarningMessage(msg, MessageBoxButtons.OKCancel) == DialogResult.OK)
