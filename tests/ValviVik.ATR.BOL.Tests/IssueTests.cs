@@ -138,6 +138,7 @@ namespace ValviVik.ATR.BOL.Tests
             Bin("1-A-2", "GAUGE", 1);
             Bin("1-A-3", "SAW", 4);
             Bin("1-A-4", "DRILL", 5, stopIssue: true);
+            Bin("1-A-5", "DRILL", 1, defaultQty: 2);
             m.CurrentEmployee = "E1";
             try
             {
@@ -156,6 +157,8 @@ namespace ValviVik.ATR.BOL.Tests
                 Assert.Equal(ATRMessage.No_bin_selected, msg);
                 Assert.False(m.CanIssue(STATION.Get("1-A-4"), out msg));
                 Assert.Equal(ATRMessage.Issue_disabled_for_the_selected_bin, msg);
+                Assert.False(m.CanIssue(STATION.Get("1-A-5"), out msg));
+                Assert.Equal(ATRMessage.Not_enough_quantity_in_selected_bin, msg);
             }
             finally
             {
@@ -332,6 +335,8 @@ namespace ValviVik.ATR.BOL.Tests
             Serial("G1", 1);
             Serial("G2", (int)CM.GaugeStatuses.Scrapped);
             Serial("G3", 1);
+            Bin("2-G-1", "GAUGE", 1);
+            Serial("G4", 1, "2-G-1");
             m.CurrentEmployee = "E1";
             m.SerialIdChooser = list => list.Last().SerialID;
             try
@@ -341,8 +346,12 @@ namespace ValviVik.ATR.BOL.Tests
                 Assert.True(m.Issue(STATION.Get("1-G-1"), gauge, 1, out hardwareError));
                 Assert.False(m.Issue(STATION.Get("1-G-1"), gauge, 1, out hardwareError));
                 Assert.Equal(new[] { ATRMessage.No_serial_ids_available }, Kiosk.Errors);
+                // crib 2 has no machine: the vend fails and its serial stays in
+                using (new TempSettings().Set("BookOnHardwareFailure", false))
+                    Assert.False(m.Issue(STATION.Get("2-G-1"), gauge, 1, out hardwareError));
+                Assert.True(hardwareError);
                 Assert.Equal(new[] { "G3", "G1" }, AtrLiteTrans.GetReadOnlyList("", "ID").Select(t => t.SerialID));
-                Assert.Equal(new[] { "G1 2 E1", "G2 5 ", "G3 2 E1" },
+                Assert.Equal(new[] { "G1 2 E1", "G2 5 ", "G3 2 E1", "G4 1 " },
                     LocalSerial.GetReadOnlyList("", "SERIALID").Select(l => l.SerialID + " " + l.Status + " " + l.SerialIDEmployee));
                 Assert.Equal(1, STATION.Get("1-G-1").BinQuantity);
             }
@@ -415,9 +424,37 @@ namespace ValviVik.ATR.BOL.Tests
                 Assert.Equal(new object[] { "1-G-2", "G2", "E1" }, new object[] { t.CribBin, t.SerialID, t.EmployeeID });
                 Assert.Equal(2, LocalSerial.Get("G2").Status);
                 Assert.Empty(Kiosk.Errors);
+
+                // crib 2 has no machine: the vend fails and its serial stays in
+                Bin("2-G-1", "GAUGE", 1);
+                new CM.STATION { CribBin = "2-G-1", Crib = 2, Item = "GAUGE", BinQuantity = 1 }.Save();
+                Serial("G4", 1, "2-G-1");
+                new CM.ItemSerial { SerialID = "G4", ItemNumber = "GAUGE", CribBin = "2-G-1", Status = 1 }.Save();
+                bool hardwareError;
+                using (new TempSettings().Set("BookOnHardwareFailure", false))
+                    Assert.False(m.Issue(STATION.Get("2-G-1"), gauge, 1, out hardwareError));
+                Assert.True(hardwareError);
+                Assert.Equal(1, LocalSerial.Get("G4").Status);
+
+                // over the red flag limit each serial of a two-serial bin is refused: the issue fails
+                Bin("1-G-3", "GAUGE", 2);
+                new CM.STATION { CribBin = "1-G-3", Crib = 1, Item = "GAUGE", BinQuantity = 2 }.Save();
+                foreach (var serial in new[] { "G5", "G6" })
+                {
+                    Serial(serial, 1, "1-G-3");
+                    new CM.ItemSerial { SerialID = serial, ItemNumber = "GAUGE", CribBin = "1-G-3", Status = 1 }.Save();
+                }
+                new CM.INVENTRY { ItemNumber = "SAW", Price = 5m }.Save();
+                new CM.TRANS { TypeDescription = "ISSUE", IssuedTo = "E1", Item = "SAW", Quantity = 3, TransDate = DateTime.Now }.Save();
+                new GlobalSettings { Section = "Options", SettingKey = "EnableRedFlagLimits", SettingValue = "True" }.Save();
+                new GlobalSettings { Section = "Options", SettingKey = "RedFlagLimitAmount", SettingValue = "10" }.Save();
+                m.SerialIdChooser = list => list.Select(l => l.SerialID).LastOrDefault();
+                Assert.False(m.Issue(STATION.Get("1-G-3"), gauge, 1, out hardwareError));
+                Assert.Single(AtrLiteTrans.GetReadOnlyList("", ""));
             }
             finally
             {
+                m.SerialIdChooser = null;
                 ATRLiteManager.Connected = false;
                 m.Logout();
             }
@@ -435,20 +472,23 @@ namespace ValviVik.ATR.BOL.Tests
             ToolBag bag = new ToolBag { ToolBagNo = 7, EmployeeID = "E1" }.Save();
             new ToolBagDetail { ToolBagNo = 7, ItemNumber = "DRILL", Quantity = 2 }.Save();
             new ToolBagDetail { ToolBagNo = 7, ItemNumber = "DRILL", Quantity = 3 }.Save();
+            Item("TAP");
+            Bin("1-T-1", "TAP", 4, defaultQty: 2);
             var events = new List<string>();
             EventHandler<ATRLiteManager.MultiIssueEventargs> seen = (s, e) => events.Add(e.CribBin + (e.BeginIssue ? " begin" : " " + e.Successful));
             m.MultiIssueEvent += seen;
             try
             {
                 m.IssueToolBag(bag);
+                m.IssueCribBins(new Dictionary<string, int> { { "1-T-1", 1 } }); // less than its package: nothing is issued
             }
             finally
             {
                 m.MultiIssueEvent -= seen;
             }
-            Assert.Equal(new[] { "1-A-1 begin", "1-A-1 True", "1-A-2 begin", "1-A-2 True" }, events);
+            Assert.Equal(new[] { "1-A-1 begin", "1-A-1 True", "1-A-2 begin", "1-A-2 True", "1-T-1 begin", "1-T-1 False" }, events);
             Assert.Equal(new[] { 2, 2, 1 }, AtrLiteTrans.GetReadOnlyList("", "ID").Select(t => t.Quantity ?? 0));
-            Assert.Equal(new int?[] { 0, 2 }, STATION.GetReadOnlyList("", "CRIBBIN").Select(b => b.BinQuantity));
+            Assert.Equal(new int?[] { 0, 2, 4 }, STATION.GetReadOnlyList("", "CRIBBIN").Select(b => b.BinQuantity));
 
             m.IssueItems(new Dictionary<string, int> { { "DRILL", 3 } });
             Assert.StartsWith(ATRMessage.The_selected_item_does_not_have_enough_quantity_for_issue, Kiosk.Errors.Single());
@@ -522,6 +562,7 @@ namespace ValviVik.ATR.BOL.Tests
             m.AuthorizePayment = ts => { calls.Add("auth " + ts.Single().Quantity); return new CCAuthArgs { Status = status }; };
             m.CapturePayment = a => { calls.Add("capture"); return true; };
             m.VoidPayment = a => calls.Add("void");
+            Func<string, string, System.Windows.Forms.MessageBoxButtons, Exception, bool> jam = (msg, details, buttons, ex) => throw new InvalidOperationException(msg);
             var settings = new TempSettings().Set("PaymentKiosk", true).Set("BookOnHardwareFailure", false);
             try
             {
@@ -533,13 +574,19 @@ namespace ValviVik.ATR.BOL.Tests
                 status = CCAuthArgs.ApprovalStatus.Accepted;
                 Assert.False(m.Issue(STATION.Get("2-A-1"), drill, 1, out hardwareError));
                 Assert.Empty(AtrLiteTrans.GetReadOnlyList("", ""));
+                // a vend that throws is undone the same way
+                MachineManager.GlobalManager.MachineError += jam;
+                Assert.False(m.Issue(STATION.Get("2-A-1"), drill, 1, out hardwareError));
+                Assert.Empty(AtrLiteTrans.GetReadOnlyList("", ""));
+                Assert.Equal(5, STATION.Get("2-A-1").BinQuantity);
                 Assert.True(m.Issue(STATION.Get("1-A-1"), drill, 2, out hardwareError));
                 Assert.Equal(3, STATION.Get("1-A-1").BinQuantity);
-                Assert.Equal(new[] { "auth 2", "auth 1", "void", "auth 2", "capture" }, calls);
+                Assert.Equal(new[] { "auth 2", "auth 1", "void", "auth 1", "void", "auth 2", "capture" }, calls);
                 Assert.Single(AtrLiteTrans.GetReadOnlyList("", ""));
             }
             finally
             {
+                MachineManager.GlobalManager.MachineError -= jam;
                 settings.Dispose();
                 m.AuthorizePayment = authorize;
                 m.CapturePayment = capture;

@@ -67,7 +67,7 @@ public partial class ATRLiteManager : IComponent
 				if (!Issue(cribBin, kitInv, cribBin.EffectiveDefaultQty, out hardwareError))
 					break; // we check whether this succeeded, if it fails, we break, so that i < 0
 			}
-			return i <= 0; // we were successfully able to iterate through all the needed qty
+			return i <= 0 && amt * cribBin.EffectiveDefaultQty == quantity; // we were successfully able to iterate through all the needed qty
 		}
 
 		//Do it the prompt way
@@ -186,7 +186,7 @@ public partial class ATRLiteManager : IComponent
 		else if (station.StopIssue.GetValueOrDefault(false))
 			msg = ATRMessage.Issue_disabled_for_the_selected_bin;
 		//When it is a kit it does not matter whether quantity is enough in the bin and headuqaters
-		else if(!station.IsKitBin && CanIssue(station.InventryObject, station.IsKitBin, out msg))
+		else if(station.IsKitBin && CanIssue(station.InventryObject, station.IsKitBin, out msg))
 			returnValue = true;
 		else if (station.BinQuantity < station.EffectiveDefaultQty && station.BinQuantity != null)
 			msg = ATRMessage.Not_enough_quantity_in_selected_bin;

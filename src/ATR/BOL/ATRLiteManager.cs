@@ -290,7 +290,7 @@ namespace ValviVik.ATR.BOL
 								"rule://IssuePermissionRequiredExceptOnATR/CribBin",
 								"rule://ValidateUserField/User1",
 								"rule://ValidateUserField/User2",
-								"rule://ValidateUserField/User2",
+								"rule://ValidateUserField/User3",
 								"rule://ValidateUserField/User4",
 								"rule://ValidateUserField/User5",
 								"rule://ValidateUserField/User6",
@@ -309,13 +309,19 @@ namespace ValviVik.ATR.BOL
 										{
 											return false;
 										}
-										var t = CreateLocalSerialIssue(cribBin, quantity, issueBin.SerialID, checkListDuration);
 										if (MachineManager.GlobalManager.Issue(cribBin.CribBin, 1,
 											cribBin.BinQuantity.HasValue ? cribBin.BinQuantity.Value : 0)
 											|| Settings.Default.BookOnHardwareFailure)
 										{
+											var t = CreateLocalSerialIssue(cribBin, quantity, issueBin.SerialID, checkListDuration);
 											CheckListAfterOpen(inv, t);
 											t = HandleNewTrans(cribBin, quantity, t);
+										}
+										else
+										{
+											hardwareError = true;
+											successful = false;
+											break;
 										}
 									}
 									catch (Exception ex)
@@ -361,12 +367,18 @@ namespace ValviVik.ATR.BOL
 
 										availableIssueBin.RemoveAll(e => issueBin.SerialID == e.SerialID);
 
-										if (MachineManager.GlobalManager.Issue(
+										if (availableIssueBin.Count > 0 && MachineManager.GlobalManager.Issue(
 											cribBin.CribBin, cribBin.EffectiveDefaultQty,
 											cribBin.BinQuantity.HasValue ? cribBin.BinQuantity.Value : 0))
 										{
 											MostRecentIssueBin = cribBin.CribBin;
 											issueBin.SerialID = SerialIdChooser(availableIssueBin);
+										}
+										else
+										{
+											hardwareError = availableIssueBin.Count > 0;
+											successful = false;
+											availableIssueBin.Clear();
 										}
 										#endregion
 									}
@@ -428,14 +440,19 @@ namespace ValviVik.ATR.BOL
 								#region attempt issue
 								try
 								{
-									var t = CreateLocalSerialIssue(cribBin, quantity, serial, checkListDuration);
-
 								if (MachineManager.GlobalManager.Issue(cribBin.CribBin, 1,
 									cribBin.BinQuantity.HasValue ? cribBin.BinQuantity.Value : 0)
 									|| Settings.Default.BookOnHardwareFailure)
 									{
+										var t = CreateLocalSerialIssue(cribBin, quantity, serial, checkListDuration);
 										CheckListAfterOpen(inv, t);
 										t = HandleNewTrans(cribBin, quantity, t);
+									}
+									else
+									{
+										hardwareError = true;
+										successful = false;
+										break;
 									}
 								}
 								catch (Exception ex)
@@ -487,8 +504,6 @@ namespace ValviVik.ATR.BOL
 							}
 							#endregion
 						}
-
-						ValviVik.CribMaster.BOL.ContextHelper.CurrentCrib = ClientCrib;
 						#endregion
 					}
 					else
@@ -500,10 +515,13 @@ namespace ValviVik.ATR.BOL
 							return false;
 						}
 						Logger.InfoFormat("About to Issue {0} items from bin {1}", quantity, cribBin.CribBin);
+						AtrLiteTrans t = null;
+						CCAuthArgs e = null;
+						var vended = false;
 						try
 						{
 							MostRecentIssueBin = cribBin.CribBin;
-							var t = ValviVik.ATR.Data.AtrLiteTrans.Create(cribBin.Crib);
+							t = ValviVik.ATR.Data.AtrLiteTrans.Create(cribBin.Crib);
 							t.CribBin = cribBin.CribBin;
 							t.EmployeeID = Global.CurrentEmployeeOrDefault;
 							t.Item = cribBin.Item;
@@ -527,7 +545,6 @@ namespace ValviVik.ATR.BOL
 							}
 							var qty = cribBin.BinQuantity.HasValue ? cribBin.BinQuantity.Value : 0;
 							t = HandleNewTrans(cribBin, quantity, t);
-							CCAuthArgs e = null;
 							if (Settings.Default.PaymentKiosk)
 							{
 								e = AuthorizePayment(new List<AtrLiteTrans>(new[] { t }));
@@ -562,6 +579,7 @@ namespace ValviVik.ATR.BOL
 							}
 							else
 							{
+								vended = true;
 								if (Settings.Default.PaymentKiosk && e.Status == CCAuthArgs.ApprovalStatus.Accepted)
 								{
 									CapturePayment(e);
@@ -573,12 +591,23 @@ namespace ValviVik.ATR.BOL
 						catch (Exception ex)
 						{
 							OnErrorMessage(CommonResources.ATRMessage.Error_Issuing_Item, true, ex);
+							if (t != null && !vended && !hardwareError)
+							{
+								if (e != null)
+									VoidPayment(e);
+								RemovePendingTransaction(t);
+								ValviVik.ATR.Data.CCBatchTrans.DeleteAllDirect("ATRLITETRANSID = {0}", t.Id);
+								ValviVik.ATR.Data.AtrLiteTrans.DeleteByKey(t.Id);
+								if (!t.IsNew)
+									RollbackBinQty(cribBin, quantity);
+							}
 							successful = false;
 						}
 						#endregion
 					}
 				}
 				while (false);
+				if (cribBin.Serialized == 1) ValviVik.CribMaster.BOL.ContextHelper.CurrentCrib = ClientCrib;
 			}
 			cribBin = SaveStation(cribBin);
 			return successful;
