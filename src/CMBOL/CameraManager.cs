@@ -64,7 +64,9 @@ namespace ValviVik.ATR.BOL
 
         public void StopImageCapture()
         {
-            var cribs = new List<Int32>(_timers.Keys);
+            List<Int32> cribs;
+            lock (_timerTableSync)
+                cribs = new List<Int32>(_timers.Keys);
             foreach (int Crib in cribs)
             {
                 StopImageCapture(Crib);
@@ -141,11 +143,11 @@ namespace ValviVik.ATR.BOL
         { 
             if (c != null)
             {
-                WebRequest req = WebRequest.Create(c.ImageURL);
-                req.Credentials = new NetworkCredential(c.UserName, c.CameraPassword);
-
                 try
                 {
+                    WebRequest req = WebRequest.Create(c.ImageURL);
+                    req.Credentials = new NetworkCredential(c.UserName, c.CameraPassword);
+
                     using (WebResponse response = req.GetResponse())
                     {
                         using (Image im = Image.FromStream(response.GetResponseStream()) as Bitmap)
@@ -168,14 +170,20 @@ namespace ValviVik.ATR.BOL
                                     {
                                         bi.Save();
                                     }
-                                    catch { }
+                                    catch (Exception ex)
+                                    {
+                                        ATRLiteManager.Logger.Error(string.Format("Unable to save the image of camera {0}", c.CameraID), ex);
+                                    }
                                     PurgeOverLimit(Properties.Settings.Default.ImageStorageLimit);
                                 }
                             }
                         }
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    ATRLiteManager.Logger.Error(string.Format("Unable to capture an image from camera {0}", c.CameraID), ex);
+                }
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Csla.WORMapper;
 using CM = ValviVik.CribMaster.Data;
@@ -66,6 +67,10 @@ namespace ValviVik.ATR.Data
             private static object FromValues(Dictionary<string, object> values)
             {
                 Type type = Type.GetType((string)values[TypeKey], true);
+                if (!typeof(Csla.Core.BusinessBase).IsAssignableFrom(type))
+                {
+                    throw new SerializationException(string.Format("Type {0} is no stored business object.", type));
+                }
                 object value = Activator.CreateInstance(type, true);
                 foreach (KeyValuePair<string, object> pair in values)
                 {
@@ -80,7 +85,8 @@ namespace ValviVik.ATR.Data
 
             private static bool IsSimple(Type type)
             {
-                return type.IsPrimitive || type == typeof(string);
+                type = Nullable.GetUnderlyingType(type) ?? type;
+                return type.IsPrimitive || type == typeof(string) || type == typeof(DateTime) || type == typeof(decimal);
             }
 
             private const string TypeKey = "$type";
@@ -171,7 +177,30 @@ namespace ValviVik.ATR.Data
             }
             using (var stream = new MemoryStream(row.ImageData))
             {
-                return new BinaryFormatter().Deserialize(stream);
+                return new BinaryFormatter { Binder = new StructureBinder() }.Deserialize(stream);
+            }
+        }
+
+        /// <summary>Reads back only the types the stored structures are made of.</summary>
+        private class StructureBinder : SerializationBinder
+        {
+            private static readonly HashSet<Type> StoredTypes = new HashSet<Type>
+            {
+                typeof(Dictionary<string, Dictionary<string, object>>), typeof(KeyValuePair<string, Dictionary<string, object>>),
+                typeof(Dictionary<string, object>), typeof(KeyValuePair<string, object>),
+                typeof(Dictionary<string, string>), typeof(KeyValuePair<string, string>), EqualityComparer<string>.Default.GetType(),
+                typeof(CM.Util.UserTableInfoList), typeof(CM.Util.UserTableInfo),
+                typeof(List<CM.Util.UserTableInfo.context>), typeof(CM.Util.UserTableInfo.context)
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !StoredTypes.Contains(type))
+                {
+                    throw new SerializationException(string.Format("Type {0} is no part of a stored structure.", typeName));
+                }
+                return type;
             }
         }
 

@@ -209,6 +209,10 @@ namespace ValviVik.ATR.BOL.Tests
                     Assert.Equal(0, Local.BinaryImage.Count("IMAGESOURCETYPE = 0"));
                     Assert.Equal(local, CM.BinaryImage.Count(""));
                     Assert.Equal("CAM1", CM.IMAGES.GetFirst("", "ID").CameraID);
+
+                    // stored central objects keep their dates and nullable numbers
+                    new Local.BinaryImage.StoredDictionary { ["1"] = new CM.IMAGES { CameraID = "CAM1", CaptureDate = new DateTime(2024, 5, 6) } }.Save(-1, "", "Images");
+                    Assert.Equal(new DateTime(2024, 5, 6), ((CM.IMAGES)Local.BinaryImage.StoredDictionary.Load("Images")["1"]).CaptureDate);
                 }
                 finally
                 {
@@ -241,6 +245,7 @@ namespace ValviVik.ATR.BOL.Tests
                     Settings.Default.ImageStorageLimit = 1;
                     CameraManager.Global.CapturePicture(cam, "A");
                     CameraManager.Global.CapturePicture(cam, "B");
+                    CameraManager.Global.CapturePicture(new CM.CAMERA { CameraID = "CAM2", Crib = 1 }, "C"); // no address: nothing captured
                     Assert.Equal(new[] { "CAM1 B.JPG" }, Local.BinaryImage.GetReadOnlyList("IMAGESOURCETYPE = 0", "").Select(i => i.FileName));
                 }
                 finally

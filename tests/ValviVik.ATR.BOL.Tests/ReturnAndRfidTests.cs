@@ -196,6 +196,7 @@ namespace ValviVik.ATR.BOL.Tests
                 LocalTag("T1", "2-A1", LocalRFID.RFIDStatus.Out, "E1");
                 LocalTag("T2", "2-A1", LocalRFID.RFIDStatus.In, null);
                 LocalTag("T3", "2-X1", LocalRFID.RFIDStatus.Out, "E1", item: "X");
+                LocalRFID.GlobalCache = null; // offline before the tag cache is made
 
                 ItemsOutDisplayObject outItem = Assert.Single(ItemsOutDisplayObjectList.GetList(false, false));
                 Assert.Equal(new object[] { "T1", "2-A1", "E1" }, new object[] { outItem.RFID, outItem.EffectiveCribBin, outItem.Employee });
@@ -386,6 +387,13 @@ namespace ValviVik.ATR.BOL.Tests
             {
                 LocalTag("T1", "2-A1", LocalRFID.RFIDStatus.Out, "E1");
                 LocalTag("T2", "2-A1", LocalRFID.RFIDStatus.Out, "E2");
+                LocalTag("T9", null, LocalRFID.RFIDStatus.Out, "E9"); // a serial's tag, no bin, out from this crib
+                LocalRFID serialTag = ATRLiteRFID.GlobalManager.LocalRFIDCache.ReadCache("T9");
+                serialTag.LastCrib = 1;
+                ATRLiteRFID.GlobalManager.LocalRFIDCache.WriteCache(serialTag);
+                Settings.Default.RfidReturnEmployeeTrumpsTag = true;
+                m.CurrentEmployee = "E2"; // puts back the tag of E1
+                ATRLiteRFID.InitializeRFID(); // a reader comes online again: a tag still makes one return
 
                 cabinet.PutIn("T1");
                 AtrLiteTrans back = Assert.Single(m.GetPendingTransactionsInProgress());
@@ -403,6 +411,7 @@ namespace ValviVik.ATR.BOL.Tests
             }
             finally
             {
+                Settings.Default.RfidReturnEmployeeTrumpsTag = false;
                 ATRLiteRFID.GlobalManager.Whoops -= listener;
                 m.CurrentlyDownloading = false;
                 RemoveCabinet(cabinet);
@@ -499,6 +508,13 @@ namespace ValviVik.ATR.BOL.Tests
                 Assert.Equal(1, processed);
                 Assert.Equal("1-D-P", CM.RFID.GetFirst("RFID = {0}", "", "D2").CribBin);
                 Assert.Equal("S1", CM.RFID.GetFirst("RFID = {0}", "", "D1").SerialID);
+
+                CM.ItemSerial gone = CM.ItemSerial.Get("S1"); // processing that fails is reported
+                gone.Delete();
+                gone.Save();
+                discovery.DiscoveryProcessing();
+                Assert.Equal(2, processed);
+                Assert.Single(Kiosk.Errors);
 
                 LocalTag("D2", "1-D-P", LocalRFID.RFIDStatus.In, null);
                 Assert.False(DiscoveryManager.ShouldPromptForDiscoveryMode());

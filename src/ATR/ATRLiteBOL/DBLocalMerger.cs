@@ -22,7 +22,7 @@ namespace ValviVik.ATR.BOL {
         }
 
         protected override int Compare(LocalRFID leftItem, VRFIDSTATUS rightItem) {
-            return string.CompareOrdinal(leftItem.RFID, rightItem.RFID);
+            return string.Compare(leftItem.RFID, rightItem.RFID);
         }
 
         protected override IEnumerable<LocalRFID> GetLeftList() {

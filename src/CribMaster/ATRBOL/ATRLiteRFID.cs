@@ -61,8 +61,10 @@ namespace ValviVik.ATR.BOL {
         /// </summary>
         public static void InitializeRFID() {
             foreach(IRFIDMachine rfidMachine in ValviVik.ATR.Hardware.MachineManager.GlobalManager.GetRfidMachines()) {
+                rfidMachine.TagAdded -= new EventHandler<TagEventArgs>(m_TagAdded);
                 rfidMachine.TagAdded += new EventHandler<TagEventArgs>(m_TagAdded);
                 if(rfidMachine is IRfidRescan) {
+                    ((IRfidRescan)rfidMachine).RescanResults -= ATRLiteRFID_RescanResults;
                     ((IRfidRescan)rfidMachine).RescanResults += ATRLiteRFID_RescanResults;
                 }
             }
@@ -207,7 +209,7 @@ namespace ValviVik.ATR.BOL {
             rfid.LastTransaction = tmi;
             bool online = ATRLiteManager.Connected;
             Exception x;
-            rfid.StatusChange(LocalRFID.RFIDStatus.Out, employee, _myCrib, t, tmi, ref online, out x);
+            rfid.StatusChange(LocalRFID.RFIDStatus.Out, t.EmployeeID, _myCrib, t, tmi, ref online, out x);
             if(isSerial || !string.IsNullOrEmpty(rfid.SerialID)) {
                 rfid.SerialStatus = (int) ValviVik.CribMaster.Data.ItemSerial.SerialStatus.Out;
             }
@@ -617,7 +619,7 @@ namespace ValviVik.ATR.BOL {
                     // See if the exception is a Wilson ORM-based exception - and further, if it's a
                     // locking issue where we should retry the save...
                     Wilson.ORMapper.PersistenceException persEx = ValviVik.CribMaster.Util.ExceptionHelper.GetInnermostException(ex) as Wilson.ORMapper.PersistenceException;
-                    if (persEx != null)
+                    if (persEx != null && initialRetries < 2)
                     {
                         ATRLiteManager.Logger.Info(string.Format("Retrying WHOOPS processing on {0}", tag), persEx);
                         initialRetries++;
@@ -662,8 +664,11 @@ namespace ValviVik.ATR.BOL {
             if(!ATRLiteManager.Global.RemoveRFIDIssue(rfid.RFIDNo, rfid.LocalRFIDNo)) { // the RFID has two components: RFIDNo and LocalRFIDNo
                 bool sav = StopTransaction;
                 StopTransaction = false;
-                rfid = CreateTagReturn(rfid, rfid.LastEmployee, true);
-                StopTransaction = sav;
+                try {
+                    rfid = CreateTagReturn(rfid, rfid.LastEmployee, true);
+                } finally {
+                    StopTransaction = sav;
+                }
                 bool serialized = false;
                 if(!string.IsNullOrEmpty(rfid.EffectiveCribBin)) {
                     STATION station = STATION.Get(rfid.EffectiveCribBin);
@@ -836,8 +841,8 @@ namespace ValviVik.ATR.BOL {
 
         private static void RFIDShuffleTagOwnership(LocalRFID theDonor, string theMan, AtrLiteTrans trans) {
             LocalRFID theState = GlobalManager.LocalRFIDCache.LocateCacheEntry(r => r.LastCrib == ATRLiteManager.Global.ClientCrib
-                && r.GetStatus == LocalRFID.RFIDStatus.Out && r.CribBin.Equals(theDonor.CribBin, StringComparison.CurrentCultureIgnoreCase)
-                && r.LastEmployee.Equals(theMan, StringComparison.CurrentCultureIgnoreCase));
+                && r.GetStatus == LocalRFID.RFIDStatus.Out && r.CribBin != null && r.CribBin.Equals(theDonor.CribBin, StringComparison.CurrentCultureIgnoreCase)
+                && string.Equals(r.LastEmployee, theMan, StringComparison.CurrentCultureIgnoreCase));
             if(null != theState) {
                 string msg = string.Format("Shifting ownership of tag {0} from employee {1} to employee {2}",
                     theState.RFID, theMan, theDonor.LastEmployee);
@@ -907,6 +912,11 @@ namespace ValviVik.ATR.BOL {
                 SyncRFID();
             } catch(Exception ex) {
                 ATRLiteManager.Logger.Error("Error flushing and refreshing", ex);
+                // tags must still get processed after a failed harvest
+                foreach(IRFIDMachine rfidMachine in ValviVik.ATR.Hardware.MachineManager.GlobalManager.GetRfidMachines()) {
+                    rfidMachine.TagAdded -= new EventHandler<TagEventArgs>(m_TagAdded);
+                    rfidMachine.TagAdded += new EventHandler<TagEventArgs>(m_TagAdded);
+                }
             } finally {
                 _ignoreWhoops = false;
                 ATRLiteManager.Global.CurrentlyDownloading = false;
@@ -1017,7 +1027,7 @@ namespace ValviVik.ATR.BOL {
                                 // (only an online check..)
                                 var rfid = GlobalManager.LocalRFIDCache.LocateCacheEntry(r => string.
                                     Equals(r.SerialID, u.SerialID, StringComparison.CurrentCultureIgnoreCase) ||
-                                    string.Equals(r.CribBin, u.CribBin));
+                                    (u.CribBin != null && string.Equals(r.CribBin, u.CribBin)));
                                 return rfid != null && rfid.GetStatus == LocalRFID.RFIDStatus.In;
                             });
                             foreach(ILightBar lightbar in kvp.Value) {

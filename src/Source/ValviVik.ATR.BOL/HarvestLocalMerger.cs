@@ -52,8 +52,14 @@ namespace ValviVik.ATR.BOL
 					//tag status change
 					var hStop = ATRLiteRFID.GlobalManager.StopTransaction;
 					ATRLiteRFID.GlobalManager.StopTransaction = false;
-					leftItem = ATRLiteRFID.GlobalManager.CreateTagReturn(leftItem, leftItem.LastEmployee, true);
-					ATRLiteRFID.GlobalManager.StopTransaction = hStop;
+					try
+					{
+						leftItem = ATRLiteRFID.GlobalManager.CreateTagReturn(leftItem, leftItem.LastEmployee, true);
+					}
+					finally
+					{
+						ATRLiteRFID.GlobalManager.StopTransaction = hStop;
+					}
 				}
 				else if(!leftItem.Status.HasValue)
 				{

@@ -63,6 +63,12 @@ namespace ValviVik.ATR.BOL
 
             var indices = new List<string>(from DataRow o in indexSet.Tables[0].Rows
                                            select (string)o.ItemArray[0]);
+            // the columns of each index in their order, to rebuild the index as it was
+            var indexColumns = indices.ToDictionary(index => index, index => string.Join("], [",
+                (from DataRow o in transaction.GetDataSet(
+                     "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.indexes WHERE TABLE_NAME = {0} AND INDEX_NAME = {1} ORDER BY ORDINAL_POSITION",
+                     TableName, index).Tables[0].Rows
+                 select (string)o.ItemArray[0]).ToArray()));
             if (indices.Count > 0)
             {
                 bool isIndex = false;
@@ -105,20 +111,20 @@ namespace ValviVik.ATR.BOL
                         if (index.StartsWith("PK_"))
                         {
                             sql = string.Format("ALTER TABLE [{0}] ADD CONSTRAINT {1} PRIMARY KEY ([{2}])",
-                                                TableName, index, ColumnName);
+                                                TableName, index, indexColumns[index]);
 
                         }
 
                         if (index.StartsWith("UQ_"))
                         {
                             sql = string.Format("ALTER TABLE [{0}] ADD CONSTRAINT {1} UNIQUE ([{2}])", TableName,
-                                                index, ColumnName);
+                                                index, indexColumns[index]);
                         }
 
 
                         if (index.StartsWith("Idx_"))
                         {
-                            sql = string.Format("CREATE INDEX [{0}] ON [{1}]([{2}])", index, TableName, ColumnName);
+                            sql = string.Format("CREATE INDEX [{0}] ON [{1}]([{2}])", index, TableName, indexColumns[index]);
                         }
 
                         if (!string.IsNullOrEmpty(sql))

@@ -211,7 +211,7 @@ namespace ValviVik.ATR.BOL
         {
             //	ADD GHOSTS FROM NEW TABLE
             var invList = Inventry.GetReadOnlyList("itemtype = 0");
-            foreach (LocalRFID rfid in LocalRFID.GlobalCache.GetList())
+            foreach (LocalRFID rfid in ATRLiteRFID.GlobalManager.LocalRFIDCache.GetList())
             {
                 if (rfid.Status == (short)RFIDStatus.RFIDAvailable &&
                     (!rfid.AssignedCrib.HasValue || rfid.AssignedCrib == rfid.LastCrib))

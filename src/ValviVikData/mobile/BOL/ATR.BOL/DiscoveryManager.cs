@@ -48,8 +48,9 @@ namespace ValviVik.ATR.BOL
             {
                 _discovery.ProcessTagList(_verificationResults);
             }
-            catch (Exception) // Just catch whatever errors we can...
+            catch (Exception ex) // Just catch whatever errors we can...
             {
+                ATRLiteManager.Global.OnErrorMessage(ex.Message, ex);
             }
             finally
             {
