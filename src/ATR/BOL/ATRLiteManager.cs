@@ -149,7 +149,6 @@ namespace ValviVik.ATR.BOL
 
 						if (OnWarningMessage(expJDEMessage, MessageBoxButtons.OKCancel) == DialogResult.Cancel)
 						{
-							hardwareError = true;
 							successful = false;
 							break;
 						}
