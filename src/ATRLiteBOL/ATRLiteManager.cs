@@ -455,13 +455,17 @@ namespace ValviVik.ATR.BOL
                 {
                     ThreadPool.QueueUserWorkItem((state) =>
                     {
-                        foreach (ValviVik.CribMaster.Data.ToolBag toolbag in bigEmp.Toolbag)
-                        {
-                            Data.ToolBag.MatchRecord(toolbag);
-                            foreach (ValviVik.CribMaster.Data.ToolBagDetail detail in toolbag.ToolBagDetailList)
+                        try {
+                            foreach (ValviVik.CribMaster.Data.ToolBag toolbag in bigEmp.Toolbag)
                             {
-                                Data.ToolBagDetail.MatchRecord(detail);
+                                Data.ToolBag.MatchRecord(toolbag);
+                                foreach (ValviVik.CribMaster.Data.ToolBagDetail detail in toolbag.ToolBagDetailList)
+                                {
+                                    Data.ToolBagDetail.MatchRecord(detail);
+                                }
                             }
+                        } catch (Exception e) {
+                            SetDisconnected(e);
                         }
                     });
                 }

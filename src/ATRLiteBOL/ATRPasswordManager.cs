@@ -26,7 +26,7 @@ namespace ValviVik.ATR.BOL
             }
             else
             {
-                valid =  (IsPasswordNull(employeeID, candidate) && (IsPasswordNull(employeeID, password))) || (string.Compare(candidate, password, true) == 0);                
+                valid =  (IsPasswordNull(employeeID, candidate) && (IsPasswordNull(employeeID, password))) || (string.CompareOrdinal(candidate, password) == 0);                
             }
 
             return valid;

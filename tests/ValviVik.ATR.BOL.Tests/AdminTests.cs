@@ -376,6 +376,8 @@ namespace ValviVik.ATR.BOL.Tests
             try
             {
                 Assert.Equal(new[] { "1-A1" }, ATRLiteManager.GetReceiveList().Select(s => s.CribBin));
+                Settings.Default.MyCribs = new System.Collections.Specialized.StringCollection { "X" };
+                Assert.Empty(ATRLiteManager.GetReceiveList());
             }
             finally
             {

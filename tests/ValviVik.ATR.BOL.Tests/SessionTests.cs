@@ -241,7 +241,10 @@ namespace ValviVik.ATR.BOL.Tests
             LocalEmployee("E2", "B2", null);
             ITransactionEngine engine = ATRLiteManager.GetEngine();
 
-            Assert.True(engine.IsEmployeeValid("E1", "SECRET"));
+            Assert.True(engine.IsEmployeeValid("E1", "Secret"));
+            Assert.False(engine.IsEmployeeValid("E1", "SECRET"));
+            Assert.True(engine.IsEmployeeValid("B1", "Secret"));
+            Assert.False(engine.IsEmployeeValid("B1", "wrong"));
             Assert.False(engine.IsEmployeeValid("E1", "wrong"));
             Assert.False(engine.IsEmployeeValid("E1", ""));
             Assert.True(engine.IsEmployeeValid("E2", ""));
@@ -443,6 +446,7 @@ namespace ValviVik.ATR.BOL.Tests
             var helper = new UserTableHelper(manager.GetUserTableInfo(1));
             try
             {
+                Assert.Equal(new[] { "CC1" }, helper.GetAll(true, false).Cast<User1>().Select(u => u.Id));
                 manager.CurrentEmployee = "E1";
                 Assert.True(helper.IsValueValid("CC1", true));
                 Assert.False(helper.IsValueValid("CC9", true));

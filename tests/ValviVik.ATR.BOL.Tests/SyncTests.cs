@@ -40,6 +40,33 @@ namespace ValviVik.ATR.BOL.Tests
             Assert.Null(AtrLiteTrans.Get(good.Id));
             Assert.NotNull(AtrLiteTrans.Get(unknownBin.Id));
             Assert.Single(CM.TRANS.GetAll());
+
+            // expendables unassigned on issue: a tag in two queued RFID issues is reported once
+            new CM.STATION { CribBin = "1-X1", Crib = 1, Item = "X1", BinQuantity = 5 }.Save();
+            int tag = new CM.RFID { Rfid = "T1", CribBin = "1-X1", Status = 1 }.Save().RFIDNo;
+            Inventry expendable = Inventry.Create();
+            expendable.ItemNumber = "X1";
+            expendable.ItemType = 0;
+            expendable.Save();
+            new Data.STATION { CribBin = "1-X1", Crib = 1, Item = "X1" }.Save();
+            for (int i = 0; i < 2; i++)
+            {
+                AtrLiteTrans rfidIssue = QueueIssue("1-X1", 1);
+                rfidIssue.Item = "X1";
+                rfidIssue.RFIDNo = tag;
+                rfidIssue.Save();
+            }
+            Settings.Default.RFIDUnassignExpendableOnISSUE = true;
+            ATRLiteManager.Connected = true;
+            try
+            {
+                Assert.Equal(1, DataUploader.UploadPendingRfidTransactions(false));
+            }
+            finally
+            {
+                ATRLiteManager.Connected = false;
+                Settings.Default.RFIDUnassignExpendableOnISSUE = false;
+            }
         }
 
         [Fact]
@@ -247,8 +274,8 @@ namespace ValviVik.ATR.BOL.Tests
             Assert.False(changer.IsValid);
             Assert.Contains("The new passwords do not match.", changer.BrokenRulesCollection.ToString());
 
-            changer.NewPasswd = "OLDPASS";
-            changer.VerificationPasswd = "OLDPASS";
+            changer.NewPasswd = "oldpass";
+            changer.VerificationPasswd = "oldpass";
             Assert.Contains("The new password must be different from the old password.", changer.BrokenRulesCollection.ToString());
 
             changer.NewPasswd = "abc";

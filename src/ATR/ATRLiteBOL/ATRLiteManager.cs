@@ -414,7 +414,7 @@ namespace ValviVik.ATR.BOL
 				if (int.TryParse(crib, out cribNumber))
 					sb = sb.AppendFormat("{0},", cribNumber);
 			}
-			sb = sb.Remove(sb.Length - 1, 1);
+			sb = sb[sb.Length - 1] == ',' ? sb.Remove(sb.Length - 1, 1) : sb.Append("0");
 			sb = sb.Append(")");
 
 			if (!string.IsNullOrEmpty(filter))
@@ -460,6 +460,7 @@ namespace ValviVik.ATR.BOL
 						thread.Abort();
 						roundTripMilliseconds = -1;
 					}
+					resetEvent.Dispose();
 				}
 				catch (Exception ex)
 				{

@@ -172,7 +172,7 @@ namespace ValviVik.ATR.BOL
                     string mySiteId = DataDownloader.GetMySiteId();
                     if (!string.IsNullOrEmpty(mySiteId))
                     {
-                        string employeeSiteId = ATRLiteManager.Global.FetchCurrentEmployee().EmployeeSiteID;
+                        string employeeSiteId = ATRLiteManager.Global.FetchCurrentEmployee()?.EmployeeSiteID;
                         if (_infoType == typeof(Employee))
                         {
                             filter.AppendFormat("(EMPLOYEESITEID = {0} OR EMPLOYEESITEID = {1} OR EMPLOYEESITEID = {2})",

@@ -63,6 +63,7 @@ namespace ValviVik.ATR.BOL
                     }
                     catch (Exception)
                     {
+                        b = false;
                     }
                     if (b)
                     {

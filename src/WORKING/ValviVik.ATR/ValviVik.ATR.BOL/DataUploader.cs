@@ -169,7 +169,7 @@ namespace ValviVik.ATR.BOL {
               , CribMaster.Data.EventLog.ValidationRules.ForeignKeyExists.ToString()
               , CribMaster.Data.EventLog.Properties.EventLogUserID.ToString());
 
-            if (ruleCollection.Count == 1) {
+            if (ruleCollection.Count == 1 && brokenRule != null) {
               newLog.EventLogMessage = string.Format("Error: {0}\n{1}", brokenRule.Description, newLog.EventLogMessage);
               newLog.EventLogUserID = string.Empty;
             }
@@ -1036,7 +1036,7 @@ namespace ValviVik.ATR.BOL {
               if (tagStatus == null) {
                 reportTag = false;
               } else {
-                if (checkForDuplicateExpendsables != null && !checkForDuplicateExpendsables.Contains(tagStatus.RFID)) {
+                if (checkForDuplicateExpendsables != null) {
                   string expendableTag = string.Empty;
 
                   if (isCribBinTag) {

@@ -27,12 +27,12 @@ namespace ValviVik.ATR.BOL
 
         public bool IsEmployeeValid(string employeeID, string password)
         {
-            Data.Employee emp = Data.Employee.Get(employeeID);
+            Data.Employee emp = Data.Employee.Get(employeeID) ?? Data.Employee.GetFirst("BADGENUMBER={0}", string.Empty, employeeID);
 
             if (emp == null)
                 return false;
 
-            return ATRPasswordManager.ValidatePassword(employeeID, password, emp.EmployeePassword);
+            return ATRPasswordManager.ValidatePassword(emp.Id, password, emp.EmployeePassword);
         }
 
         public ValviVik.CribMaster.Data.Util.UserTableInfoList GetUserTableInfo()

@@ -436,7 +436,7 @@ namespace ValviVik.ATR.BOL
                 Logger.Warn("Download failed...running in disconnected mode");
                 ATRLiteManager.SetDisconnected(we);
                 if (we.Status == WebExceptionStatus.ServerProtocolViolation)
-                    throw;
+                    return;
             }
             catch (Exception e)
             {

@@ -38,7 +38,7 @@ namespace ValviVik.ATR.BOL
             }
             catch (Exception ex)
             {
-
+                Logger.Error("Unable to get related files", ex);
             }
             if (fileNames == null) yield break;
             foreach (string fileName in fileNames) yield return fileName;
