@@ -455,7 +455,8 @@ namespace ValviVik.ATR.BOL
                 {
                     ThreadPool.QueueUserWorkItem((state) =>
                     {
-                        try {
+                        try
+                        {
                             foreach (ValviVik.CribMaster.Data.ToolBag toolbag in bigEmp.Toolbag)
                             {
                                 Data.ToolBag.MatchRecord(toolbag);
@@ -464,7 +465,9 @@ namespace ValviVik.ATR.BOL
                                     Data.ToolBagDetail.MatchRecord(detail);
                                 }
                             }
-                        } catch (Exception e) {
+                        }
+                        catch (Exception e)
+                        {
                             SetDisconnected(e);
                         }
                     });
