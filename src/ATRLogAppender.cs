@@ -6,12 +6,12 @@ namespace ValviVik.ATR.BOL
 {
 	public class ATRLogAppender : AppenderSkeleton
 	{
-        private static Action<string> gg;
+        private static Action<string> _logEvent;
         protected override void Append(LoggingEvent loggingEvent)
 		{
-            if (gg != null)
+            if (_logEvent != null)
             {
-                gg(RenderLoggingEvent(loggingEvent));
+                _logEvent(RenderLoggingEvent(loggingEvent));
             }
         }
 
@@ -19,27 +19,27 @@ namespace ValviVik.ATR.BOL
         {
              add
              {
-                 Action<string> g;
-                 Action<string> gg_stack;
+                 Action<string> updated;
+                 Action<string> original;
                  do
                  {
-                     gg_stack = gg;
-                     g = ((Action<string>)System.Delegate.Combine(gg_stack, value));
+                     original = _logEvent;
+                     updated = ((Action<string>)System.Delegate.Combine(original, value));
                  }
-                 while (System.Threading.Interlocked.CompareExchange(ref gg, g, gg_stack) != gg_stack);
+                 while (System.Threading.Interlocked.CompareExchange(ref _logEvent, updated, original) != original);
              }
 
             remove
             {
-                Action<string> g;
-                Action<string> g_stack;
+                Action<string> updated;
+                Action<string> original;
 
                 do
                 {
-                    g_stack = gg;
-                    g = ((Action<string>)System.Delegate.Remove(g_stack, value));
+                    original = _logEvent;
+                    updated = ((Action<string>)System.Delegate.Remove(original, value));
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref gg, g, g_stack) != g_stack);
+                while (System.Threading.Interlocked.CompareExchange(ref _logEvent, updated, original) != original);
             }
         }
     }
