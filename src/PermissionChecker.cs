@@ -54,18 +54,18 @@ namespace ValviVik.ATR.BOL
                     myCribs.Add(Int32.Parse(s));
                 }
 
-                Boolean b = false;
+                Boolean permitted = false;
                 foreach (String perm in list)
                 {
                     try
                     {
-                        b = employee.HasPermission(perm, myCribs);
+                        permitted = employee.HasPermission(perm, myCribs);
                     }
                     catch (Exception)
                     {
-                        b = false;
+                        permitted = false;
                     }
-                    if (b)
+                    if (permitted)
                     {
                         if (needAll) continue;
                         else break;
@@ -75,7 +75,7 @@ namespace ValviVik.ATR.BOL
                         if (needAll) break;
                     }
                 }
-                return b;
+                return permitted;
             }
             else
                 return true;
@@ -132,12 +132,12 @@ namespace ValviVik.ATR.BOL
                         needAll = false;
                     }
 
-                    Boolean b = false;
+                    Boolean permitted = false;
                     foreach (String perm in list)
                     {
                         try
                         {
-                            b = employee.HasPermission(perm, crib);
+                            permitted = employee.HasPermission(perm, crib);
                         }
                         catch (Exception ex)
                         {
@@ -145,7 +145,7 @@ namespace ValviVik.ATR.BOL
                             permittedCribs.Clear();
                             return permittedCribs;
                         }
-                        if (b)
+                        if (permitted)
                         {
                             if (needAll) continue;
                             else break;
@@ -155,7 +155,7 @@ namespace ValviVik.ATR.BOL
                             if (needAll) break;
                         }
                     }
-                    if (b) permittedCribs.Add(crib);
+                    if (permitted) permittedCribs.Add(crib);
                 }
                 else
                     permittedCribs.Add(crib);
@@ -168,7 +168,7 @@ namespace ValviVik.ATR.BOL
             if (!ATRLiteManager.Connected)
                 return !Properties.Settings.Default.StopLoginOnDisconnect;
 
-            Boolean b = !Properties.Settings.Default.StopLoginOnDisconnect;
+            Boolean hasAccess = !Properties.Settings.Default.StopLoginOnDisconnect;
             try
             {
                 EMPLOYEE employee;
@@ -198,13 +198,13 @@ namespace ValviVik.ATR.BOL
                 }
 
                 if (employee != null)
-                    b = employee.HasVendingAccess(crib);
+                    hasAccess = employee.HasVendingAccess(crib);
             }
             catch (Exception ex)
             {
                 ATRLiteManager.SetDisconnected(ex);
             }
-            return b;
+            return hasAccess;
         }
 
         public static bool HasReturnAllAccess()
