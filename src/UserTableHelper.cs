@@ -57,14 +57,14 @@ namespace ValviVik.ATR.BOL
 
         public string GetId(object userXObject)
         {
-            Type x = userXObject.GetType();
-            if (x != _infoType && x != _info.TableObjectType)
+            Type objectType = userXObject.GetType();
+            if (objectType != _infoType && objectType != _info.TableObjectType)
             {
                 return string.Empty;
             }
 
             string id = string.Empty;
-            System.Reflection.PropertyInfo prop = x.GetProperty("Id", System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+            System.Reflection.PropertyInfo prop = objectType.GetProperty("Id", System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
             if (prop != null)
             {
                 id = prop.GetValue(userXObject, null) as string;
@@ -101,10 +101,10 @@ namespace ValviVik.ATR.BOL
                     int toType = _info.TableNumber;
                     try
                     {
-                        var xrefThing = ValviVik.CribMaster.Data.UserXRef.GetFirst("FROMID = {0} AND FROMIDTYPE={1} AND TOIDTYPE={2} AND userxref.toid = {3}",
+                        var xref = ValviVik.CribMaster.Data.UserXRef.GetFirst("FROMID = {0} AND FROMIDTYPE={1} AND TOIDTYPE={2} AND userxref.toid = {3}",
                             string.Empty, currentUser, type, toType, id);
 
-                        rslt = (xrefThing != null);
+                        rslt = (xref != null);
                     }
                     catch (Exception e)
                     {
@@ -201,8 +201,7 @@ namespace ValviVik.ATR.BOL
                         filter.AppendFormat("Exists(SELECT TOID FROM USERXREF WHERE FROMID = {0} AND FROMIDTYPE={1} AND TOIDTYPE={2} AND userxref.toid = id)",
                             currentUser, type, toType);
 
-                        Object fullList = _info.GetList(filter.ToString(), "");
-                        IList merging = fullList as IList;
+                        IList merging = _info.GetList(filter.ToString(), "") as IList;
                         if (merging != null && tempRslt != null)
                         {
                             UserTableHelperMerger merger = new UserTableHelperMerger(tempRslt, merging);
