@@ -24,10 +24,10 @@ namespace ValviVik.ATR.BOL
                     employee.EmployeeSiteID = DataDownloader.GetMySiteId();
                     employee = employee.Save();
 
-                    foreach (string d in Properties.Settings.Default.MyCribs)
+                    foreach (string myCrib in Properties.Settings.Default.MyCribs)
                     {
                         int crib = -1;
-                        if (int.TryParse(d, out crib))
+                        if (int.TryParse(myCrib, out crib))
                         {
                             EmployeeCrib ec = EmployeeCrib.Create();
                             ec.EmployeeID = employee.Id;
@@ -56,10 +56,10 @@ namespace ValviVik.ATR.BOL
             sb.AppendFormat("SELECT MAX(ID) FROM EMPLOYEE WHERE ID LIKE {0}",
                             string.Format("AUTO{0}", DatabaseHelper.LikeCharacter));
 
-            System.Collections.Generic.List<object[]> parms = SQLDataListParams.Execute(sb);
-            if (parms.Count > 0 && parms[0] != null && parms[0].Length > 0 && !string.IsNullOrEmpty((string)parms[0][0]))
+            System.Collections.Generic.List<object[]> rows = SQLDataListParams.Execute(sb);
+            if (rows.Count > 0 && rows[0] != null && rows[0].Length > 0 && !string.IsNullOrEmpty((string)rows[0][0]))
             {
-                string idDigits = parms[0][0].ToString().Substring(4);
+                string idDigits = rows[0][0].ToString().Substring(4);
 
                 int iNewEmployeeID = 1;
 

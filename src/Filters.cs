@@ -22,18 +22,18 @@ namespace ValviVik.ATR.BOL
             {
                 filter.Append("(");
 
-                bool settingsOverride;
+                bool skipIssue;
 
-                foreach (string craString in Properties.Settings.Default.MyCribs)
+                foreach (string myCrib in Properties.Settings.Default.MyCribs)
                 {
-                    settingsOverride = Properties.Settings.GetSkipIssue(craString);
+                    skipIssue = Properties.Settings.GetSkipIssue(myCrib);
 
-                    if (!settingsOverride || showReturnOnlyCribs)
+                    if (!skipIssue || showReturnOnlyCribs)
                     {
                         if (any)
                             filter.Append(" OR ");
 
-                        filter.AppendFormat("(Crib = {0})", craString);
+                        filter.AppendFormat("(Crib = {0})", myCrib);
                         any = true;
                     }
                 }
