@@ -67,22 +67,22 @@ namespace ValviVik.ATR.BOL
             List<Int32> cribs;
             lock (_timerTableSync)
                 cribs = new List<Int32>(_timers.Keys);
-            foreach (int Crib in cribs)
+            foreach (int crib in cribs)
             {
-                StopImageCapture(Crib);
+                StopImageCapture(crib);
             }
         }
 
         // Purge over limit
         private void PurgeOverLimit(int limit)
         {
-            int total = BinaryImage.Count("ImageSourceType = {0}", 0);
+            int total = BinaryImage.Count("ImageSourceType = {0}", (int)BinaryImage.ImageSourceTypes.Images);
             if (total > limit)
             {
                 int purgecount = total - limit;
                 for (int i = 0; i < purgecount; i++)
                 {
-                    BinaryImage bi = BinaryImage.GetFirst("ImageSourceType = {0}", "DateCreated", 0);
+                    BinaryImage bi = BinaryImage.GetFirst("ImageSourceType = {0}", "DateCreated", (int)BinaryImage.ImageSourceTypes.Images);
                     bi.Delete();
                     bi.Save();
                 }
@@ -120,11 +120,11 @@ namespace ValviVik.ATR.BOL
                 if (_timers.ContainsKey(crib))
                 {
                     // Stop timer
-                    System.Threading.Timer t = _timers[crib];
-                    if (t != null)
+                    System.Threading.Timer timer = _timers[crib];
+                    if (timer != null)
                     {
-                        t.Change(-1, -1);
-                        t.Dispose();
+                        timer.Change(-1, -1);
+                        timer.Dispose();
                     }
                     _timers.Remove(crib);
                 }
@@ -139,14 +139,14 @@ namespace ValviVik.ATR.BOL
             CapturePicture(cameraInfo, imageName);
         }
 
-        public void CapturePicture(CAMERA c, string imageName)
+        public void CapturePicture(CAMERA camera, string imageName)
         { 
-            if (c != null)
+            if (camera != null)
             {
                 try
                 {
-                    WebRequest req = WebRequest.Create(c.ImageURL);
-                    req.Credentials = new NetworkCredential(c.UserName, c.CameraPassword);
+                    WebRequest req = WebRequest.Create(camera.ImageURL);
+                    req.Credentials = new NetworkCredential(camera.UserName, camera.CameraPassword);
 
                     using (WebResponse response = req.GetResponse())
                     {
@@ -160,19 +160,19 @@ namespace ValviVik.ATR.BOL
                                     BinaryImage bi = Csla.WORMapper.WORMapperBusinessBase<BinaryImage>.Create();
                                     bi.EmployeeID = ATRLiteManager.Global.CurrentEmployeeOrDefault;
                                     bi.ImageData = ms.ToArray();
-                                    bi.ImageSourceType = 0;
+                                    bi.ImageSourceType = (int)BinaryImage.ImageSourceTypes.Images;
                                     bi.ImageSize = (int)ms.Length;
                                     bi.DateCreated = LocalDateTimeHelper.CurrentTime;
-                                    bi.ImageDescription = c.CameraID;
+                                    bi.ImageDescription = camera.CameraID;
 
-                                    bi.FileName = String.Format("{0} {1}.JPG", c.CameraID, imageName);
+                                    bi.FileName = String.Format("{0} {1}.JPG", camera.CameraID, imageName);
                                     try
                                     {
                                         bi.Save();
                                     }
                                     catch (Exception ex)
                                     {
-                                        ATRLiteManager.Logger.Error(string.Format("Unable to save the image of camera {0}", c.CameraID), ex);
+                                        ATRLiteManager.Logger.Error(string.Format("Unable to save the image of camera {0}", camera.CameraID), ex);
                                     }
                                     PurgeOverLimit(Properties.Settings.Default.ImageStorageLimit);
                                 }
@@ -182,7 +182,7 @@ namespace ValviVik.ATR.BOL
                 }
                 catch (Exception ex)
                 {
-                    ATRLiteManager.Logger.Error(string.Format("Unable to capture an image from camera {0}", c.CameraID), ex);
+                    ATRLiteManager.Logger.Error(string.Format("Unable to capture an image from camera {0}", camera.CameraID), ex);
                 }
             }
         }
