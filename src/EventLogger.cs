@@ -38,7 +38,7 @@ namespace ValviVik.ATR.BOL
         public static bool Log(out string errorMsg, string msgFormat, EventLogTypes logType, string action, string key, params object[] msgFormatParams)
         {
             errorMsg = string.Empty;
-            bool log = false;
+            bool logged = false;
 
             if (ATRLiteManager.Connected && !Properties.Settings.Default.BatchEventLogUpload)
             {
@@ -49,7 +49,7 @@ namespace ValviVik.ATR.BOL
                     ev = ValviVik.CribMaster.Data.EventLog.Create(msgFormat, logType, action, key, msgFormatParams);
                     ev.EventLogUserID = ATRLiteManager.Global.CurrentEmployeeOrDefault;
                     ev = ev.Save();
-                    log = true;
+                    logged = true;
                 }
                 catch (Exception ex)
                 {
@@ -61,16 +61,16 @@ namespace ValviVik.ATR.BOL
                         ATRLiteManager.SetDisconnected(ex);
 
                         if (!Properties.Settings.Default.LetTriggerCheckAccess)
-                            log = ValviVik.ATR.BOL.EventLogger.DisconnectedLog(msgFormat, logType, action, key, msgFormatParams);
+                            logged = ValviVik.ATR.BOL.EventLogger.DisconnectedLog(msgFormat, logType, action, key, msgFormatParams);
                     }
                 }
             }
             else
             {
-                log = ValviVik.ATR.BOL.EventLogger.DisconnectedLog(msgFormat, logType, action, key, msgFormatParams);
+                logged = ValviVik.ATR.BOL.EventLogger.DisconnectedLog(msgFormat, logType, action, key, msgFormatParams);
             }
 
-            return log;
+            return logged;
         }
 
         private static bool DisconnectedLog(string msgFormat, EventLogTypes logType, string action, string key, object[] msgFormatParams)
