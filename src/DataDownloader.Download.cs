@@ -298,7 +298,7 @@ namespace ValviVik.ATR.BOL
                     SiteProfile myProfile = SiteProfile.Get(GetMySiteId());
                     if (Properties.Settings.Default.CribSecurity == false && myProfile != null)
                     {
-                        if (myProfile.SiteCribAccessOption == 1)
+                        if (myProfile.SiteCribAccessOption == (byte)SiteCribAccessOptions.CribAccess)
                         {
                             StringBuilder cribbingClause = new StringBuilder("(");
 
@@ -351,7 +351,7 @@ namespace ValviVik.ATR.BOL
                     SiteProfile myProfile = SiteProfile.Get(GetMySiteId());
                     if (Properties.Settings.Default.CribSecurity == false && myProfile != null)
                     {
-                        if (myProfile.SiteCribAccessOption == 1)
+                        if (myProfile.SiteCribAccessOption == (byte)SiteCribAccessOptions.CribAccess)
                         {
                             StringBuilder cribbingClause = new StringBuilder("(");
 
@@ -414,7 +414,7 @@ namespace ValviVik.ATR.BOL
 
                 SiteProfile myProfile = SiteProfile.Get(GetMySiteId());
 
-                bool cribAccess = !cribSecurity && myProfile != null && myProfile.SiteCribAccessOption == 1;
+                bool cribAccess = !cribSecurity && myProfile != null && myProfile.SiteCribAccessOption == (byte)SiteCribAccessOptions.CribAccess;
 
                 if (transSecurity)
                 {
