@@ -282,15 +282,15 @@ namespace ValviVik.ATR.BOL
 
                 if (!(string.IsNullOrEmpty(_altDescField)))
                 {
-                    CustomField f = null;
+                    CustomField field = null;
                     string desc = string.Empty;
                     try
                     {
 
-                        f = new CustomField(_altDescField, rightItem);
-                        if (f != null)
+                        field = new CustomField(_altDescField, rightItem);
+                        if (field != null)
                         {
-                            desc = f.Value;
+                            desc = field.Value;
                         }
                     }
                     catch
@@ -339,15 +339,15 @@ namespace ValviVik.ATR.BOL
             {
                 //corporate has an item that the cannister does not
                 //Add this item
-                Inventry i = Inventry.Create(rightItem, _altDescField, _altLangs);
+                Inventry item = Inventry.Create(rightItem, _altDescField, _altLangs);
                 try
                 {
-                    i.Save();
+                    item.Save();
                     PerformanceManager.TaskAdd += 1;
                 }
                 catch (Exception ex)
                 {
-                    ATRLiteManager.Logger.Error(string.Format("Unable to save item {0} locally", i.ItemNumber), ex);
+                    ATRLiteManager.Logger.Error(string.Format("Unable to save item {0} locally", item.ItemNumber), ex);
                     PerformanceManager.TaskError++;
                 }
                 return base.UnmatchedRightItem(rightItem);
@@ -382,7 +382,7 @@ namespace ValviVik.ATR.BOL
             {
                 get
                 {
-                    return (string)DataDownloader.GetString(_data[1]);
+                    return DataDownloader.GetString(_data[1]);
                 }
                 set
                 {
@@ -394,7 +394,7 @@ namespace ValviVik.ATR.BOL
             {
                 get
                 {
-                    return (string)DataDownloader.GetString(_data[2]);
+                    return DataDownloader.GetString(_data[2]);
                 }
                 set
                 {
@@ -464,8 +464,7 @@ namespace ValviVik.ATR.BOL
             {
                 string leftId = (string)leftItem.GetPrimaryKeyValue();
                 string rightId = (string)rightItem.GetPrimaryKeyValue();
-                int retValue = string.Compare(leftId.ToUpper(), rightId.ToUpper());
-                return retValue;
+                return string.Compare(leftId.ToUpper(), rightId.ToUpper());
             }
 
             protected override IEnumerable<T> GetLeftList()
@@ -488,8 +487,7 @@ namespace ValviVik.ATR.BOL
                 try
                 {
                     leftItem.Name = rightItem.Name;
-                    string udId = String.IsNullOrEmpty(rightItem.UserLocalID) ? rightItem.Id : rightItem.UserLocalID;
-                    leftItem.UserLocalID = udId;
+                    leftItem.UserLocalID = String.IsNullOrEmpty(rightItem.UserLocalID) ? rightItem.Id : rightItem.UserLocalID;
                     leftItem.UserSiteID = rightItem.UserSiteID;
                     PerformanceManager.TaskUpdate += 1;
                 }
@@ -539,7 +537,7 @@ namespace ValviVik.ATR.BOL
                 }
                 _currentTranses = WORMapperBusinessBase<AtrLiteTrans>.GetReadOnlyList(
                     "UPDATESTATUS <> {0}", "CRIBBIN",
-                    (byte)2);
+                    (byte)ATRLiteData.UPDATESTATUS.Completed);
                 _pendingTranses = ATRLiteManager.Global.GetPendingTransactionsInProgress();
             }
 
@@ -601,22 +599,22 @@ namespace ValviVik.ATR.BOL
                 return AdvanceFlag.Both;
             }
 
-            private decimal? GetBetterUnitWeight(decimal? a, decimal? b)
+            private decimal? GetBetterUnitWeight(decimal? localWeight, decimal? serverWeight)
             {
-                if ((!a.HasValue) || (!b.HasValue))
-                    return b;
-                string aString = a.ToString();
-                string bString = b.ToString();
-                if ((aString.Length == bString.Length) || (bString.Length > aString.Length))
-                    return b;
-                for (int i = 0; i < bString.Length; i++)
+                if ((!localWeight.HasValue) || (!serverWeight.HasValue))
+                    return serverWeight;
+                string localText = localWeight.ToString();
+                string serverText = serverWeight.ToString();
+                if ((localText.Length == serverText.Length) || (serverText.Length > localText.Length))
+                    return serverWeight;
+                for (int i = 0; i < serverText.Length; i++)
                 {
-                    if (aString[i] != bString[i])
+                    if (localText[i] != serverText[i])
                     {
-                        return b;
+                        return serverWeight;
                     }
                 }
-                return a;
+                return localWeight;
             }
 
             protected override AdvanceFlag UnmatchedLeftItem(STATION leftItem)
@@ -632,15 +630,15 @@ namespace ValviVik.ATR.BOL
             {
                 //corporate has an item that the cannister does not
                 //Add this item
-                STATION i = STATION.Create(rightItem);
+                STATION station = STATION.Create(rightItem);
                 try
                 {
-                    i.Save();
+                    station.Save();
                     PerformanceManager.TaskAdd += 1;
                 }
                 catch (Exception ex)
                 {
-                    ATRLiteManager.Logger.Error(string.Format("Unable to save station {0} locally", i.CribBin), ex);
+                    ATRLiteManager.Logger.Error(string.Format("Unable to save station {0} locally", station.CribBin), ex);
                     PerformanceManager.TaskError++;
                 }
                 return base.UnmatchedRightItem(rightItem);

@@ -146,20 +146,20 @@ namespace ValviVik.ATR.BOL
                 return AdvanceFlag.BothAdvance;
             }
 
-            private Decimal? GetBetterUnitWeight(Decimal? a, Decimal? b)
+            private Decimal? GetBetterUnitWeight(Decimal? localWeight, Decimal? serverWeight)
             {
-                if (!a.HasValue || !b.HasValue)
-                    return b;
-                string sla = a.ToString();
-                string slb = b.ToString();
-                if (sla.Length == slb.Length)
-                    return b;
-                if (slb.Length > sla.Length)
-                    return b;
-                for (int i = 0; i < slb.Length; ++i)
-                    if (sla[i] != slb[i])
-                        return b;
-                return a;
+                if (!localWeight.HasValue || !serverWeight.HasValue)
+                    return serverWeight;
+                string localText = localWeight.ToString();
+                string serverText = serverWeight.ToString();
+                if (localText.Length == serverText.Length)
+                    return serverWeight;
+                if (serverText.Length > localText.Length)
+                    return serverWeight;
+                for (int i = 0; i < serverText.Length; ++i)
+                    if (localText[i] != serverText[i])
+                        return serverWeight;
+                return localWeight;
             }
 
             protected override ListMergeEngine<STATION, object[]>.AdvanceFlag UnmatchedLeftItem(STATION leftItem)
@@ -313,7 +313,7 @@ namespace ValviVik.ATR.BOL
 
                 query.AppendFormat(" ORDER BY INVENTRY.ITEMNUMBER");
 
-                return (List<object[]>)SQLDataListParams.Execute(query);
+                return SQLDataListParams.Execute(query);
             }
 
             public IEnumerable<object[]> SQLFetchItems(List<string> ItemNumbers)
@@ -331,7 +331,7 @@ namespace ValviVik.ATR.BOL
                 query.AppendFormat(" ORDER BY ITEMNUMBER");
 
 
-                return (List<object[]>)SQLDataListParams.Execute(query);
+                return SQLDataListParams.Execute(query);
             }
 
             private string _altDescField = string.Empty;
