@@ -27,10 +27,10 @@ namespace ValviVik.ATR.BOL
     {
         partial class SQLItemMerger : ListMergeEngine<Inventry, object[]>
         {
-            private void AddLanguageToFieldList(string value, int i)
+            private void AddLanguageToFieldList(string value, int languageNo)
             {
                 // AltLanguageN field names start at index 1 in the configuration file.
-                if (i != 0) value = Properties.Settings.AltLangUDFFieldName(value);
+                if (languageNo != 0) value = Properties.Settings.AltLangUDFFieldName(value);
                 // Alternate description and Alternate language N fields must be in the
                 //    metadata fItem dictionary and they must exist in the database tables
                 //    before we save it in the _altLangs dictionary.
@@ -42,13 +42,13 @@ namespace ValviVik.ATR.BOL
 
                 if (!string.IsNullOrEmpty(value))
                 {
-                    switch (i)
+                    switch (languageNo)
                     {
                         case 0:
                             _altDescField = value;
                             break;
                         default:
-                            _altLangs[i] = value;
+                            _altLangs[languageNo] = value;
                             break;
                     }
                     if (!fItem.ContainsKey(value))
@@ -187,12 +187,9 @@ namespace ValviVik.ATR.BOL
 
             protected override int Compare(T leftItem, V rightItem)
             {
-                String item1 = (string)leftItem.GetPrimaryKeyValue();
-                String item2 = rightItem.Id;
-                int retVal =
-                      String.Compare(item1.ToUpper(), item2.ToUpper());
-
-                return retVal;
+                String leftId = (string)leftItem.GetPrimaryKeyValue();
+                String rightId = rightItem.Id;
+                return String.Compare(leftId.ToUpper(), rightId.ToUpper());
             }
 
             protected override IEnumerable<T> GetLeftList()
@@ -410,10 +407,10 @@ namespace ValviVik.ATR.BOL
             public SQLItemSerialMerger(List<string> serialIDs)
             {
                 string paramPlaceHolders = String.Join(",", Enumerable.Range(0, serialIDs.Count).ToList().ConvertAll(i => "{" + i.ToString() + "}").ToArray());
-                var f = new WORMapper.SQLFilterBuilder(
+                var filter = new WORMapper.SQLFilterBuilder(
                             string.Format("SERIALID IN ({0})", paramPlaceHolders), serialIDs.ToArray()
                             );
-                _leftList = LocalSerial.GetEditableRootList(f.GetFilterString(), "SERIALID", f.Parameters);
+                _leftList = LocalSerial.GetEditableRootList(filter.GetFilterString(), "SERIALID", filter.Parameters);
                 try
                 {
                     _rightList = DataDownloader.SQLFetchItemSerial(serialIDs);
