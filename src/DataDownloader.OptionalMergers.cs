@@ -16,8 +16,6 @@ namespace ValviVik.ATR.BOL
 
 	public partial class DataDownloader
 	{
-        #region Hmm
-
 		#region Station
 		internal partial class StationMerger : ListMergeEngine<STATION, ValviVik.CribMaster.Data.STATION>
 		{
@@ -143,18 +141,18 @@ namespace ValviVik.ATR.BOL
 			{
                 try
                 {
-                    var t = ValviVik.ATR.Data.LinkedFiles.Create();
-                    t.Id = rightItem.Id;
-                    t.KeyName = rightItem.KeyName;
-                    t.FileName = rightItem.FileName;
-                    t.TableType = rightItem.TableType;
+                    var item = ValviVik.ATR.Data.LinkedFiles.Create();
+                    item.Id = rightItem.Id;
+                    item.KeyName = rightItem.KeyName;
+                    item.FileName = rightItem.FileName;
+                    item.TableType = rightItem.TableType;
                     if (ATRLiteManager.Global.IsSupportedImage(rightItem.FileName))
                     {
-                        t.FileName = LocalLinks.GetFile(rightItem.FileName, ATRLiteManager.Connected);
-                        if (String.IsNullOrEmpty(t.FileName))
-                            t.FileName = rightItem.FileName;
+                        item.FileName = LocalLinks.GetFile(rightItem.FileName, ATRLiteManager.Connected);
+                        if (String.IsNullOrEmpty(item.FileName))
+                            item.FileName = rightItem.FileName;
                     }
-                    t = t.Save();
+                    item = item.Save();
                     Utilities.PerformanceManager.TaskAdd++;
                 }
                 catch (Exception)
@@ -653,8 +651,6 @@ namespace ValviVik.ATR.BOL
 			Csla.WORMapper.WORMapperEditableRootList<ValviVik.ATR.Data.LocalLotNumber> _leftList;
             IEnumerable<ValviVik.CribMaster.Data.LotNumber> _rightList;
 		}
-        #endregion
-
         #endregion
     }
 }
