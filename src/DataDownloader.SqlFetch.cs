@@ -24,21 +24,20 @@ namespace ValviVik.ATR.BOL
             {
                 sbCribs1.Append("{" + i + "}" + ",");
             }
-            StringBuilder sbCribs2 = new StringBuilder();
+            StringBuilder sbCribBins = new StringBuilder();
             for (int i = 0; i < cribBins.Count; i++)
             {
-                sbCribs2.Append("{" + i + "}" + ",");
+                sbCribBins.Append("{" + i + "}" + ",");
             }
 
-            SQLFilterBuilder sqlFilter_FetchItems = new SQLFilterBuilder();
-            sqlFilter_FetchItems.Append(string.Format("SELECT {0} FROM STATION WHERE ", cols));
-            sqlFilter_FetchItems.AppendFormat(String.Format(" STATION.CRIB IN ({0}) ", sbCribs1.Remove(sbCribs1.Length - 1, 1).ToString()), Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
-            sqlFilter_FetchItems.Append(string.Format(" AND {0}", " (BinType IS NULL OR BinType <> 1) "));
-            sqlFilter_FetchItems.AppendFormat(String.Format(" AND CRIBBIN IN ({0}) ", sbCribs2.Remove(sbCribs2.Length - 1, 1).ToString()), cribBins.ToArray());
-            sqlFilter_FetchItems.Append(" ORDER BY STATION.CRIBBIN");
+            SQLFilterBuilder sqlBuilder = new SQLFilterBuilder();
+            sqlBuilder.Append(string.Format("SELECT {0} FROM STATION WHERE ", cols));
+            sqlBuilder.AppendFormat(String.Format(" STATION.CRIB IN ({0}) ", sbCribs1.Remove(sbCribs1.Length - 1, 1).ToString()), Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
+            sqlBuilder.Append(string.Format(" AND {0}", " (BinType IS NULL OR BinType <> 1) "));
+            sqlBuilder.AppendFormat(String.Format(" AND CRIBBIN IN ({0}) ", sbCribBins.Remove(sbCribBins.Length - 1, 1).ToString()), cribBins.ToArray());
+            sqlBuilder.Append(" ORDER BY STATION.CRIBBIN");
 
-            var q_FetchItems = SQLDataListParams.Execute(sqlFilter_FetchItems);
-            return q_FetchItems;
+            return SQLDataListParams.Execute(sqlBuilder);
         }
 
         public static IEnumerable<object[]> SQLFetchLinkedFiles()
@@ -52,80 +51,79 @@ namespace ValviVik.ATR.BOL
             if (sbCribs1.Length == 0) return null;
             sbCribs1.Remove(sbCribs1.Length - 1, 1);
 
-            SQLFilterBuilder sqlFilter_FetchItems = new SQLFilterBuilder();
+            SQLFilterBuilder sqlBuilder = new SQLFilterBuilder();
 
-            bool appended;
+            bool changeTracking;
             // use changetracking
-            if (appended = IsChangeTrackingEnabled("LINKEDFILES"))
+            if (changeTracking = IsChangeTrackingEnabled("LINKEDFILES"))
             {
-                sqlFilter_FetchItems.Append(string.Format("SELECT LINKEDFILES.{0},CT.ID FROM LINKEDFILES  ", cols));
+                sqlBuilder.Append(string.Format("SELECT LINKEDFILES.{0},CT.ID FROM LINKEDFILES  ", cols));
 
-                sqlFilter_FetchItems.Append(string.Format(" RIGHT JOIN CHANGETABLE(CHANGES [dbo].LINKEDFILES, {0}) as CT ON LINKEDFILES.ID=CT.ID", Properties.Settings.Default.ChangeTrackingVersion));
-                sqlFilter_FetchItems.Append(" WHERE (SYS_CHANGE_COLUMNS IS NULL");
+                sqlBuilder.Append(string.Format(" RIGHT JOIN CHANGETABLE(CHANGES [dbo].LINKEDFILES, {0}) as CT ON LINKEDFILES.ID=CT.ID", Properties.Settings.Default.ChangeTrackingVersion));
+                sqlBuilder.Append(" WHERE (SYS_CHANGE_COLUMNS IS NULL");
                 foreach (string colName in fLinkedFiles.Keys)
-                    sqlFilter_FetchItems.AppendFormat(" OR CHANGE_TRACKING_IS_COLUMN_IN_MASK(COLUMNPROPERTY(OBJECT_ID({0}), {1}, 'ColumnId'), SYS_CHANGE_COLUMNS)=1", "LINKEDFILES", colName);
-                sqlFilter_FetchItems.Append(") AND (LINKEDFILES.ID IS NULL OR ");
+                    sqlBuilder.AppendFormat(" OR CHANGE_TRACKING_IS_COLUMN_IN_MASK(COLUMNPROPERTY(OBJECT_ID({0}), {1}, 'ColumnId'), SYS_CHANGE_COLUMNS)=1", "LINKEDFILES", colName);
+                sqlBuilder.Append(") AND (LINKEDFILES.ID IS NULL OR ");
 
             }
             // not change tracking            
             else
             {
-                sqlFilter_FetchItems.Append(string.Format("SELECT {0} FROM LINKEDFILES WHERE ", cols));
+                sqlBuilder.Append(string.Format("SELECT {0} FROM LINKEDFILES WHERE ", cols));
             }
 
 
             if (!DatabaseHelper.GetProvider("Base").IsOracleProvider)
             {
-                sqlFilter_FetchItems.Append('(');
-                sqlFilter_FetchItems.AppendFormat(
+                sqlBuilder.Append('(');
+                sqlBuilder.AppendFormat(
                     String.Format("(TABLETYPE = 0 AND EXISTS(SELECT CRIBBIN FROM STATION WHERE STATION.CRIB IN ({0}) AND STATION.ITEM = LINKEDFILES.KEYNAME))",
                         sbCribs1.ToString()),
                     Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
-                sqlFilter_FetchItems.Append(" OR ");
-                sqlFilter_FetchItems.AppendFormat(
+                sqlBuilder.Append(" OR ");
+                sqlBuilder.AppendFormat(
                     String.Format("(TABLETYPE = 11 AND EXISTS(SELECT CRIBBIN FROM STATION WHERE STATION.CRIB IN ({0}) AND STATION.CRIBBIN = LINKEDFILES.KEYNAME))",
                         sbCribs1.ToString()),
                     Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
-                sqlFilter_FetchItems.Append(" OR ");
-                sqlFilter_FetchItems.AppendFormat(
+                sqlBuilder.Append(" OR ");
+                sqlBuilder.AppendFormat(
                     String.Format("(TABLETYPE = 2 AND EXISTS(SELECT * FROM ITEMSERIAL WHERE (EXISTS(SELECT CRIBBIN FROM STATION WHERE STATION.CRIB IN ({0}) AND STATION.CRIBBIN = ITEMSERIAL.CRIBBIN) OR ITEMSERIAL.HOMECRIB IN ({0})) AND ITEMSERIAL.SERIALID = LINKEDFILES.KEYNAME))",
                         sbCribs1.ToString()),
                     Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
-                sqlFilter_FetchItems.Append(")");
+                sqlBuilder.Append(")");
             }
             else
             {
-                sqlFilter_FetchItems.Append("ID IN (");
-                sqlFilter_FetchItems.AppendFormat(
+                sqlBuilder.Append("ID IN (");
+                sqlBuilder.AppendFormat(
                     String.Format("(SELECT ID FROM LINKEDFILES T2 INNER JOIN STATION ON T2.KEYNAME=STATION.ITEM WHERE STATION.CRIB IN ({0}) AND T2.TABLETYPE=0)", sbCribs1.ToString()),
                     Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
-                sqlFilter_FetchItems.Append(" UNION ALL ");
-                sqlFilter_FetchItems.AppendFormat(
+                sqlBuilder.Append(" UNION ALL ");
+                sqlBuilder.AppendFormat(
                     String.Format("(SELECT ID FROM LINKEDFILES T3 INNER JOIN STATION ON T3.KEYNAME=STATION.CRIBBIN WHERE STATION.CRIB IN ({0}) AND T3.TABLETYPE=11)", sbCribs1.ToString()),
                     Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
-                sqlFilter_FetchItems.Append(" UNION ALL ");
-                sqlFilter_FetchItems.AppendFormat(
+                sqlBuilder.Append(" UNION ALL ");
+                sqlBuilder.AppendFormat(
                     String.Format("(SELECT ID FROM LINKEDFILES T3 INNER JOIN ITEMSERIAL ON T3.KEYNAME=ITEMSERIAL.SERIALID WHERE ITEMSERIAL.HOMECRIB IN ({0}) AND T3.TABLETYPE=2)", sbCribs1.ToString()),
                     Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
-                sqlFilter_FetchItems.Append(")");
+                sqlBuilder.Append(")");
             }
-            if (appended)
+            if (changeTracking)
             {
-                sqlFilter_FetchItems.Append(")");
+                sqlBuilder.Append(")");
             }
 
             // no thumbnail downloading anymore.
-            sqlFilter_FetchItems.AppendFormat("AND (LINKEDFILES.DESCRIPTION IS NULL OR LINKEDFILES.DESCRIPTION NOT LIKE {0})", "%thumbnail%");
-            sqlFilter_FetchItems.Append(" ORDER BY LINKEDFILES.ID");
+            sqlBuilder.AppendFormat("AND (LINKEDFILES.DESCRIPTION IS NULL OR LINKEDFILES.DESCRIPTION NOT LIKE {0})", "%thumbnail%");
+            sqlBuilder.Append(" ORDER BY LINKEDFILES.ID");
 
-            var q_FetchLinkedFiles = SQLDataListParams.Execute(sqlFilter_FetchItems);
-            return q_FetchLinkedFiles;
+            return SQLDataListParams.Execute(sqlBuilder);
         }
 
         public static void MergeLocalSerialFromStation(ATRData.STATION station)
         {
-            SQLFilterBuilder sqlFilter_FetchItems = new SQLFilterBuilder("SELECT SERIALID FROM ITEMSERIAL WHERE CRIBBIN = {0}", new object[] { station.CribBin });
-            var result = SQLDataListParams.Execute(sqlFilter_FetchItems);
+            SQLFilterBuilder sqlBuilder = new SQLFilterBuilder("SELECT SERIALID FROM ITEMSERIAL WHERE CRIBBIN = {0}", new object[] { station.CribBin });
+            var result = SQLDataListParams.Execute(sqlBuilder);
 
             List<String> serialIDs = new List<string>(result.Select(s => s[0] as string));
             if (serialIDs.Count > 0)
@@ -144,17 +142,16 @@ namespace ValviVik.ATR.BOL
             }
             if (sbCribs1.Length == 0) return null;
 
-            SQLFilterBuilder sqlFilter_FetchItems = new SQLFilterBuilder();
-            sqlFilter_FetchItems.Append(string.Format("SELECT {0} FROM ItemSerial LEFT JOIN Gauge ON ItemSerial.SerialId=Gauge.SerialId WHERE (", cols));
-            sqlFilter_FetchItems.AppendFormat(
+            SQLFilterBuilder sqlBuilder = new SQLFilterBuilder();
+            sqlBuilder.Append(string.Format("SELECT {0} FROM ItemSerial LEFT JOIN Gauge ON ItemSerial.SerialId=Gauge.SerialId WHERE (", cols));
+            sqlBuilder.AppendFormat(
                     String.Format("(HOMECRIB IN ({0}) OR EXISTS(SELECT * FROM STATION WHERE STATION.CRIBBIN = ITEMSERIAL.CRIBBIN AND STATION.CRIB IN ({0})))",
                           sbCribs1.Remove(sbCribs1.Length - 1, 1).ToString()),
                     Properties.Settings.Default.MyCribs.Cast<string>().ToArray());
-            sqlFilter_FetchItems.Append(")");
-            sqlFilter_FetchItems.Append(" ORDER BY ItemSerial.SerialID");
+            sqlBuilder.Append(")");
+            sqlBuilder.Append(" ORDER BY ItemSerial.SerialID");
 
-            var q_FetchItems = SQLDataListParams.Execute(sqlFilter_FetchItems);
-            return q_FetchItems;
+            return SQLDataListParams.Execute(sqlBuilder);
         }
 
         public static IEnumerable<object[]> SQLFetchItemSerial(List<string> serialIDs)
@@ -168,28 +165,26 @@ namespace ValviVik.ATR.BOL
             }
             if (sbCribs1.Length > 0) sbCribs1 = sbCribs1.Remove(sbCribs1.Length - 1, 1);
 
-            SQLFilterBuilder sqlFilter_FetchItems = new SQLFilterBuilder();
-            sqlFilter_FetchItems.Append(string.Format("SELECT {0} FROM ItemSerial LEFT JOIN Gauge ON ItemSerial.SerialId=Gauge.SerialId WHERE ItemSerial.SERIALID IN (", cols));
+            SQLFilterBuilder sqlBuilder = new SQLFilterBuilder();
+            sqlBuilder.Append(string.Format("SELECT {0} FROM ItemSerial LEFT JOIN Gauge ON ItemSerial.SerialId=Gauge.SerialId WHERE ItemSerial.SERIALID IN (", cols));
             foreach (string serialId in serialIDs)
-                sqlFilter_FetchItems.AppendFormat("{0},", serialId);
-            sqlFilter_FetchItems.Remove(sqlFilter_FetchItems.Length - 1, 1);
-            sqlFilter_FetchItems.Append(")");
-            sqlFilter_FetchItems.Append(" ORDER BY ItemSerial.SerialID");
+                sqlBuilder.AppendFormat("{0},", serialId);
+            sqlBuilder.Remove(sqlBuilder.Length - 1, 1);
+            sqlBuilder.Append(")");
+            sqlBuilder.Append(" ORDER BY ItemSerial.SerialID");
 
-            var q_FetchItems = SQLDataListParams.Execute(sqlFilter_FetchItems);
-            return q_FetchItems;
+            return SQLDataListParams.Execute(sqlBuilder);
         }
 
         public static IEnumerable<object[]> SQLFetchTransReason()
         {
             string cols = String.Join(",", fTransReason.OrderBy(q => q.Value).Select(q => q.Key).ToArray());
 
-            SQLFilterBuilder sqlFilter_FetchItems = new SQLFilterBuilder();
-            sqlFilter_FetchItems.Append(string.Format("SELECT {0} FROM TransReason ", cols));
-            sqlFilter_FetchItems.Append(" ORDER BY TransReason.TransReasonCode");
+            SQLFilterBuilder sqlBuilder = new SQLFilterBuilder();
+            sqlBuilder.Append(string.Format("SELECT {0} FROM TransReason ", cols));
+            sqlBuilder.Append(" ORDER BY TransReason.TransReasonCode");
 
-            var q_FetchItems = SQLDataListParams.Execute(sqlFilter_FetchItems);
-            return q_FetchItems;
+            return SQLDataListParams.Execute(sqlBuilder);
         }
 
 
@@ -313,13 +308,13 @@ namespace ValviVik.ATR.BOL
 
 
 
-            List<UserMergeWrapper> l_item = new List<UserMergeWrapper>();
+            List<UserMergeWrapper> serverUsers = new List<UserMergeWrapper>();
             try
             {
                 List<object[]> selecteds = SQLDataListParams.Execute(sqlBuilder);
                 if (selecteds != null)
                 {
-                    l_item.AddRange(
+                    serverUsers.AddRange(
                         selecteds.Select(x => new UserMergeWrapper(x))
                         );
                 }
@@ -332,16 +327,16 @@ namespace ValviVik.ATR.BOL
                 return;
             }
 
-            WORMapperEditableRootList<T> l_itemExist;
+            WORMapperEditableRootList<T> localUsers;
             if (IsChangeTrackingEnabled(userTable))
             {
-                l_itemExist = WORMapperEditableRootList<T>.Get(l_item.Select(q => q.CTId), "ID");
-                l_item = l_item.Where(q => q.Id != null && !q.UserInactive).ToList();
+                localUsers = WORMapperEditableRootList<T>.Get(serverUsers.Select(q => q.CTId), "ID");
+                serverUsers = serverUsers.Where(q => q.Id != null && !q.UserInactive).ToList();
             }
             else
-                l_itemExist = WORMapperBusinessBase<T>.GetEditableRootList("ID IS NOT NULL", "ID");
+                localUsers = WORMapperBusinessBase<T>.GetEditableRootList("ID IS NOT NULL", "ID");
 
-            SQLUserMerger<T, UserMergeWrapper> merger = new SQLUserMerger<T, UserMergeWrapper>(l_itemExist, l_item);
+            SQLUserMerger<T, UserMergeWrapper> merger = new SQLUserMerger<T, UserMergeWrapper>(localUsers, serverUsers);
             merger.DoMerge();
         }
 
