@@ -534,10 +534,10 @@ namespace ValviVik.ATR.BOL
 
         public static IEditableRootList<ItemSerial> SerialSearch(String searchTerm)
         {
-            var c = Properties.Settings.Default.MyCribs;
+            var cribs = Properties.Settings.Default.MyCribs;
             int count = 0;
             StringBuilder str = new StringBuilder();
-            foreach (string cribNumber in c)
+            foreach (string cribNumber in cribs)
             {
                 str.AppendFormat("{0},", cribNumber);
                 count++;
@@ -568,24 +568,24 @@ namespace ValviVik.ATR.BOL
                     try
                     {
                         //get my sitegroup
-                        var ss = ValviVik.CribMaster.Data.SiteProfile.Get(mysiteid);
-                        if (ss != null)
+                        var mySite = ValviVik.CribMaster.Data.SiteProfile.Get(mysiteid);
+                        if (mySite != null)
                         {
                             _mySiteGroupSites = new List<string>();
-                            if (!string.IsNullOrEmpty(ss.ParentSiteID))
+                            if (!string.IsNullOrEmpty(mySite.ParentSiteID))
                             {
-                                _mySiteGroupSites.Add(ss.ParentSiteID);
+                                _mySiteGroupSites.Add(mySite.ParentSiteID);
                             }
-                            if (string.IsNullOrEmpty(ss.SiteGroupID))
+                            if (string.IsNullOrEmpty(mySite.SiteGroupID))
                             {
-                                _mySiteGroupSites.Add(ss.SiteID);
+                                _mySiteGroupSites.Add(mySite.SiteID);
                             }
                             else
                             {
-                                var sss = WORMapper.WORMapperBusinessBase<ValviVik.CribMaster.Data.SiteProfile>.GetList("SITEGROUPID = {0}", "", ss.SiteGroupID);
-                                foreach (ValviVik.CribMaster.Data.SiteProfile own in sss)
+                                var groupSites = WORMapper.WORMapperBusinessBase<ValviVik.CribMaster.Data.SiteProfile>.GetList("SITEGROUPID = {0}", "", mySite.SiteGroupID);
+                                foreach (ValviVik.CribMaster.Data.SiteProfile site in groupSites)
                                 {
-                                    _mySiteGroupSites.Add(own.SiteID);
+                                    _mySiteGroupSites.Add(site.SiteID);
                                 }
                             }
                         }
@@ -696,16 +696,16 @@ namespace ValviVik.ATR.BOL
 
         public static string TrackingChangingFilter(string table, Dictionary<string, int> fieldList)
 		{
-            StringBuilder traackingString = new StringBuilder();
+            StringBuilder trackingString = new StringBuilder();
 
-			traackingString.Append(" SYS_CHANGE_COLUMNS IS NULL");
+			trackingString.Append(" SYS_CHANGE_COLUMNS IS NULL");
 
             foreach (var field in fieldList.Keys)
             {
-                traackingString.Append(string.Format(" OR CHANGE_TRACKING_IS_COLUMN_IN_MASK(COLUMNPROPERTY(OBJECT_ID('{0}'), '{1}', 'ColumnId'), SYS_CHANGE_COLUMNS)=1", table, field));
+                trackingString.Append(string.Format(" OR CHANGE_TRACKING_IS_COLUMN_IN_MASK(COLUMNPROPERTY(OBJECT_ID('{0}'), '{1}', 'ColumnId'), SYS_CHANGE_COLUMNS)=1", table, field));
             }
 
-            return traackingString.ToString();
+            return trackingString.ToString();
 		}
 		#endregion
 	}
