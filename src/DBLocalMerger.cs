@@ -56,14 +56,14 @@ namespace ValviVik.ATR.BOL {
                         {
                             rfid = rfid.Save();
                         }
-                        catch (System.Exception sue)
+                        catch (System.Exception ex)
                         {
-                            ATRLiteManager.Logger.Error(string.Format("Unable to save RFID: {0}", rfid), sue);
+                            ATRLiteManager.Logger.Error(string.Format("Unable to save RFID: {0}", rfid), ex);
                         }
                     }
-                    catch (System.Exception ue)
+                    catch (System.Exception ex)
                     {
-                        ATRLiteManager.SetDisconnected(ue);
+                        ATRLiteManager.SetDisconnected(ex);
                     }
                 }
                 else if ((leftItem.LastTransaction == null && rightItem.LASTTRANSACTION != null)
@@ -146,18 +146,17 @@ namespace ValviVik.ATR.BOL {
                 MarkTransesStaleForRfid(rightItem);
                 leftItem = ATRLiteRFID.GlobalManager.LocalRFIDCache.WriteCache(leftItem);
             }
-            catch (Exception mie) {
+            catch (Exception ex) {
                 ATRLiteManager.Logger.Error(string.Format(
                     "DBLocalMerge failed for one pair of *matched domestic tag/local tag* items: Tag # {0}",
-                    rightItem.RFID), mie);
+                    rightItem.RFID), ex);
             }
             return AdvanceFlag.AdvanceBothLists;
         }
 
         public static void CopyRfidProperties(LocalRFID leftItem, VRFIDSTATUS rightItem)
         {
-            int? AssignedCrib = GetAssignedCrib(rightItem);
-            leftItem.AssignedCrib = AssignedCrib;
+            leftItem.AssignedCrib = GetAssignedCrib(rightItem);
             leftItem.CribBin = rightItem.CRIBBIN;
             leftItem.EmployeeID = rightItem.EMPLOYEEID;
             leftItem.SerialID = rightItem.SERIALID;
@@ -212,12 +211,11 @@ namespace ValviVik.ATR.BOL {
 
         protected static int? GetAssignedCrib(VRFIDSTATUS rightItem)
         {
-            int? assign = rightItem.HOMECRIB ?? rightItem.CRIB
+            return rightItem.HOMECRIB ?? rightItem.CRIB
                 ?? (string.IsNullOrEmpty(rightItem.CRIBBIN)
                     ? (string.IsNullOrEmpty(rightItem.SERIALIDCRIBBIN) ? (int?)null : (int?)MachineManagement.Utilities.CribOf(rightItem.SERIALIDCRIBBIN))
                     : (int?)MachineManagement.Utilities.CribOf(rightItem.CRIBBIN)
                     );
-            return assign;
         }
 
         protected override AdvanceFlag UnmatchedLeftItem(LocalRFID leftItem) {
@@ -233,14 +231,14 @@ namespace ValviVik.ATR.BOL {
                     // Local ATRLite says that it's in a cab, but crib.tag.status doesn't include it.
                     if (!ATRLiteManager.Global.Initialized)
                     {
-                        AtrLiteTrans atr = AtrLiteTrans.Create();
-                        atr.EmployeeID = ATRLiteManager.DefaultEmployee;
-                        atr.Mode = (byte)AtrLiteTrans.TransMode.Offline;
-                        atr.RFIDNo = leftItem.RFIDNo;
-                        atr.TransTime = leftItem.LastStatusChange;
-                        atr.UpdateStatus = (byte)AtrLiteTrans.AtrLiteTransState.Staged;
-                        atr.Stale = (byte)AtrLiteTrans.AtrLiteTransStale.Stale;
-                        atr = atr.Save();
+                        AtrLiteTrans trans = AtrLiteTrans.Create();
+                        trans.EmployeeID = ATRLiteManager.DefaultEmployee;
+                        trans.Mode = (byte)AtrLiteTrans.TransMode.Offline;
+                        trans.RFIDNo = leftItem.RFIDNo;
+                        trans.TransTime = leftItem.LastStatusChange;
+                        trans.UpdateStatus = (byte)AtrLiteTrans.AtrLiteTransState.Staged;
+                        trans.Stale = (byte)AtrLiteTrans.AtrLiteTransStale.Stale;
+                        trans = trans.Save();
                     }
 
                     // If crib.tag doesn't have a RFIDNo, or the tag has no crib bin, item or serial,
@@ -257,10 +255,10 @@ namespace ValviVik.ATR.BOL {
                     leftItem.Save();
                 }
             }
-            catch (Exception mie) {
+            catch (Exception ex) {
                 ATRLiteManager.Logger.Error(string.Format(
                     "DBLocalMerge failed for one *unmatched local tag* item: Tag # {0}",
-                    leftItem.RFID), mie);
+                    leftItem.RFID), ex);
             }
             return base.UnmatchedLeftItem(leftItem);
         }
@@ -296,10 +294,10 @@ namespace ValviVik.ATR.BOL {
                     localRFID = ATRLiteRFID.GlobalManager.LocalRFIDCache.WriteCache(localRFID);
                 }
             }
-            catch (Exception mie) {
+            catch (Exception ex) {
                 ATRLiteManager.Logger.Error(string.Format(
                     "DBLocalMerge failed for one *unmatched domestic tag* item: Tag # {0}",
-                    rightItem.RFID), mie);
+                    rightItem.RFID), ex);
             }
             return base.UnmatchedRightItem(rightItem);
         }
