@@ -46,11 +46,11 @@ namespace ValviVik.ATR.BOL
 			try
 			{
 				var wasConnected = ATRLiteManager.Connected;
-				Exception nex = null;
+				Exception error = null;
 				if ((short)LocalRFID.RFIDStatus.Checked_In != (leftItem.Status ?? 0))
 				{
 					//tag status change
-					var hStop = ATRLiteRFID.GlobalManager.StopTransaction;
+					var previousStop = ATRLiteRFID.GlobalManager.StopTransaction;
 					ATRLiteRFID.GlobalManager.StopTransaction = false;
 					try
 					{
@@ -58,15 +58,15 @@ namespace ValviVik.ATR.BOL
 					}
 					finally
 					{
-						ATRLiteRFID.GlobalManager.StopTransaction = hStop;
+						ATRLiteRFID.GlobalManager.StopTransaction = previousStop;
 					}
 				}
 				else if(!leftItem.Status.HasValue)
 				{
 					leftItem.StatusChange(LocalRFID.RFIDStatus.Checked_In, ATRLiteManager.DefaultEmployee, ATRLiteManager.Global.ClientCrib, null,
-						LocalDateTimeHelper.CurrentTime, ref wasConnected, out nex);
-					if (nex != null)
-						ATRLiteManager.SetDisconnected(nex);
+						LocalDateTimeHelper.CurrentTime, ref wasConnected, out error);
+					if (error != null)
+						ATRLiteManager.SetDisconnected(error);
 				}
 				leftItem = ATRLiteRFID.GlobalManager.LocalRFIDCache.WriteCache(leftItem);
 			}
@@ -103,11 +103,11 @@ namespace ValviVik.ATR.BOL
 					}
 
 					var wasConnected = ATRLiteManager.Connected;
-					Exception nex;
+					Exception error;
 					leftItem.StatusChange(LocalRFID.RFIDStatus.Harvested, ATRLiteManager.DefaultEmployee, ATRLiteManager.Global.ClientCrib, trans,
-						LocalDateTimeHelper.CurrentTime, ref wasConnected, out nex);
-					if (nex != null)
-						ATRLiteManager.SetDisconnected(nex);
+						LocalDateTimeHelper.CurrentTime, ref wasConnected, out error);
+					if (error != null)
+						ATRLiteManager.SetDisconnected(error);
 					leftItem = ATRLiteRFID.GlobalManager.LocalRFIDCache.WriteCache(leftItem);
 				}
 			}
@@ -126,11 +126,11 @@ namespace ValviVik.ATR.BOL
 				{
 					LocalRFID newItem = ATRLiteRFID.GlobalManager.LocalRFIDCache.AddNew(rightItem.TagNumber);
 					var wasConnected = ATRLiteManager.Connected;
-					Exception nex;
+					Exception error;
 					newItem.StatusChange(LocalRFID.RFIDStatus.Checked_In, ATRLiteManager.DefaultEmployee, ATRLiteManager.Global.ClientCrib, null,
-						LocalDateTimeHelper.CurrentTime, ref wasConnected, out nex);
-					if (nex != null)
-						ATRLiteManager.SetDisconnected(nex);
+						LocalDateTimeHelper.CurrentTime, ref wasConnected, out error);
+					if (error != null)
+						ATRLiteManager.SetDisconnected(error);
 					newItem = ATRLiteRFID.GlobalManager.LocalRFIDCache.WriteCache(newItem);
 				}
 			}
