@@ -180,9 +180,9 @@ namespace ValviVik.ATR.BOL {
             deleted = true;
           } 
           catch (Exception e) {
-            Exception ie = ExceptionHelper.GetInnermostException(e);
+            Exception innermost = ExceptionHelper.GetInnermostException(e);
 
-            if(!(ie is SqlException)) {  //Something like a comm issue, so leave the record so it will retry on the next upload
+            if(!(innermost is SqlException)) {  //Something like a comm issue, so leave the record so it will retry on the next upload
               ATRLiteManager.SetDisconnected(e);
             }
           } 
@@ -230,7 +230,7 @@ namespace ValviVik.ATR.BOL {
               site = SiteProfile.Get(siteId);
             }
 
-            if ((!Settings.Default.CribSecurity && site != null && site.SiteCribAccessOption == 1) || 
+            if ((!Settings.Default.CribSecurity && site != null && site.SiteCribAccessOption == (byte)SiteCribAccessOptions.CribAccess) || 
                 (Settings.Default.CribSecurity && Settings.Default.ATRTransSecurity)) {
               CribMaster.Data.FunctionNames issueTrans = CribMaster.Data.FunctionNames.GetFirst("FunctionGrpName={0} AND FunctionName={1}", string.Empty, "Transaction", "Issue Items");
               
@@ -403,14 +403,14 @@ namespace ValviVik.ATR.BOL {
               transSet = transSet.Save();
               batchLogId = transSet.TransactionBatchId ?? 0;
             }
-          } catch (Exception sayhwhat) { //something bad on the server side?
+          } catch (Exception ex) { //something bad on the server side?
             foreach (AtrLiteTrans trans in transBatch) //Lets just try again in the future...
             {
               trans.UpdateStatus = (byte)UpdateStatus.UpdateFailed;
-              trans.SetTrimmedMessage(sayhwhat.Message);
+              trans.SetTrimmedMessage(ex.Message);
             }
 
-            ATRLiteManager.Logger.Error("TRANSACTION UPLOAD FAILED", sayhwhat);
+            ATRLiteManager.Logger.Error("TRANSACTION UPLOAD FAILED", ex);
           } finally {
             ATRLiteManager.Global.OnActionMessage("");
 
@@ -636,8 +636,8 @@ namespace ValviVik.ATR.BOL {
         string netVersion = GetNetVersionString();
         string machineData = string.Format(".NET v{0} - OS: {1}", netVersion, osVersion);
 
-        foreach (ValviVik.ATR.MachineManagement.IMachine machine1 in MachineManager.GlobalManager.Machines) {
-          int crib = machine1.Crib;
+        foreach (ValviVik.ATR.MachineManagement.IMachine machine in MachineManager.GlobalManager.Machines) {
+          int crib = machine.Crib;
 
           HardwareStatus status = HardwareStatus.Black;
 
@@ -647,7 +647,7 @@ namespace ValviVik.ATR.BOL {
           }
           else {
             try {
-              status = machine1.HardwareInterface.QueryStatus(string.Empty);
+              status = machine.HardwareInterface.QueryStatus(string.Empty);
             }
             catch (Exception) {
               //ignore...we are disconnected..
@@ -737,7 +737,7 @@ namespace ValviVik.ATR.BOL {
     internal static string Get45PlusFromRegistry() {
       using (RegistryKey ndpKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\")) {
         if (ndpKey != null && ndpKey.GetValue("Release") != null) {
-          return (string) CheckFor45PlusVersion((int) ndpKey.GetValue("Release"));
+          return CheckFor45PlusVersion((int) ndpKey.GetValue("Release"));
         }
 
         return string.Empty;
@@ -988,7 +988,7 @@ namespace ValviVik.ATR.BOL {
         .Select(m => Int32.Parse(m))); //This allows for the items to be marked CUSTODIAL when assigned to
       //a different crib then they came from, i.e. Accountables...
 
-      string prepareFiles = ATRMessage.Preparing_0_pending_transactions_for_upload;
+      string prepareItemsForUpload = ATRMessage.Preparing_0_pending_transactions_for_upload;
       ATRLiteManager.Logger.Info("Transactions fetched...creating an RFIDTransactionSet");
 
       int issues = 0;
@@ -1120,7 +1120,7 @@ namespace ValviVik.ATR.BOL {
             atrRFIDTrans.WoNo = trans.WONo;
             atrRFIDTrans.TransReasonCode = trans.TransReasonCode;
 
-            if (((Csla.Core.BusinessBase)atrRFIDTrans).IsSavable) {
+            if (atrRFIDTrans.IsSavable) {
               trans.UpdateStatus = 1;
               rfidTransSet.TransactionList.Add(atrRFIDTrans);
 
@@ -1162,7 +1162,7 @@ namespace ValviVik.ATR.BOL {
             ATRLiteManager.Logger.Error("Unable to process transaction", ex);
           }
 
-          ATRLiteManager.Global.OnActionMessage(string.Format(prepareFiles, prepareCount--));
+          ATRLiteManager.Global.OnActionMessage(string.Format(prepareItemsForUpload, prepareCount--));
         }
 
         bool updated = false;
