@@ -38,8 +38,7 @@ namespace ValviVik.ATR.BOL
             }
             scribs.Remove(scribs.Length - 1, 1);
 
-            string filter = string.Format("STATION.CRIB IN ({0}) AND {1}", scribs," (BinType IS NULL OR BinType <> 1) ");
-            return filter;
+            return string.Format("STATION.CRIB IN ({0}) AND {1}", scribs," (BinType IS NULL OR BinType <> 1) ");
         }
         public static void GetStations()
         {
