@@ -205,11 +205,11 @@ namespace ValviVik.ATR.BOL {
             }
             
             // update LocalRFID to reflect this transaction
-            DateTime tmi = t.TransTime.Value;
-            rfid.LastTransaction = tmi;
+            DateTime transTime = t.TransTime.Value;
+            rfid.LastTransaction = transTime;
             bool online = ATRLiteManager.Connected;
             Exception x;
-            rfid.StatusChange(LocalRFID.RFIDStatus.Out, t.EmployeeID, _myCrib, t, tmi, ref online, out x);
+            rfid.StatusChange(LocalRFID.RFIDStatus.Out, t.EmployeeID, _myCrib, t, transTime, ref online, out x);
             if(isSerial || !string.IsNullOrEmpty(rfid.SerialID)) {
                 rfid.SerialStatus = (int) ValviVik.CribMaster.Data.ItemSerial.SerialStatus.Out;
             }
@@ -236,7 +236,7 @@ namespace ValviVik.ATR.BOL {
             if(rfid != null) {
                 rfid = LocalRFIDCache.WriteCache(rfid.RFID, rfid);
                 AtrLiteTrans t = null;
-                DateTime tmi = LocalDateTimeHelper.CurrentTime;
+                DateTime transTime = LocalDateTimeHelper.CurrentTime;
                 if(!Properties.Settings.Default.SuppressReturns) {
                     // create the new transaction object
                     t = AtrLiteTrans.Create();
@@ -250,7 +250,7 @@ namespace ValviVik.ATR.BOL {
                     t.User4 = blankUserFields ? string.Empty : ATRLiteManager.Global.CurrentUser4;
                     t.User5 = blankUserFields ? string.Empty : ATRLiteManager.Global.CurrentUser5;
                     t.User6 = blankUserFields ? string.Empty : ATRLiteManager.Global.CurrentUser6;
-                    t.TransTime = tmi;
+                    t.TransTime = transTime;
                     t.UpdateStatus = (byte) UpdateStatus.PROCESSING;
                     if(rfid.RFIDNo != null) {
                         t.RFIDNo = rfid.RFIDNo;
@@ -284,12 +284,12 @@ namespace ValviVik.ATR.BOL {
                     if(isSerial || !string.IsNullOrEmpty(rfid.SerialID)) {
                         rfid.SerialStatus = (int) ValviVik.CribMaster.Data.ItemSerial.SerialStatus.In;
                     }
-                    rfid.LastTransaction = tmi;
+                    rfid.LastTransaction = transTime;
                 }
                 
                 bool online = ATRLiteManager.Connected;
                 Exception x;
-                rfid.StatusChange(LocalRFID.RFIDStatus.In, ATRLiteManager.Global.CurrentEmployeeOrDefault, _myCrib, t, tmi, ref online, out x);
+                rfid.StatusChange(LocalRFID.RFIDStatus.In, ATRLiteManager.Global.CurrentEmployeeOrDefault, _myCrib, t, transTime, ref online, out x);
                 if(x != null) {
                     ATRLiteManager.SetDisconnected(x);
                 }
@@ -449,8 +449,8 @@ namespace ValviVik.ATR.BOL {
             return tagsList;
         }
 
-        private void m_EndIssue(IPassiveIssue arg1, IList<PassiveIssueObject> arg2) {
-            arg1.EndIssue -= new Action<IPassiveIssue, IList<PassiveIssueObject>>(m_EndIssue);
+        private void m_EndIssue(IPassiveIssue machine, IList<PassiveIssueObject> issues) {
+            machine.EndIssue -= new Action<IPassiveIssue, IList<PassiveIssueObject>>(m_EndIssue);
             // ignore the object list, we don't really care.
         }
 
@@ -839,19 +839,19 @@ namespace ValviVik.ATR.BOL {
             LocalRFIDCache.LoadCache(); 
         }
 
-        private static void RFIDShuffleTagOwnership(LocalRFID theDonor, string theMan, AtrLiteTrans trans) {
-            LocalRFID theState = GlobalManager.LocalRFIDCache.LocateCacheEntry(r => r.LastCrib == ATRLiteManager.Global.ClientCrib
-                && r.GetStatus == LocalRFID.RFIDStatus.Out && r.CribBin != null && r.CribBin.Equals(theDonor.CribBin, StringComparison.CurrentCultureIgnoreCase)
-                && string.Equals(r.LastEmployee, theMan, StringComparison.CurrentCultureIgnoreCase));
-            if(null != theState) {
+        private static void RFIDShuffleTagOwnership(LocalRFID donor, string employee, AtrLiteTrans trans) {
+            LocalRFID otherTag = GlobalManager.LocalRFIDCache.LocateCacheEntry(r => r.LastCrib == ATRLiteManager.Global.ClientCrib
+                && r.GetStatus == LocalRFID.RFIDStatus.Out && r.CribBin != null && r.CribBin.Equals(donor.CribBin, StringComparison.CurrentCultureIgnoreCase)
+                && string.Equals(r.LastEmployee, employee, StringComparison.CurrentCultureIgnoreCase));
+            if(null != otherTag) {
                 string msg = string.Format("Shifting ownership of tag {0} from employee {1} to employee {2}",
-                    theState.RFID, theMan, theDonor.LastEmployee);
+                    otherTag.RFID, employee, donor.LastEmployee);
                 ATRLiteManager.Logger.Info(msg);
-                theState.LastTransaction = theDonor.LastTransaction;
-                theState.LastEmployee = theDonor.LastEmployee;
-                theState = GlobalManager.LocalRFIDCache.WriteCache(theState); // saving the transaction will upload the change
+                otherTag.LastTransaction = donor.LastTransaction;
+                otherTag.LastEmployee = donor.LastEmployee;
+                otherTag = GlobalManager.LocalRFIDCache.WriteCache(otherTag); // saving the transaction will upload the change
                 if(trans != null) {
-                    trans.SwapRfid(theState);
+                    trans.SwapRfid(otherTag);
                 }
             }
         }
@@ -953,9 +953,9 @@ namespace ValviVik.ATR.BOL {
 
         private bool ItemsOutExist() {
             lock(_itemsoutexistLock) {
-                bool machineEnabled = ItemsOutDisplayObjectList.ItemsOutExistInThisCrib();  // Do an action list refresh here.  It's the only way we can guarantee freshness.
-                DealWithLightBar(machineEnabled);
-                return machineEnabled;
+                bool itemsOutExist = ItemsOutDisplayObjectList.ItemsOutExistInThisCrib();  // Do an action list refresh here.  It's the only way we can guarantee freshness.
+                DealWithLightBar(itemsOutExist);
+                return itemsOutExist;
             }
         }
 
@@ -1005,11 +1005,11 @@ namespace ValviVik.ATR.BOL {
                     }
                 }
                 // check for unserialized returns (including returns with unreconciled trans)
-                Csla.WORMapper.WORMapperBusinessListBase<AtrLiteTrans> tm = AtrLiteTrans.GetAll();
-                IList<AtrLiteTrans> custody = ATRLiteManager.Global.GetPendingTransactionsInProgress();
-                if(tm.Any(t1 => t1.UpdateStatus != ((byte) UpdateStatus.RECONCILED) && 
+                Csla.WORMapper.WORMapperBusinessListBase<AtrLiteTrans> storedTranses = AtrLiteTrans.GetAll();
+                IList<AtrLiteTrans> pendingTranses = ATRLiteManager.Global.GetPendingTransactionsInProgress();
+                if(storedTranses.Any(t1 => t1.UpdateStatus != ((byte) UpdateStatus.RECONCILED) && 
                         t1.Mode == UnusableReturnMode) ||
-                    custody.Any(t2 => {
+                    pendingTranses.Any(t2 => {
                         byte? s = t2.UpdateStatus;
                         byte? m = t2.Mode;
                         return s != ((byte) UpdateStatus.RECONCILED) && m == UnusableReturnMode;
@@ -1044,24 +1044,24 @@ namespace ValviVik.ATR.BOL {
 
         public IEnumerable<CribMaster.Data.STATION> GetZeroPlantQtyStations(ItemsOutDisplayObjectList statuses) {
             if(statuses == null) { return null; }
-            var cbs = statuses.Select(o => new{ o, cb = o.EffectiveCribBin }).Where(a => !string.IsNullOrEmpty(a.cb)).Select(a => a.cb).Distinct();
-            if(ATRLiteManager.Connected && cbs.Count() > 0) {
-                IEnumerable<ValviVik.CribMaster.Data.STATION> zpqs = null;
+            var cribBins = statuses.Select(o => o.EffectiveCribBin).Where(cb => !string.IsNullOrEmpty(cb)).Distinct();
+            if(ATRLiteManager.Connected && cribBins.Count() > 0) {
+                IEnumerable<ValviVik.CribMaster.Data.STATION> zeroQtyStations = null;
                 try {
-                    zpqs = CribMaster.Data.STATION.GetReadOnlyList(cbs).Where(s => s.Quantity.GetValueOrDefault(0) == 0);
+                    zeroQtyStations = CribMaster.Data.STATION.GetReadOnlyList(cribBins).Where(s => s.Quantity.GetValueOrDefault(0) == 0);
                 } catch(Exception ex) {
                     ATRLiteManager.SetDisconnected(ex);
                 }
-                return zpqs;
+                return zeroQtyStations;
             }
             return null;
         }
 
         public IEnumerable<CribMaster.Data.Transfers> GetOpenTransfers(IEnumerable<CribMaster.Data.VRFIDSTATUS> statuses) {
-            var rfids = statuses.Where(o => !string.IsNullOrEmpty(o.SERIALID)).Select(o => o.SERIALID);
-            if(rfids.Count() > 0) {
-                var ts = CribMaster.Data.Transfers.GetReadOnlyList(rfids, "SERIALID");
-                return ts.Where(o => o.TransferStatus == 1);
+            var serialIds = statuses.Where(o => !string.IsNullOrEmpty(o.SERIALID)).Select(o => o.SERIALID);
+            if(serialIds.Count() > 0) {
+                var transfers = CribMaster.Data.Transfers.GetReadOnlyList(serialIds, "SERIALID");
+                return transfers.Where(o => o.TransferStatus == 1);
             }
             return null;
         }
@@ -1071,14 +1071,14 @@ namespace ValviVik.ATR.BOL {
             if(_ignoreList.Contains(tagNumber) && status == ValviVik.ATR.Data.LocalRFID.RFIDStatus.In) {
                 return;
             }
-            int theNo = TryToFindRfidNo(tagNumber);
+            int rfidNo = TryToFindRfidNo(tagNumber);
             // we'll just create a LocalRFID...and hope we'll be in good shape.  
             try {
                 int crib = ATRLiteManager.Global.ClientCrib;
                 CribMaster.Data.VRFIDSTATUS v = CribMaster.Data.VRFIDSTATUS.GetFirst("RFID = {0}", "RFID", new object[] { tagNumber });
                 if(v != null && (v.CRIB.GetValueOrDefault(-1) == crib || v.HOMECRIB.GetValueOrDefault(-1) == crib)) {
                     LocalRFID rfid = GlobalManager.LocalRFIDCache.AddNew(tagNumber);
-                    rfid.RFIDNo = theNo;
+                    rfid.RFIDNo = rfidNo;
                     rfid.AssignedCrib = crib;
                     LocalRFID.RFIDStatus curr = (LocalRFID.RFIDStatus) rfid.Status.Value;
                     if(curr != status) {
@@ -1098,7 +1098,7 @@ namespace ValviVik.ATR.BOL {
                     rfid = GlobalManager.LocalRFIDCache.WriteCache(rfid);
                 } else if(v != null) {
                     if(status == LocalRFID.RFIDStatus.In) {
-                        CheckIntoLastSeen(theNo, string.Format("TAG {0}", status));
+                        CheckIntoLastSeen(rfidNo, string.Format("TAG {0}", status));
                         _ignoreList.Add(tagNumber);
                     } else if(status == ValviVik.ATR.Data.LocalRFID.RFIDStatus.Out) {
                         _ignoreList.Remove(tagNumber);
