@@ -193,7 +193,7 @@ namespace ValviVik.ATR.BOL {
             t.WONo = (ATRLiteManager.Global.CurrentWO != null) ? (int?) ATRLiteManager.Global.CurrentWO.WONo : null;
             t.TransTime = LocalDateTimeHelper.CurrentTime;
             t.UpdateStatus = (byte) UpdateStatus.PROCESSING;
-            t.Mode = 0; // set initially as a regular issue
+            t.Mode = (byte) RFIDTransType.Issue; // set initially as a regular issue
             STATION station = STATION.Get(rfid.EffectiveCribBin);
             bool isSerial = false;
             if(station != null) {
@@ -267,7 +267,7 @@ namespace ValviVik.ATR.BOL {
                         i = Inventry.Get(rfid.ItemNumber);
                     }
                     if(i != null) {
-                        if((i.ItemType ?? 0) == 0 && !Properties.Settings.Default.FODCrib) {
+                        if((i.ItemType ?? 0) == (int) ItemTypes.Expendable && !Properties.Settings.Default.FODCrib) {
                             transType = RFIDTransType.FOD;
                         }
                     }
@@ -327,7 +327,7 @@ namespace ValviVik.ATR.BOL {
         public RFIDTagCaptureObject TagCapture {
             get {
                 if(_tagCapture == null) {
-                    _tagCapture = (RFIDTagCaptureObject) TransactionableObject<RFIDTagCaptureObject>.Create();
+                    _tagCapture = TransactionableObject<RFIDTagCaptureObject>.Create();
                 }
                 return _tagCapture;
             }
@@ -573,8 +573,7 @@ namespace ValviVik.ATR.BOL {
                     rfid = rfid.Save();
                     success = true;
                 } catch(Exception ex) {
-                    string admin = "Unable to unassign RFID record";
-                    ATRLiteManager.Logger.Error(admin, ex);
+                    ATRLiteManager.Logger.Error("Unable to unassign RFID record", ex);
                     success = false;
                 }
             }
@@ -1009,11 +1008,7 @@ namespace ValviVik.ATR.BOL {
                 IList<AtrLiteTrans> pendingTranses = ATRLiteManager.Global.GetPendingTransactionsInProgress();
                 if(storedTranses.Any(t1 => t1.UpdateStatus != ((byte) UpdateStatus.RECONCILED) && 
                         t1.Mode == UnusableReturnMode) ||
-                    pendingTranses.Any(t2 => {
-                        byte? s = t2.UpdateStatus;
-                        byte? m = t2.Mode;
-                        return s != ((byte) UpdateStatus.RECONCILED) && m == UnusableReturnMode;
-                        })) {
+                    pendingTranses.Any(t2 => t2.UpdateStatus != ((byte) UpdateStatus.RECONCILED) && t2.Mode == UnusableReturnMode)) {
                     foreach(ILightBar lightbar in kvp.Value) {
                         lightbar.UnusableReturned(true);
                     }
@@ -1176,11 +1171,11 @@ namespace ValviVik.ATR.BOL {
             int sortoutcount = 0;
             int count = 0;
 
-            fixinragecount = ((AutoLoadObjectCache<LocalRFID, string>)GlobalManager.LocalRFIDCache).GetCacheContents(false).Where(r => !string.IsNullOrEmpty(r.CribBin) && !string.IsNullOrEmpty(r.SerialID)
+            fixinragecount = GlobalManager.LocalRFIDCache.GetCacheContents(false).Where(r => !string.IsNullOrEmpty(r.CribBin) && !string.IsNullOrEmpty(r.SerialID)
                                 &&  ((r.AssignedCrib == RFIDCrib  && (r.Status == 0 || r.Status == 2)) ||
                                 (r.AssignedCrib == RFIDCrib  && r.AssignedCrib != r.LastCrib )))
                                 .Where(r => STATION.Exists(r.CribBin)).Count();
-            sortoutcount = ((AutoLoadObjectCache<LocalRFID, string>)GlobalManager.LocalRFIDCache).GetCacheContents(false).Where(r => !string.IsNullOrEmpty(r.SerialID) && r.SerialStatus != 7).Where
+            sortoutcount = GlobalManager.LocalRFIDCache.GetCacheContents(false).Where(r => !string.IsNullOrEmpty(r.SerialID) && r.SerialStatus != 7).Where
                             (r => ((r.AssignedCrib == RFIDCrib) && (r.Status == 0 || r.Status == 2)) || ((r.AssignedCrib == RFIDCrib && r.AssignedCrib != r.LastCrib))).Count();
             count = fixinragecount + sortoutcount;
             return count;
