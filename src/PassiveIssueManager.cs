@@ -149,15 +149,15 @@ namespace ValviVik.ATR.BOL
 			return String.Format(CommonResources.ATRMessage._0_items_IN_1_items_OUT, IN, OUT);
 		}
 
-		void PassiveIssueManager_Scan(IPassiveIssue arg1, TimeSpan countdown)
+		void PassiveIssueManager_Scan(IPassiveIssue machine, TimeSpan countdown)
 		{
 			_lastCountdown = countdown;
-			if (_scanningWaitHandles.ContainsKey(arg1.Crib))
+			if (_scanningWaitHandles.ContainsKey(machine.Crib))
 			{
-				_scanningWaitHandles[arg1.Crib].Set();
+				_scanningWaitHandles[machine.Crib].Set();
 			}
 
-			ATRLiteManager.Logger.InfoFormat("Crib {0} scanning", arg1.Crib);
+			ATRLiteManager.Logger.InfoFormat("Crib {0} scanning", machine.Crib);
 
 			string message = CommonResources.ATRMessage.Scanning_Cabinet;
 			if (global::ValviVik.ATR.Hardware.MachineManager.GlobalManager.HaveRFIDMachine())
@@ -168,16 +168,16 @@ namespace ValviVik.ATR.BOL
 
 			OnScanning(_lastCountdown, message);
 		}
-		public void PassiveIssueManager_EndIssue(IPassiveIssue arg1, IList<PassiveIssueObject> arg2)
+		public void PassiveIssueManager_EndIssue(IPassiveIssue machine, IList<PassiveIssueObject> issues)
 		{
-			ATRLiteManager.Logger.InfoFormat("Passive Issue Mgr processing issues from crib {0}", arg1.Crib);
-			arg1.Scan -= PassiveIssueManager_Scan;
-			arg1.EndIssue -= PassiveIssueManager_EndIssue;
-			_issues.AddRange(arg2);
-			ATRLiteManager.Logger.InfoFormat("Added {0} transactions to our trans queue at:\r\n{1}", arg2.Count, new System.Diagnostics.StackTrace());
-			if (_endingWaitHandles.ContainsKey(arg1.Crib))
+			ATRLiteManager.Logger.InfoFormat("Passive Issue Mgr processing issues from crib {0}", machine.Crib);
+			machine.Scan -= PassiveIssueManager_Scan;
+			machine.EndIssue -= PassiveIssueManager_EndIssue;
+			_issues.AddRange(issues);
+			ATRLiteManager.Logger.InfoFormat("Added {0} transactions to our trans queue at:\r\n{1}", issues.Count, new System.Diagnostics.StackTrace());
+			if (_endingWaitHandles.ContainsKey(machine.Crib))
 			{
-				_endingWaitHandles[arg1.Crib].Set();
+				_endingWaitHandles[machine.Crib].Set();
 			}
 		}
 
@@ -229,7 +229,7 @@ namespace ValviVik.ATR.BOL
 							if (inventory == null)
 								throw new NullReferenceException(String.Format(CommonResources.ATRMessage.Item_0_does_not_exist_in_the_local_DB, bin.Item));
 
-							var transType = issue.Quantity > 0 ? ATRTransType.Issued : ((inventory.ItemType ?? 0) == 0 && !Properties.Settings.Default.FODCrib) ? ATRTransType.Fill : ATRTransType.Return;
+							var transType = issue.Quantity > 0 ? ATRTransType.Issued : ((inventory.ItemType ?? 0) == (int)ItemTypes.Expendable && !Properties.Settings.Default.FODCrib) ? ATRTransType.Fill : ATRTransType.Return;
 							trans.EmployeeID = ATRLiteManager.Global.CurrentEmployeeOrDefault;
 							trans.User1 = ATRLiteManager.Global.CurrentUser1;
 							trans.User2 = ATRLiteManager.Global.CurrentUser2;
@@ -238,7 +238,7 @@ namespace ValviVik.ATR.BOL
 							trans.User5 = ATRLiteManager.Global.CurrentUser5;
 							trans.User6 = ATRLiteManager.Global.CurrentUser6;
 							trans.TransTime = LocalDateTimeHelper.CurrentTime;
-							trans.UpdateStatus = 1; //local
+							trans.UpdateStatus = (byte)UpdateStatus.PROCESSING; //local
 							trans.WONo = ATRLiteManager.Global.CurrentWO == null ? (int?)null : ATRLiteManager.Global.CurrentWO.WONo;
 							trans.Mode = (Byte)transType;
 							if (bin != null)
