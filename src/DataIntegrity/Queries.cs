@@ -55,7 +55,7 @@ namespace ValviVik.ATR.BOL.DataIntegrity
 
             int totalrfids = 0;
             int noexist = 0;
-            int notassignedhere = 0;
+            int assignedhere = 0;
             int noassign = 0;
             Dictionary<TagTypes, int> tagtypecount =
                 new Dictionary<TagTypes, int>();
@@ -72,7 +72,7 @@ namespace ValviVik.ATR.BOL.DataIntegrity
                     }
                     if (check.AssignedToThisCabinet)
                     {
-                        ++notassignedhere;
+                        ++assignedhere;
                     }
                     if (string.IsNullOrEmpty(check.AssignedCribBin))
                     {
@@ -92,7 +92,7 @@ namespace ValviVik.ATR.BOL.DataIntegrity
             build.AppendFormat(CommonResources.ATRMessage.Total_tags_0, totalrfids);
             build.AppendLine();
             build.AppendFormat(CommonResources.ATRMessage.Total_tags_not_assigned_to_this_cabinet_0,
-                totalrfids - notassignedhere);
+                totalrfids - assignedhere);
             build.AppendLine();
             build.AppendFormat(CommonResources.ATRMessage.Total_tags_with_no_assigned_cribbin_0, noassign);
             build.AppendLine();
@@ -117,10 +117,10 @@ namespace ValviVik.ATR.BOL.DataIntegrity
 
         public static IEnumerable<PerTagResult> GetTagResults(IEnumerable<RFIDTagInfo> tags)
         {
-            var verybadtable = DataDownloader.GetDomesticTags(ATRLiteManager.Global.ClientCrib);
+            var domesticTags = DataDownloader.GetDomesticTags(ATRLiteManager.Global.ClientCrib);
             foreach (var tag in tags)
             {
-                var result = verybadtable.Where(o => o.RFID.Equals(tag.TagNumber)).SingleOrDefault() ?? VRFIDSTATUS.GetFirst("RFID = {0}", "RFID", new object[] { tag.TagNumber });
+                var result = domesticTags.Where(o => o.RFID.Equals(tag.TagNumber)).SingleOrDefault() ?? VRFIDSTATUS.GetFirst("RFID = {0}", "RFID", new object[] { tag.TagNumber });
                 PerTagResult perTag = new PerTagResult(result);
                 perTag.Replies = tag.Reply;
                 perTag.Tag = tag.TagNumber;
