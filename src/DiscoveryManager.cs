@@ -100,11 +100,12 @@ namespace ValviVik.ATR.BOL
 
                 var separator = new char[] { TagData.EncodingSeparator, '\0' };
 
-                var infolist = _rawTagData.Select(o => new { o, userData = o.UserData.Split(separator, StringSplitOptions.RemoveEmptyEntries) }).
-                    Where(a => a.userData.Length > 0).
-                    Select(a => new { a, partNumber = a.userData[0] }).
-                    Select(a => new { a, serialNumber = a.a.userData.Length > 1 ? a.a.userData[1] : string.Empty }).
-                    Select(a => new RFIDDiscovery.TagInfo { EPC = a.a.a.o.TagNumber, PartNumber = a.a.partNumber, SerialId = a.serialNumber });
+                var infolist = from o in _rawTagData
+                               let userData = o.UserData.Split(separator, StringSplitOptions.RemoveEmptyEntries)
+                               where userData.Length > 0
+                               let partNumber = userData[0]
+                               let serialNumber = userData.Length > 1 ? userData[1] : string.Empty
+                               select new RFIDDiscovery.TagInfo { EPC = o.TagNumber, PartNumber = partNumber, SerialId = serialNumber };
 
                 _verificationResults = new List<RFIDDiscovery.VerificationEventArgs>(_discovery.VerifyTagList(infolist, ATRLiteManager.Global.ClientCrib, DrawerLabel, CreationOption));
 
