@@ -157,7 +157,7 @@ namespace ValviVik.ATR.BOL
             }
             if (ATRLiteManager.Connected)
             {
-                ConnectedDataFecth(statusesToInclude, currentEmpOnly, allCribs);
+                ConnectedDataFetch(statusesToInclude, currentEmpOnly, allCribs);
             }
             else
             {
@@ -165,7 +165,7 @@ namespace ValviVik.ATR.BOL
             }
         }
 
-        private void ConnectedDataFecth(List<int> statusesToInclude, bool currentEmpOnly, bool allCribs)
+        private void ConnectedDataFetch(List<int> statusesToInclude, bool currentEmpOnly, bool allCribs)
         {
             try
             {
