@@ -365,15 +365,15 @@ namespace ValviVik.ATR.BOL
                 if (RequiresUsage())
                 {
                     string message = CMBOL.Properties.Resources.IDS_KEYUSAGE;
-                    int keyuage = ATRLiteManager.Global.AskUserQuantity(message);
-                    if (keyuage == -1)
+                    int keyUsage = ATRLiteManager.Global.AskUserQuantity(message);
+                    if (keyUsage == -1)
                     {
                         if (setEmployeeId)
                             ATRLiteManager.Global.CurrentEmployee = null;
                         ContextHelper.ApplicationRole = previousRole;
                         return false;
                     }
-                    manager._manager.ReturnList[0].Usage = keyuage;
+                    manager._manager.ReturnList[0].Usage = keyUsage;
                 }
 
                 retVal = true;
@@ -735,14 +735,14 @@ namespace ValviVik.ATR.BOL
                     else if (code == ReturnCodes.TransferReturn)
                         status = 8; // Lost
 
-                    LocalSerial tormserial = LocalSerial.Get(SerialId);
+                    LocalSerial localSerial = LocalSerial.Get(SerialId);
 
-                    if (tormserial != null)
+                    if (localSerial != null)
                     {
-                        tormserial.Status = status;
-                        tormserial.StatusDate = LocalDateTimeHelper.CurrentTime;
-                        tormserial.SerialIDEmployee = string.Empty;
-                        tormserial.Save();
+                        localSerial.Status = status;
+                        localSerial.StatusDate = LocalDateTimeHelper.CurrentTime;
+                        localSerial.SerialIDEmployee = string.Empty;
+                        localSerial.Save();
                     }
                 }
             }
@@ -760,9 +760,9 @@ namespace ValviVik.ATR.BOL
                 }
                 else if (coutobj == null)
                 {
-                    var abin = ATR.Data.CHECKOUT.GetFirst("CribBin={0}", string.Empty, CribBin);
+                    var binCheckout = ATR.Data.CHECKOUT.GetFirst("CribBin={0}", string.Empty, CribBin);
 
-                    if (abin != null)
+                    if (binCheckout != null)
                     {
                         coutobj = ATR.Data.CHECKOUT.GetFirst("CribBin={0} AND Employee={1}", string.Empty, CribBin, IssuedTo);
 
@@ -857,15 +857,15 @@ namespace ValviVik.ATR.BOL
                         coutobj.Save();
                     }
 
-                    var tormserial = LocalSerial.Get(SerialId);
+                    var localSerial = LocalSerial.Get(SerialId);
 
-                    if (tormserial != null)
+                    if (localSerial != null)
                     {
-                        tormserial.Status = (int)GaugeStatuses.Lost;
-                        tormserial.StatusDate = LocalDateTimeHelper.CurrentTime;
-                        tormserial.SerialIDEmployee = string.Empty;
+                        localSerial.Status = (int)GaugeStatuses.Lost;
+                        localSerial.StatusDate = LocalDateTimeHelper.CurrentTime;
+                        localSerial.SerialIDEmployee = string.Empty;
 
-                        tormserial.Save();
+                        localSerial.Save();
                     }
 
 
