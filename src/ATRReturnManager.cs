@@ -644,7 +644,7 @@ namespace ValviVik.ATR.BOL
                             atrTrans.TypeDescription = TransTypeDescriptor;
 
                             atrTrans.Quantity = ReturnQty * DefaultQty;
-                            atrTrans.UpdateStatus = 1;
+                            atrTrans.UpdateStatus = (byte)UpdateStatus.PROCESSING;
                             atrTrans.User1 = ATRLiteManager.Global.CurrentUser1;
                             atrTrans.User2 = ATRLiteManager.Global.CurrentUser2;
                             atrTrans.User3 = ATRLiteManager.Global.CurrentUser3;
@@ -711,7 +711,7 @@ namespace ValviVik.ATR.BOL
                     // Reduce the quantity on a partial return
                     if (coutobj.Quantity > (ReturnQty * DefaultQty) && coutobj.Quantity != null)
                     {
-                        coutobj.Quantity = (short?)((int?)coutobj.Quantity - (ReturnQty * DefaultQty));
+                        coutobj.Quantity = (short?)(coutobj.Quantity - (ReturnQty * DefaultQty));
                     }
                     else
                         coutobj.Delete();
@@ -723,17 +723,17 @@ namespace ValviVik.ATR.BOL
                 {
                     ATRLiteManager.Logger.InfoFormat("Updating Serial Status {0}", serialid);
 
-                    int status = 1;
+                    int status = (int)GaugeStatuses.Available;
                     if (code == ReturnCodes.UnusableReturn)
-                        status = 11;
+                        status = (int)GaugeStatuses.Unusable;
                     else if (code == ReturnCodes.NoConfirmInRepairReturn)
                         status = 7;
                     else if (code == ReturnCodes.InRepairReturn)
                         status = 10;
                     else if (code == ReturnCodes.ScrapReturn)
-                        status = 5;
+                        status = (int)GaugeStatuses.Scrapped;
                     else if (code == ReturnCodes.TransferReturn)
-                        status = 8; // Lost
+                        status = (int)GaugeStatuses.Lost;
 
                     LocalSerial localSerial = LocalSerial.Get(SerialId);
 
