@@ -47,8 +47,7 @@ namespace ValviVik.ATR.BOL
                         var transSet = TransactionableObject<RFIDTransactionSet>.Create();
                         var trans = RFIDTransaction.Create();
                         trans.Crib = ATRLiteManager.Global.ClientCrib;
-                        var empId = string.IsNullOrEmpty(t.EmployeeID) ? ATRLiteManager.DefaultEmployee : t.EmployeeID;
-                        trans.EmployeeID = empId;
+                        trans.EmployeeID = string.IsNullOrEmpty(t.EmployeeID) ? ATRLiteManager.DefaultEmployee : t.EmployeeID;
                         trans.User1 = t.User1;
                         trans.User2 = t.User2;
                         trans.User3 = t.User3;
@@ -79,8 +78,8 @@ namespace ValviVik.ATR.BOL
                         // Take off connote transfer
                         if (rfid.SERIALSTATUS == (int)GaugeStatuses.TransferInProgress)
                         {
-                            var serialStatusSetSetter = CribMaster.BOL.Managers.SerialItemManager.StatusSetter.Create(rfid.SERIALID, GaugeStatuses.HomeCribIn);
-                            serialStatusSetSetter.Save();
+                            var serialStatusSetter = CribMaster.BOL.Managers.SerialItemManager.StatusSetter.Create(rfid.SERIALID, GaugeStatuses.HomeCribIn);
+                            serialStatusSetter.Save();
                         }
                         TransferRequestList transferRequestList = TransferRequestList.GetList("SERIALID = {0}", "", serialid);
                         if (transferRequestList.Count > 0)
@@ -105,9 +104,9 @@ namespace ValviVik.ATR.BOL
                             transferRequest.TsfQuantity = transferRequest.Quantity;
                             try
                             {
-                                TransferManager Transfers = TransferManager.Create();
-                                Transfers.AddTransfer(transferRequest);
-                                Transfers.Save();
+                                TransferManager transferManager = TransferManager.Create();
+                                transferManager.AddTransfer(transferRequest);
+                                transferManager.Save();
                             }
                             catch (Exception e)
                             {
