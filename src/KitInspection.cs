@@ -79,12 +79,12 @@ namespace ValviVik.ATR.BOL
                     if (!item.Verified
                         && item.SubKit.Count <= 0)
                     {
-                        var kitessence = kitbom.Components.Where(com => com.ItemNumber == item.ItemNumber && com.KitNumber == item.KitItemNumber).FirstOrDefault();
+                        var component = kitbom.Components.Where(com => com.ItemNumber == item.ItemNumber && com.KitNumber == item.KitItemNumber).FirstOrDefault();
                         // while returning sub-expired item, need to update quantity on the fly
                         if (string.IsNullOrEmpty(item.SerialId)
                             && item.Quantity < item.Kit.Quantity.GetValueOrDefault(1))
                         {
-                            kitessence.GoodQty = item.Quantity;
+                            component.GoodQty = item.Quantity;
                         }
                         else if (!string.IsNullOrEmpty(item.SerialId))
                         {
