@@ -365,15 +365,15 @@ namespace ValviVik.ATR.BOL
                 if (RequiresUsage())
                 {
                     string message = CMBOL.Properties.Resources.IDS_KEYUSAGE;
-                    int keyuage = ATRLiteManager.Global.AskUserQuantity(message);
-                    if (keyuage == -1)
+                    int keyUsage = ATRLiteManager.Global.AskUserQuantity(message);
+                    if (keyUsage == -1)
                     {
                         if (setEmployeeId)
                             ATRLiteManager.Global.CurrentEmployee = null;
                         ContextHelper.ApplicationRole = previousRole;
                         return false;
                     }
-                    manager._manager.ReturnList[0].Usage = keyuage;
+                    manager._manager.ReturnList[0].Usage = keyUsage;
                 }
 
                 retVal = true;
@@ -644,7 +644,7 @@ namespace ValviVik.ATR.BOL
                             atrTrans.TypeDescription = TransTypeDescriptor;
 
                             atrTrans.Quantity = ReturnQty * DefaultQty;
-                            atrTrans.UpdateStatus = 1;
+                            atrTrans.UpdateStatus = (byte)UpdateStatus.PROCESSING;
                             atrTrans.User1 = ATRLiteManager.Global.CurrentUser1;
                             atrTrans.User2 = ATRLiteManager.Global.CurrentUser2;
                             atrTrans.User3 = ATRLiteManager.Global.CurrentUser3;
@@ -711,7 +711,7 @@ namespace ValviVik.ATR.BOL
                     // Reduce the quantity on a partial return
                     if (coutobj.Quantity > (ReturnQty * DefaultQty) && coutobj.Quantity != null)
                     {
-                        coutobj.Quantity = (short?)((int?)coutobj.Quantity - (ReturnQty * DefaultQty));
+                        coutobj.Quantity = (short?)(coutobj.Quantity - (ReturnQty * DefaultQty));
                     }
                     else
                         coutobj.Delete();
@@ -723,26 +723,26 @@ namespace ValviVik.ATR.BOL
                 {
                     ATRLiteManager.Logger.InfoFormat("Updating Serial Status {0}", serialid);
 
-                    int status = 1;
+                    int status = (int)GaugeStatuses.Available;
                     if (code == ReturnCodes.UnusableReturn)
-                        status = 11;
+                        status = (int)GaugeStatuses.Unusable;
                     else if (code == ReturnCodes.NoConfirmInRepairReturn)
                         status = 7;
                     else if (code == ReturnCodes.InRepairReturn)
                         status = 10;
                     else if (code == ReturnCodes.ScrapReturn)
-                        status = 5;
+                        status = (int)GaugeStatuses.Scrapped;
                     else if (code == ReturnCodes.TransferReturn)
-                        status = 8; // Lost
+                        status = (int)GaugeStatuses.Lost;
 
-                    LocalSerial tormserial = LocalSerial.Get(SerialId);
+                    LocalSerial localSerial = LocalSerial.Get(SerialId);
 
-                    if (tormserial != null)
+                    if (localSerial != null)
                     {
-                        tormserial.Status = status;
-                        tormserial.StatusDate = LocalDateTimeHelper.CurrentTime;
-                        tormserial.SerialIDEmployee = string.Empty;
-                        tormserial.Save();
+                        localSerial.Status = status;
+                        localSerial.StatusDate = LocalDateTimeHelper.CurrentTime;
+                        localSerial.SerialIDEmployee = string.Empty;
+                        localSerial.Save();
                     }
                 }
             }
@@ -760,9 +760,9 @@ namespace ValviVik.ATR.BOL
                 }
                 else if (coutobj == null)
                 {
-                    var abin = ATR.Data.CHECKOUT.GetFirst("CribBin={0}", string.Empty, CribBin);
+                    var binCheckout = ATR.Data.CHECKOUT.GetFirst("CribBin={0}", string.Empty, CribBin);
 
-                    if (abin != null)
+                    if (binCheckout != null)
                     {
                         coutobj = ATR.Data.CHECKOUT.GetFirst("CribBin={0} AND Employee={1}", string.Empty, CribBin, IssuedTo);
 
@@ -857,15 +857,15 @@ namespace ValviVik.ATR.BOL
                         coutobj.Save();
                     }
 
-                    var tormserial = LocalSerial.Get(SerialId);
+                    var localSerial = LocalSerial.Get(SerialId);
 
-                    if (tormserial != null)
+                    if (localSerial != null)
                     {
-                        tormserial.Status = (int)GaugeStatuses.Lost;
-                        tormserial.StatusDate = LocalDateTimeHelper.CurrentTime;
-                        tormserial.SerialIDEmployee = string.Empty;
+                        localSerial.Status = (int)GaugeStatuses.Lost;
+                        localSerial.StatusDate = LocalDateTimeHelper.CurrentTime;
+                        localSerial.SerialIDEmployee = string.Empty;
 
-                        tormserial.Save();
+                        localSerial.Save();
                     }
 
 
