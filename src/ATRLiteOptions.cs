@@ -275,7 +275,7 @@ namespace ValviVik.ATR.BOL
             ValviVik.ATR.BOL.Properties.Settings atrSettings = ValviVik.ATR.BOL.Properties.Settings.Default;
 
             Global.AssignProvider(atrSettings);
-            List<int> crpemMachineCribs = new List<int>();
+            List<int> machineCribs = new List<int>();
             if (atrSettings.MyCribs != null)
             {
                 foreach (string myCrib in atrSettings.MyCribs)
@@ -283,9 +283,9 @@ namespace ValviVik.ATR.BOL
                     int crib = -1;
                     if (int.TryParse(myCrib, out crib))
                     {
-                        crpemMachineCribs.Add(crib);
+                        machineCribs.Add(crib);
                         ApplicationSettingsBase cribSettings = atrSettings.GetCribSettings(crib, null);
-                        Global.AssignProvider((ApplicationSettingsBase)cribSettings);
+                        Global.AssignProvider(cribSettings);
                     }
                 }
             }
@@ -382,25 +382,25 @@ namespace ValviVik.ATR.BOL
                 List<string> lines = new List<string>();
                 Dictionary<string, string> allSettings = AtrIniSettingsProvider.GetAllSettingsFromFile(ref lines);
                 ATRLiteManager.Logger.Info("Writing all non-default local settings:");
-                foreach (KeyValuePair<string, string> t in allSettings)
+                foreach (KeyValuePair<string, string> setting in allSettings)
                 {
-                    ATRLiteManager.Logger.Info(string.Format("{0} : {1}", t.Key, t.Value));
+                    ATRLiteManager.Logger.Info(string.Format("{0} : {1}", setting.Key, setting.Value));
                 }
             }
             else
             {
                 Collection<Data.LocalSettings> localSettings = Data.LocalSettings.GetAll();
                 ATRLiteManager.Logger.Info("Writing all non-default local settings:");
-                foreach (Data.LocalSettings t in localSettings)
+                foreach (Data.LocalSettings setting in localSettings)
                 {
-                    ATRLiteManager.Logger.Info(string.Format("{0}", t.ToString()));
+                    ATRLiteManager.Logger.Info(string.Format("{0}", setting.ToString()));
                 }
             }
 
             ATRLiteManager.Logger.Info("Writing all application settings:");
-            foreach (string t in ConfigurationManager.AppSettings.AllKeys)
+            foreach (string key in ConfigurationManager.AppSettings.AllKeys)
             {
-                ATRLiteManager.Logger.Info(string.Format("AppSetting: {0} : {1}", t, ConfigurationManager.AppSettings[t]));
+                ATRLiteManager.Logger.Info(string.Format("AppSetting: {0} : {1}", key, ConfigurationManager.AppSettings[key]));
             }
         }
 
