@@ -87,14 +87,14 @@ namespace ValviVik.ATR.BOL
 
                 if (retVal == null)
                 {
-                    var c = allSets.Where(o => o.KeyName.Equals(keyName, StringComparison.CurrentCultureIgnoreCase)).FirstOrDefault();
-                    if (c == null)
+                    var setting = allSets.Where(o => o.KeyName.Equals(keyName, StringComparison.CurrentCultureIgnoreCase)).FirstOrDefault();
+                    if (setting == null)
                     {
                         retVal = GetDefaultValue(prop);
                     }
                     else
                     {
-                        retVal = ConvertToReturnCorrectPropertyType(c, prop.PropertyType);
+                        retVal = ConvertToReturnCorrectPropertyType(setting, prop.PropertyType);
                     }
                 }
 
@@ -225,15 +225,15 @@ namespace ValviVik.ATR.BOL
             }
         }
 
-        internal static string CreateKeyName(Assembly a, string propertyName, int cribKey, bool includeAssembly)
+        internal static string CreateKeyName(Assembly assembly, string propertyName, int cribKey, bool includeAssembly)
         {
             if (cribKey == 0)
             {
-                return CreateKeyName(a, propertyName, string.Empty, includeAssembly);
+                return CreateKeyName(assembly, propertyName, string.Empty, includeAssembly);
             }
             else
             {
-                return CreateKeyName(a, propertyName, cribKey.ToString(), includeAssembly);
+                return CreateKeyName(assembly, propertyName, cribKey.ToString(), includeAssembly);
             }
         }
 
@@ -280,8 +280,7 @@ namespace ValviVik.ATR.BOL
             }
             else if (propType == typeof(bool))
             {
-                var boolean = (bool)theValue;
-                setting.Int = (boolean) ? 1 : 0;
+                setting.Int = ((bool)theValue) ? 1 : 0;
 
             }
             else if (propType == typeof(Font))
@@ -492,7 +491,7 @@ namespace ValviVik.ATR.BOL
 
         internal static readonly string NoRfidKey = "RfidConverted";
 
-        private object ConvertRfidManagementSetting(Assembly a, int cribKey, SettingsProperty prop, IEnumerable<LocalSettings> localSettings)
+        private object ConvertRfidManagementSetting(Assembly assembly, int cribKey, SettingsProperty prop, IEnumerable<LocalSettings> localSettings)
         {
             var name = prop.Name;
             if (name.Equals("TAGREADER", StringComparison.CurrentCultureIgnoreCase))
@@ -511,7 +510,7 @@ namespace ValviVik.ATR.BOL
             {
                 retVal = ConvertToReturnCorrectPropertyType(setting, prop.PropertyType);
 
-                var newKeyName = CreateKeyName(a, prop.Name, cribKey, true);
+                var newKeyName = CreateKeyName(assembly, prop.Name, cribKey, true);
 
                 var newSett = LocalSettings.Get(newKeyName);
                 if (newSett == null)
