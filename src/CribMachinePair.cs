@@ -66,17 +66,17 @@ namespace ValviVik.ATR.BOL
                 ATRLiteManager.Logger.Warn("No cribs specified in settings");
                 return list;
             }
-            foreach (string x in scCribs)
+            foreach (string myCrib in scCribs)
             {
                 ATRLiteManager.Logger.Info("Creating crib settings");
-                Int32 crib = Int32.Parse(x);
-                Properties.Settings s = (Properties.Settings)Properties.Settings.Default.GetCribSettings(crib, null);
-                CribMachinePair c = new CribMachinePair();
-                c.Crib = crib;
-                if (!String.IsNullOrEmpty(s.HardwareType))
-                    c.MachineType = Type.GetType(s.HardwareType);
-                c.StationAddress = s.StationAddress;
-                list.Add(c);
+                Int32 crib = Int32.Parse(myCrib);
+                Properties.Settings cribSettings = (Properties.Settings)Properties.Settings.Default.GetCribSettings(crib, null);
+                CribMachinePair pair = new CribMachinePair();
+                pair.Crib = crib;
+                if (!String.IsNullOrEmpty(cribSettings.HardwareType))
+                    pair.MachineType = Type.GetType(cribSettings.HardwareType);
+                pair.StationAddress = cribSettings.StationAddress;
+                list.Add(pair);
             }
             return list;
         }
