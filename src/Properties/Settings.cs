@@ -3136,11 +3136,11 @@ namespace ValviVik.ATR.BOL.Properties
                     string appDir = AppDomain.CurrentDomain.BaseDirectory;
                     var allAssemblies = System.IO.Directory.GetFiles(appDir, "*.dll");
 
-                    Func<String, bool> notAskedToSkip = ATRLiteOptions.Skip;
+                    Func<String, bool> askedToSkip = ATRLiteOptions.Skip;
 
                     foreach (string assemblyName in allAssemblies)
                     {
-                        if (notAskedToSkip == null || !notAskedToSkip(assemblyName))
+                        if (askedToSkip == null || !askedToSkip(assemblyName))
                         {
                             Assembly asm;
                             try
@@ -3161,13 +3161,13 @@ namespace ValviVik.ATR.BOL.Properties
                             {
                                 continue;
                             }
-                            foreach (Type machineType in types)
+                            foreach (Type authorizerType in types)
                             {
-                                if ((machineType.GetInterface("IPaymentAuthorizer", false) != null)
-                                    && (!machineType.IsAbstract))
+                                if ((authorizerType.GetInterface("IPaymentAuthorizer", false) != null)
+                                    && (!authorizerType.IsAbstract))
                                 {
                                     string friendlyName = null;
-                                    foreach (object attribute in machineType.GetCustomAttributes(typeof(FriendlyNameAttribute), false))
+                                    foreach (object attribute in authorizerType.GetCustomAttributes(typeof(FriendlyNameAttribute), false))
                                     {
                                         if (attribute is FriendlyNameAttribute)
                                         {
@@ -3176,8 +3176,8 @@ namespace ValviVik.ATR.BOL.Properties
                                         }
                                     }
                                     SettingChoice choice = new SettingChoice();
-                                    choice.ValueDisplay = string.IsNullOrEmpty(friendlyName) ? machineType.Name : friendlyName;
-                                    choice.Value = machineType.AssemblyQualifiedName;
+                                    choice.ValueDisplay = string.IsNullOrEmpty(friendlyName) ? authorizerType.Name : friendlyName;
+                                    choice.Value = authorizerType.AssemblyQualifiedName;
                                     choiceList.Add(choice);
                                 }
                             }
