@@ -147,11 +147,11 @@ namespace ValviVik.ATR.BOL
         }
 
         #endregion
-        private EventHandler qm;
+        private EventHandler _disposedHandlers;
         public event EventHandler Disposed
         {
-            add { qm += value; }
-            remove { qm -= value; }
+            add { _disposedHandlers += value; }
+            remove { _disposedHandlers -= value; }
         }
 
         public ISite Site { get;  set; }

@@ -93,15 +93,15 @@ namespace ValviVik.ATR.BOL {
 
         public Func<SynchronizationContext> SyncContextGetter { get; set; }
 
-        private Action qh;
+        private Action _pendingTransactionAdded;
         public event Action PendingTransactionAdded {
-            add { qh += value; }
-            remove { if (qh != null) { qh -= value; } }
+            add { _pendingTransactionAdded += value; }
+            remove { if (_pendingTransactionAdded != null) { _pendingTransactionAdded -= value; } }
         }
 
         void OnTransactionAdded() {
-            if (qh != null) {
-                qh();
+            if (_pendingTransactionAdded != null) {
+                _pendingTransactionAdded();
             }
         }
 
@@ -109,10 +109,10 @@ namespace ValviVik.ATR.BOL {
             return new DisconnectedEngine();
         }
 
-        private Action<string> qi;
+        private Action<string> _actionMessage;
         public event Action<string> ActionMessage {
-            add { qi += value; }
-            remove { if (qi != null) { qi -= value; } }
+            add { _actionMessage += value; }
+            remove { if (_actionMessage != null) { _actionMessage -= value; } }
         }
 
         public void OnActionMessage(string msg) {
@@ -120,8 +120,8 @@ namespace ValviVik.ATR.BOL {
                 Logger.Info(msg);
             }
 
-            if (qi != null) {
-                qi(msg);
+            if (_actionMessage != null) {
+                _actionMessage(msg);
             }
         }
 
@@ -220,7 +220,7 @@ namespace ValviVik.ATR.BOL {
                 DataUploader.CallHomeShutdown();
             } catch { }
 
-            qg = null;
+            _connectedStateChanged = null;
 
             if (ValviVik.ATR.BOL.Properties.Settings.Default.LogShutdown && ValviVik.ATR.BOL.Properties.Settings.Default.MyCribs.Count > 0) {
                 EventLogger.Log("ATR Closed,  Crib {0}, Escape Key Pressed Or Automatic Application Restart",
@@ -236,8 +236,8 @@ namespace ValviVik.ATR.BOL {
 
             MachineManager.GlobalManager.Dispose();
 
-            if (qm != null) {
-                qm(this, new EventArgs());
+            if (_disposedHandlers != null) {
+                _disposedHandlers(this, new EventArgs());
             }
         }
 
@@ -297,10 +297,10 @@ namespace ValviVik.ATR.BOL {
             Issue(ReworkAlternate(new List<STATION>(new[] { cribBin }), kitIssue: false), item);
         }
 
-        private Func<string, int> qj;
+        private Func<string, int> _askQuantity;
         public event Func<string, int> AskQuantity {
-            add { qj += value; }
-            remove { if (qj != null) { qj -= value; } }
+            add { _askQuantity += value; }
+            remove { if (_askQuantity != null) { _askQuantity -= value; } }
         }
 
         public bool Issue(STATION cribBin, Inventry inv, out bool hardwareError, out bool notEnoughQuantity) {
@@ -316,7 +316,7 @@ namespace ValviVik.ATR.BOL {
                 return false;
             }
 
-            bool issueWholePackage = (qj != null && ((cribBin.Serialized ?? (byte)0) == 0) && !cribBin.IsKitBin && (((cribBin.BinQuantity ?? 0) / cribBin.EffectiveDefaultQty) > 1) && MachineManager.GlobalManager.AskForIssueQuantity(cribBin.CribBin));
+            bool issueWholePackage = (_askQuantity != null && ((cribBin.Serialized ?? (byte)0) == 0) && !cribBin.IsKitBin && (((cribBin.BinQuantity ?? 0) / cribBin.EffectiveDefaultQty) > 1) && MachineManager.GlobalManager.AskForIssueQuantity(cribBin.CribBin));
             int numToIssue;
             if (!issueWholePackage) {
                 if (!cribBin.IsKitBin && cribBin.EffectiveDefaultQty > (cribBin.BinQuantity ?? 0)) {
@@ -337,7 +337,7 @@ namespace ValviVik.ATR.BOL {
                     msg.AppendFormat("{0}={1}", Keywords.PackageQty, cribBin.EffectiveDefaultQty);
                 }
                 var message = msg.ToString();
-                var packages = qj(message);
+                var packages = _askQuantity(message);
                 if (packages == -1) {
                     return false;
                 }
@@ -355,10 +355,10 @@ namespace ValviVik.ATR.BOL {
             }
         }
 
-        private EventHandler<MultiIssueEventargs> qk;
+        private EventHandler<MultiIssueEventargs> _multiIssueEvent;
         public event EventHandler<MultiIssueEventargs> MultiIssueEvent {
-            add { qk += value; }
-            remove { if (qk != null) { qk -= value; } }
+            add { _multiIssueEvent += value; }
+            remove { if (_multiIssueEvent != null) { _multiIssueEvent -= value; } }
         }
 
         public void IssueToolBag(ToolBag tb) {
@@ -444,8 +444,8 @@ namespace ValviVik.ATR.BOL {
             bool removed = false;
 
             var args = new MultiIssueEventargs() { CribBin = cb.CribBin, ItemNumber = cb.Item, Quantity = quantity, BeginIssue = true };
-            if (qk != null) {
-                qk(this, args);
+            if (_multiIssueEvent != null) {
+                _multiIssueEvent(this, args);
             }
             if (IssueKit(cb, inv, quantity, out hardwareError, out enoughQuantity, ref itemsAlreadyPrompted)) {
                 args.BeginIssue = false;
@@ -455,8 +455,8 @@ namespace ValviVik.ATR.BOL {
                 args.BeginIssue = false;
                 args.Successful = false;
             }
-            if (qk != null) {
-                qk(this, args);
+            if (_multiIssueEvent != null) {
+                _multiIssueEvent(this, args);
             }
 
             return removed;

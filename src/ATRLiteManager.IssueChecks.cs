@@ -89,19 +89,19 @@ public partial class ATRLiteManager : IComponent
 
 	public int AskUserQuantity( string askText )
 	{
-		return qj(askText);
+		return _askQuantity(askText);
 	}
 
-	private Func<ItemLimitOverride, string, bool> ql;
+	private Func<ItemLimitOverride, string, bool> _itemLimitOverrideRequested;
 	public event Func<ItemLimitOverride, string, bool> ItemLimitOverrideRequested
 	{
-		add { ql += value; }
-		remove { ql -= value; }
+		add { _itemLimitOverrideRequested += value; }
+		remove { _itemLimitOverrideRequested -= value; }
 	}
 
 	private Func<ItemLimitOverride, string, bool> PromptForIssueOverride
 	{
-		get { return ql; }
+		get { return _itemLimitOverrideRequested; }
 	}
 
 	/// <summary>

@@ -30,11 +30,11 @@ namespace ValviVik.ATR.BOL
 {
     public partial class ATRLiteManager : System.ComponentModel.IComponent
     {
-        private Action<string> qa;
+        private Action<string> _currentEmployeeValueChanged;
         public event Action<String> CurrentEmployeeValueChanged
         {
-            add { qa += value; }
-            remove { qa -= value; }
+            add { _currentEmployeeValueChanged += value; }
+            remove { _currentEmployeeValueChanged -= value; }
         }
 
         private void SetPendingTransesToUser5(string val) {
@@ -78,8 +78,8 @@ namespace ValviVik.ATR.BOL
         }
 
         public void OnCurrentUserChanged(string newUser) {
-            if (qa != null)
-                qa(newUser);
+            if (_currentEmployeeValueChanged != null)
+                _currentEmployeeValueChanged(newUser);
         }
 
         public void SavePendingTranses(string employeeId) {
@@ -256,16 +256,16 @@ namespace ValviVik.ATR.BOL
             UserManager.Global.Logout();
         }
 
-        private Func<Settings> qb;
+        private Func<Settings> _optionsRequired;
         public event Func<Settings> OptionsRequired
         {
-            add { qb += value; }
-            remove { qb -= value; }
+            add { _optionsRequired += value; }
+            remove { _optionsRequired -= value; }
         }
 
         private Settings GetOptions() {
-            if (this.qb != null)
-                return this.qb();
+            if (this._optionsRequired != null)
+                return this._optionsRequired();
             return Settings.Default;
         }
 

@@ -114,7 +114,7 @@ namespace ValviVik.ATR.BOL
                 try
                 {
                     Logger.Info("Attempting to upgrade the application");
-                    var signal = qc;
+                    var signal = _signalImminentUpgrade;
                     if (signal != null && signal.Invoke(10))
                         UpgradeApplication();
                 }
@@ -126,32 +126,32 @@ namespace ValviVik.ATR.BOL
             OnActionMessage("");
         }
 
-        private Func<int, bool> qc;
+        private Func<int, bool> _signalImminentUpgrade;
         public event Func<int, bool> SignalImminentUpgrade
         {
             add
             {
-                Func<int, bool> _f2;
-                Func<int, bool> _f1 = this.qc;
+                Func<int, bool> expected;
+                Func<int, bool> current = this._signalImminentUpgrade;
                 do
                 {
-                    _f2 = _f1;
-                    Func<int, bool> _f3 = (Func<int, bool>)Delegate.Combine(_f2, value);
-                    _f1 = Interlocked.CompareExchange(ref this.qc, _f3, _f2);
+                    expected = current;
+                    Func<int, bool> updated = (Func<int, bool>)Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange(ref this._signalImminentUpgrade, updated, expected);
                 }
-                while ((object)_f1 != _f2);
+                while ((object)current != expected);
             }
             remove
             {
-                Func<int, bool> _f2;
-                Func<int, bool> _f1 = this.qc;
+                Func<int, bool> expected;
+                Func<int, bool> current = this._signalImminentUpgrade;
                 do
                 {
-                    _f2 = _f1;
-                    Func<int, bool> _f3 = (Func<int, bool>)Delegate.Remove(_f2, value);
-                    _f1 = Interlocked.CompareExchange(ref this.qc, _f3, _f2);
+                    expected = current;
+                    Func<int, bool> updated = (Func<int, bool>)Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange(ref this._signalImminentUpgrade, updated, expected);
                 }
-                while ((object)_f1 != _f2);
+                while ((object)current != expected);
             }
         }
 
@@ -294,32 +294,32 @@ namespace ValviVik.ATR.BOL
             }
         }
 
-        private Action<bool> qd;
+        private Action<bool> _currentlyDownloadingStateChanged;
         public event Action<bool> CurrentlyDownloadingStateChanged
         {
             add
             {
-                Action<bool> _f2;
-                Action<bool> _f1 = this.qd;
+                Action<bool> expected;
+                Action<bool> current = this._currentlyDownloadingStateChanged;
                 do
                 {
-                    _f2 = _f1;
-                    Action<bool> _f3 = (Action<bool>)Delegate.Combine(_f2, value);
-                    _f1 = Interlocked.CompareExchange(ref this.qd, _f3, _f2);
+                    expected = current;
+                    Action<bool> updated = (Action<bool>)Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange(ref this._currentlyDownloadingStateChanged, updated, expected);
                 }
-                while ((object)_f1 != _f2);
+                while ((object)current != expected);
             }
             remove
             {
-                Action<bool> _f2;
-                Action<bool> _f1 = this.qd;
+                Action<bool> expected;
+                Action<bool> current = this._currentlyDownloadingStateChanged;
                 do
                 {
-                    _f2 = _f1;
-                    Action<bool> _f3 = (Action<bool>)Delegate.Remove(_f2, value);
-                    _f1 = Interlocked.CompareExchange(ref this.qd, _f3, _f2);
+                    expected = current;
+                    Action<bool> updated = (Action<bool>)Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange(ref this._currentlyDownloadingStateChanged, updated, expected);
                 }
-                while ((object)_f1 != _f2);
+                while ((object)current != expected);
             }
         }
 
@@ -332,38 +332,38 @@ namespace ValviVik.ATR.BOL
                 if (_downloading != value)
                 {
                     _downloading = value;
-                    if (qd != null)
-                        qd(value);
+                    if (_currentlyDownloadingStateChanged != null)
+                        _currentlyDownloadingStateChanged(value);
                 }
             }
         }
 
-        private Func<ATRLiteManager, SyncState, Action> qe;
+        private Func<ATRLiteManager, SyncState, Action> _syncingHandlers;
         public event Func<ATRLiteManager, SyncState, Action> Syncing
         {
             add
             {
-                Func<ATRLiteManager, SyncState, Action> _f2;
-                Func<ATRLiteManager, SyncState, Action> _f1 = this.qe;
+                Func<ATRLiteManager, SyncState, Action> expected;
+                Func<ATRLiteManager, SyncState, Action> current = this._syncingHandlers;
                 do
                 {
-                    _f2 = _f1;
-                    Func<ATRLiteManager, SyncState, Action> _f3 = (Func<ATRLiteManager, SyncState, Action>)Delegate.Combine(_f2, value);
-                    _f1 = Interlocked.CompareExchange(ref this.qe, _f3, _f2);
+                    expected = current;
+                    Func<ATRLiteManager, SyncState, Action> updated = (Func<ATRLiteManager, SyncState, Action>)Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange(ref this._syncingHandlers, updated, expected);
                 }
-                while ((object)_f1 != _f2);
+                while ((object)current != expected);
             }
             remove
             {
-                Func<ATRLiteManager, SyncState, Action> _f2;
-                Func<ATRLiteManager, SyncState, Action> _f1 = this.qe;
+                Func<ATRLiteManager, SyncState, Action> expected;
+                Func<ATRLiteManager, SyncState, Action> current = this._syncingHandlers;
                 do
                 {
-                    _f2 = _f1;
-                    Func<ATRLiteManager, SyncState, Action> _f3 = (Func<ATRLiteManager, SyncState, Action>)Delegate.Remove(_f2, value);
-                    _f1 = Interlocked.CompareExchange(ref this.qe, _f3, _f2);
+                    expected = current;
+                    Func<ATRLiteManager, SyncState, Action> updated = (Func<ATRLiteManager, SyncState, Action>)Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange(ref this._syncingHandlers, updated, expected);
                 }
-                while ((object)_f1 != _f2);
+                while ((object)current != expected);
             }
         }
 
@@ -455,7 +455,7 @@ namespace ValviVik.ATR.BOL
 
         public Action OnSyncing(SyncState state)
         {
-            var syncEvents = qe;
+            var syncEvents = _syncingHandlers;
 
             List<Action> customSyncers = new List<Action>();
             if (syncEvents != null)
@@ -677,9 +677,9 @@ namespace ValviVik.ATR.BOL
                 var exception = ExceptionHelper.GetInnermostException(e);
                 if (exception is DataPortalAccessException && !_alreadyShowedRegistrationForm)
                 {
-                    if (qf != null)
+                    if (_dataPortalAccessExceptionReceived != null)
                     {
-                        qf((DataPortalAccessException)exception);
+                        _dataPortalAccessExceptionReceived((DataPortalAccessException)exception);
                         _alreadyShowedRegistrationForm = true;
                     }
                     else
@@ -702,28 +702,28 @@ namespace ValviVik.ATR.BOL
 
         }
 
-        private static Action<DataPortalAccessException> qf;
+        private static Action<DataPortalAccessException> _dataPortalAccessExceptionReceived;
         public static event Action<DataPortalAccessException> DataPortalAccessExceptionReceived
         {
             add
             {
-                Action<DataPortalAccessException> _f2;
-                Action<DataPortalAccessException> _f1 = ATRLiteManager.qf;
+                Action<DataPortalAccessException> expected;
+                Action<DataPortalAccessException> current = ATRLiteManager._dataPortalAccessExceptionReceived;
                 do {
-                    _f2 = _f1;
-                    Action<DataPortalAccessException> _f3 = (Action<DataPortalAccessException>)Delegate.Combine(_f2, value);
-                    _f1 = Interlocked.CompareExchange(ref ATRLiteManager.qf, _f3, _f2);
-                } while ((object)_f1 != _f2);
+                    expected = current;
+                    Action<DataPortalAccessException> updated = (Action<DataPortalAccessException>)Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange(ref ATRLiteManager._dataPortalAccessExceptionReceived, updated, expected);
+                } while ((object)current != expected);
             }
             remove
             {
-                Action<DataPortalAccessException> _f2;
-                Action<DataPortalAccessException> _f1 = ATRLiteManager.qf;
+                Action<DataPortalAccessException> expected;
+                Action<DataPortalAccessException> current = ATRLiteManager._dataPortalAccessExceptionReceived;
                 do {
-                    _f2 = _f1;
-                    Action<DataPortalAccessException> _f3 = (Action<DataPortalAccessException>)Delegate.Remove(_f2, value);
-                    _f1 = Interlocked.CompareExchange(ref ATRLiteManager.qf, _f3, _f2);
-                } while ((object)_f1 != _f2);
+                    expected = current;
+                    Action<DataPortalAccessException> updated = (Action<DataPortalAccessException>)Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange(ref ATRLiteManager._dataPortalAccessExceptionReceived, updated, expected);
+                } while ((object)current != expected);
             }
         }
 
@@ -780,9 +780,9 @@ namespace ValviVik.ATR.BOL
                     }
 
 
-                    if (qg != null)
+                    if (_connectedStateChanged != null)
                     {
-                        foreach (Delegate subscriber in qg.GetInvocationList())
+                        foreach (Delegate subscriber in _connectedStateChanged.GetInvocationList())
                         {
                             var action = (Action<bool>)subscriber;
                             action.BeginInvoke(_connected, result =>
@@ -809,28 +809,28 @@ namespace ValviVik.ATR.BOL
                 }
             }
         }
-        private static Action<bool> qg;
+        private static Action<bool> _connectedStateChanged;
         public static event Action<bool> ConnectedStateChanged
         {
             add
             {
-                Action<bool> _f2;
-                Action<bool> _f1 = ATRLiteManager.qg;
+                Action<bool> expected;
+                Action<bool> current = ATRLiteManager._connectedStateChanged;
                 do {
-                    _f2 = _f1;
-                    Action<bool> _f3 = (Action<bool>)Delegate.Combine(_f2, value);
-                    _f1 = Interlocked.CompareExchange(ref ATRLiteManager.qg, _f3, _f2);
-                } while ((object)_f1 != _f2);
+                    expected = current;
+                    Action<bool> updated = (Action<bool>)Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange(ref ATRLiteManager._connectedStateChanged, updated, expected);
+                } while ((object)current != expected);
             }
             remove
             {
-                Action<bool> _f2;
-                Action<bool> _f1 = ATRLiteManager.qg;
+                Action<bool> expected;
+                Action<bool> current = ATRLiteManager._connectedStateChanged;
                 do {
-                    _f2 = _f1;
-                    Action<bool> _f3 = (Action<bool>)Delegate.Remove(_f2, value);
-                    _f1 = Interlocked.CompareExchange(ref ATRLiteManager.qg, _f3, _f2);
-                } while ((object)_f1 != _f2);
+                    expected = current;
+                    Action<bool> updated = (Action<bool>)Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange(ref ATRLiteManager._connectedStateChanged, updated, expected);
+                } while ((object)current != expected);
             }
         }
 
