@@ -293,12 +293,12 @@ namespace ValviVik.ATR.BOL
                     }
                 }
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
                 // 3053 - if this fails we'd better let the user know!
                 success = false;
                 // 5496 - Also probably want to see the exception that caused the problem!
-                Global.OnErrorMessage(ATRMessage.Unable_to_adjust_bin_quantity, ex1.Message, true, ex1);
+                Global.OnErrorMessage(ATRMessage.Unable_to_adjust_bin_quantity, ex.Message, true, ex);
             }
 
 
@@ -604,12 +604,12 @@ namespace ValviVik.ATR.BOL
             _upgradeReady = true;
         }
 
-        private static void m_wComm_Logging(object sender, string message)
+        private static void UpgradeChecker_Logging(object sender, string message)
         {
             ATRLiteManager.Logger.Info(message);
         }
 
-        private static void m_wComm_LoggingExtended(object sender, string message)
+        private static void UpgradeChecker_LoggingExtended(object sender, string message)
         {
             ATRLiteManager.Logger.Debug(message);
         }

@@ -111,14 +111,14 @@ namespace ValviVik.ATR.BOL
 								//ItemLimitOverride and ask the user to approve
 								var iBin = IssueBin.Create();
 								iBin.Initialize(station, quantity, IssueBinFlags.Normal, Actions.None);
-								var io = iBin.ItemLimitOverride;
+								var limitOverride = iBin.ItemLimitOverride;
 
-								if (io == null) io = ItemLimitOverride.Create(iBin);
-								else io.Initialize(iBin);
+								if (limitOverride == null) limitOverride = ItemLimitOverride.Create(iBin);
+								else limitOverride.Initialize(iBin);
 
-								io.IssueToEmployee = CurrentEmployee;
+								limitOverride.IssueToEmployee = CurrentEmployee;
 
-								if (PromptForIssueOverride == null || !PromptForIssueOverride(io, msg))
+								if (PromptForIssueOverride == null || !PromptForIssueOverride(limitOverride, msg))
 								{
 									successful = false;
 									break;
@@ -130,24 +130,24 @@ namespace ValviVik.ATR.BOL
 
 					if (CheckLotNumberExpired(cribBin))
 					{
-						string expJDEMessage;
+						string expiredLotMessage;
 						if (!Connected && Settings.Default.IssueLotConfirmation)
 						{
-							LocalLotNumber sl = LocalLotNumber.Get(cribBin.StationLotNo);
-							expJDEMessage = string.Format(
+							LocalLotNumber localLot = LocalLotNumber.Get(cribBin.StationLotNo);
+							expiredLotMessage = string.Format(
 									"{0}\r\nPress OK to continue or Cancel to stop issue",
-									string.Format(Resources.IDS_MSG_LOTEXPIRED, sl.LotNumberMember, sl.LotExpirationDate));
+									string.Format(Resources.IDS_MSG_LOTEXPIRED, localLot.LotNumberMember, localLot.LotExpirationDate));
 
 						}
 						else
 						{
-							LotNumber l = LotNumber.Get(cribBin.StationLotNo);
-							expJDEMessage = string.Format(
+							LotNumber lot = LotNumber.Get(cribBin.StationLotNo);
+							expiredLotMessage = string.Format(
 									"{0}\r\nPress OK to continue or Cancel to stop issue",
-									string.Format(Resources.IDS_MSG_LOTEXPIRED, l.LotNumberMember, l.LotExpirationDate));
+									string.Format(Resources.IDS_MSG_LOTEXPIRED, lot.LotNumberMember, lot.LotExpirationDate));
 						}
 
-						if (OnWarningMessage(expJDEMessage, MessageBoxButtons.OKCancel) == DialogResult.Cancel)
+						if (OnWarningMessage(expiredLotMessage, MessageBoxButtons.OKCancel) == DialogResult.Cancel)
 						{
 							successful = false;
 							break;
@@ -190,18 +190,18 @@ namespace ValviVik.ATR.BOL
 					}
 
 					#region check delayed issue interval
-					int? _delayedTime = cribBin.DelayedIssueInterval != null ? cribBin.DelayedIssueInterval : inv.DelayedIssueInterval;
+					int? delayedTime = cribBin.DelayedIssueInterval != null ? cribBin.DelayedIssueInterval : inv.DelayedIssueInterval;
 
-					var _delayIssueInterval = _delayedTime.HasValue ? _delayedTime.Value : 0;
+					var delayIssueInterval = delayedTime.HasValue ? delayedTime.Value : 0;
 
-					if (cribBin.DateLastReceipt != null && _delayIssueInterval != 0)
+					if (cribBin.DateLastReceipt != null && delayIssueInterval != 0)
 					{
 						var curTime = LocalDateTimeHelper.CurrentTime;
 						var totMinutes = (int)curTime.Subtract(cribBin.DateLastReceipt.Value).TotalMinutes;
-						if (totMinutes < _delayIssueInterval)
+						if (totMinutes < delayIssueInterval)
 						{
 							msg = string.Format(CommonResources.ATRMessage.Item_0_has_an_1_minutes_left_to_reach_its_issue_delay_time,
-								cribBin.Item, _delayIssueInterval - totMinutes);
+								cribBin.Item, delayIssueInterval - totMinutes);
 							if (OnWarningMessage(msg, MessageBoxButtons.OKCancel) == DialogResult.Cancel)
 							{
 								successful = false;
@@ -515,7 +515,7 @@ namespace ValviVik.ATR.BOL
 						}
 						Logger.InfoFormat("About to Issue {0} items from bin {1}", quantity, cribBin.CribBin);
 						AtrLiteTrans t = null;
-						CCAuthArgs e = null;
+						CCAuthArgs payment = null;
 						var vended = false;
 						try
 						{
@@ -546,8 +546,8 @@ namespace ValviVik.ATR.BOL
 							t = HandleNewTrans(cribBin, quantity, t);
 							if (Settings.Default.PaymentKiosk)
 							{
-								e = AuthorizePayment(new List<AtrLiteTrans>(new[] { t }));
-								if (e == null || e.Status == 0)
+								payment = AuthorizePayment(new List<AtrLiteTrans>(new[] { t }));
+								if (payment == null || payment.Status == 0)
 								{
 									RemovePendingTransaction(t);
 									ValviVik.ATR.Data.CCBatchTrans.DeleteAllDirect("ATRLiteTransID = {0}", t.Id);
@@ -568,7 +568,7 @@ namespace ValviVik.ATR.BOL
 									if (Settings.Default.PaymentKiosk)
 									{
 										ValviVik.ATR.Data.CCBatchTrans.DeleteAllDirect("ATRLITETRANSID = {0}", t.Id);
-										VoidPayment(e);
+										VoidPayment(payment);
 									}
 									RemovePendingTransaction(t);
 									ValviVik.ATR.Data.AtrLiteTrans.DeleteByKey(t.Id);
@@ -579,9 +579,9 @@ namespace ValviVik.ATR.BOL
 							else
 							{
 								vended = true;
-								if (Settings.Default.PaymentKiosk && e.Status == CCAuthArgs.ApprovalStatus.Accepted)
+								if (Settings.Default.PaymentKiosk && payment.Status == CCAuthArgs.ApprovalStatus.Accepted)
 								{
-									CapturePayment(e);
+									CapturePayment(payment);
 								}
 								CheckListAfterOpen(inv, t, true);
 								successful = true;
@@ -592,8 +592,8 @@ namespace ValviVik.ATR.BOL
 							OnErrorMessage(CommonResources.ATRMessage.Error_Issuing_Item, true, ex);
 							if (t != null && !vended && !hardwareError)
 							{
-								if (e != null)
-									VoidPayment(e);
+								if (payment != null)
+									VoidPayment(payment);
 								RemovePendingTransaction(t);
 								ValviVik.ATR.Data.CCBatchTrans.DeleteAllDirect("ATRLITETRANSID = {0}", t.Id);
 								ValviVik.ATR.Data.AtrLiteTrans.DeleteByKey(t.Id);

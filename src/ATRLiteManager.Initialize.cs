@@ -32,8 +32,8 @@ namespace ValviVik.ATR.BOL
             UpgradeChecker = new ApplicationSync();
             UpgradeChecker.ErrorMessage += UpgradeChecker_ErrorMessage;
             UpgradeChecker.UpdaterReady += UpdaterReady;
-            UpgradeChecker.Logging += m_wComm_Logging;
-            UpgradeChecker.LoggingExtended += m_wComm_LoggingExtended;
+            UpgradeChecker.Logging += UpgradeChecker_Logging;
+            UpgradeChecker.LoggingExtended += UpgradeChecker_LoggingExtended;
 
             // online when the server answers in time (PingService gives -1 otherwise): the startup report is sent only then
             if (PingService(Properties.Settings.Default.PingTimeout) != -1)

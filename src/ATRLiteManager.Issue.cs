@@ -57,12 +57,12 @@ namespace ValviVik.ATR.BOL {
 
                 issueMgr = _currentIssueManager;
 
-                var overRedFlagLimits = (_currentIssueManager == null && !Properties.Settings.Default.StopLoginOnDisconnect) ||
+                var withinRedFlagLimits = (_currentIssueManager == null && !Properties.Settings.Default.StopLoginOnDisconnect) ||
                     (_currentIssueManager != null &&
                      ((Structure.CSLACachableBusinessBase)_currentIssueManager).BrokenRulesCollection.Where(br => br.RuleName.Contains("RedFlagLimit")).Count() == 0);
 
-                OverRedFlagLimits = !overRedFlagLimits;
-                return overRedFlagLimits;
+                OverRedFlagLimits = !withinRedFlagLimits;
+                return withinRedFlagLimits;
             }
 
             return true;

@@ -201,9 +201,9 @@ public partial class ATRLiteManager : IComponent
 	public bool BulkIssue(STATION cribBin, Inventry inv)
 	{
 		#region Preconditions
-		var olObject = cribBin as IChild;
+		var child = cribBin as IChild;
 
-		if (olObject != null && olObject.IsChild) {
+		if (child != null && child.IsChild) {
 			cribBin = cribBin.Refresh();
 		}
 

@@ -251,15 +251,15 @@ namespace ValviVik.ATR.BOL
 
 			var strList = new List<string>();
 
-			LocalSerialList itemTrans = LocalSerial.GetList("STATUS != {0}", "SERIALID", new object[] { 1 });
+			LocalSerialList serialsOut = LocalSerial.GetList("STATUS != {0}", "SERIALID", new object[] { 1 });
 
-			foreach (LocalSerial item in itemTrans)
+			foreach (LocalSerial item in serialsOut)
 			{
 				strList.Add(item.CribBin);
 			}
 
-			LocalSerialList pullTrans = LocalSerial.GetList("STATUS = {0}", "SERIALID", new object[] { 1 });
-			foreach (LocalSerial item in pullTrans)
+			LocalSerialList serialsIn = LocalSerial.GetList("STATUS = {0}", "SERIALID", new object[] { 1 });
+			foreach (LocalSerial item in serialsIn)
 			{
 				strList.RemoveAll(item1 => item1 == item.CribBin);
 			}
@@ -275,15 +275,15 @@ namespace ValviVik.ATR.BOL
 
 			var strList = new List<string>();
 
-			LocalSerialList itemTrans = LocalSerial.GetList("STATUS != {0}", "SERIALID", new object[] { 1 });
+			LocalSerialList serialsOut = LocalSerial.GetList("STATUS != {0}", "SERIALID", new object[] { 1 });
 
-			foreach (LocalSerial item in itemTrans)
+			foreach (LocalSerial item in serialsOut)
 			{
 				strList.Add(item.ItemNumber);
 			}
 
-			LocalSerialList pullTrans = LocalSerial.GetList("STATUS = {0}", "SERIALID", new object[] { 1 });
-			foreach (LocalSerial item in pullTrans)
+			LocalSerialList serialsIn = LocalSerial.GetList("STATUS = {0}", "SERIALID", new object[] { 1 });
+			foreach (LocalSerial item in serialsIn)
 			{
 				strList.RemoveAll(item1 => item1 == item.ItemNumber);
 			}

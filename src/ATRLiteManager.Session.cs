@@ -94,10 +94,10 @@ namespace ValviVik.ATR.BOL
                 var unsaved = new List<AtrLiteTrans>();
                 if (_pendingTrans != null && _pendingTrans.Count > 0)
                 {
-                    for (int o = 0; o < _pendingTrans.Count; o++)
+                    for (int i = 0; i < _pendingTrans.Count; i++)
                     {
-                        if (!(_pendingTrans[o].RFIDNo.HasValue || _pendingTrans[o].OtherRfidNo.HasValue ||
-                            _pendingTrans[o].Quantity.GetValueOrDefault() > 0))
+                        if (!(_pendingTrans[i].RFIDNo.HasValue || _pendingTrans[i].OtherRfidNo.HasValue ||
+                            _pendingTrans[i].Quantity.GetValueOrDefault() > 0))
                         {
                             continue;
                         }
@@ -106,7 +106,7 @@ namespace ValviVik.ATR.BOL
 
                         try
                         {
-                            transSave = _pendingTrans[o];
+                            transSave = _pendingTrans[i];
                             if (!string.IsNullOrEmpty(employeeId) && !string.Equals(transSave.EmployeeID, employeeId, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 transSave.EmployeeID = employeeId;
@@ -119,12 +119,12 @@ namespace ValviVik.ATR.BOL
                             Logger.InfoFormat("Saved transaction {0} locally", transSave);
                         } catch (Exception ex)
                         {
-                            if (transSave == null && _pendingTrans.Count >= o) 
+                            if (transSave == null && _pendingTrans.Count >= i) 
                             {
-                                transSave = _pendingTrans[o];
+                                transSave = _pendingTrans[i];
                             }
                             Logger.Error(string.Format("Unable to save transaction {0} locally", transSave), ex);
-                            unsaved.Add(_pendingTrans[o]);
+                            unsaved.Add(_pendingTrans[i]);
                         }
                     }
                 }
@@ -542,9 +542,9 @@ namespace ValviVik.ATR.BOL
             }
         }
 
-        bool GlobalManager_MachineError(string obj, string errorDetails, MessageBoxButtons buttons, Exception e)
+        bool GlobalManager_MachineError(string message, string errorDetails, MessageBoxButtons buttons, Exception e)
         {
-            return OnErrorMessage(obj, errorDetails, false, e) == System.Windows.Forms.DialogResult.OK;
+            return OnErrorMessage(message, errorDetails, false, e) == System.Windows.Forms.DialogResult.OK;
         }
 
         public IEnumerable<string> GetCribBinsForCrib(int crib)
@@ -572,9 +572,9 @@ namespace ValviVik.ATR.BOL
         }
 
 
-        void UpgradeChecker_ErrorMessage(string obj)
+        void UpgradeChecker_ErrorMessage(string message)
         {
-            Logger.Error(obj);
+            Logger.Error(message);
         }
     }
 }

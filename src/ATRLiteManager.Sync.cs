@@ -38,9 +38,9 @@ namespace ValviVik.ATR.BOL
                 {
                     bool flip = ((c.User1 ?? 0) != 0);
                     int maxRows = 0;
-                    int _tmp = (c.User2 ?? 0);
-                    if (_tmp >= 5 && _tmp <= 7)
-                        maxRows = _tmp;
+                    int cribMaxRows = (c.User2 ?? 0);
+                    if (cribMaxRows >= 5 && cribMaxRows <= 7)
+                        maxRows = cribMaxRows;
 
                     // when flip is set, MaxRows must be either 5, 6 or 7
                     if (flip && maxRows == 0) { flip = false; }
@@ -166,7 +166,7 @@ namespace ValviVik.ATR.BOL
             }
 
             #region SYNC TIMERS
-            int timerPing = Settings.Default.Ping * 1000;
+            int pingInterval = Settings.Default.Ping * 1000;
 
             Timer timerUpload = new Timer(1000);
             timerUpload.AutoReset = true;
@@ -174,14 +174,14 @@ namespace ValviVik.ATR.BOL
 
             LoadSyncIntervals();
 
-            Timer timerPing1 = new Timer(timerPing);
-            timerPing1.AutoReset = true;
-            timerPing1.Elapsed += pingElapsed;
+            Timer timerPing = new Timer(pingInterval);
+            timerPing.AutoReset = true;
+            timerPing.Elapsed += pingElapsed;
 
             _lastUpload = _lastDownload = _lastFullSync = _lastNetStatCheck = DateTime.Now;
 
             _timers.Add(timerUpload);
-            _timers.Add(timerPing1);
+            _timers.Add(timerPing);
 
             foreach (Timer t in _timers)
             {

@@ -28,28 +28,28 @@ namespace ValviVik.ATR.BOL
                 if (cribs == null || cribs.Count() == 0)
                     return new List<object[]>();
 
-                IssueManager.Criteria c = new IssueManager.Criteria();
-                c.EmployeeID = CurrentEmployee;
-                c.User1 = CurrentUser1;
-                c.User2 = CurrentUser2;
-                c.User3 = CurrentUser3;
-                c.User4 = CurrentUser4;
-                c.User5 = CurrentUser5;
-                c.User6 = CurrentUser6;
-                c.CribList = new List<int>(cribs);
-                c.WONo = CurrentWO == null ? null : (int?)CurrentWO.WONo;
+                IssueManager.Criteria criteria = new IssueManager.Criteria();
+                criteria.EmployeeID = CurrentEmployee;
+                criteria.User1 = CurrentUser1;
+                criteria.User2 = CurrentUser2;
+                criteria.User3 = CurrentUser3;
+                criteria.User4 = CurrentUser4;
+                criteria.User5 = CurrentUser5;
+                criteria.User6 = CurrentUser6;
+                criteria.CribList = new List<int>(cribs);
+                criteria.WONo = CurrentWO == null ? null : (int?)CurrentWO.WONo;
 
-                if (c.Equals(_filterCriteria) && _cachedStationFilteredList != null)
+                if (criteria.Equals(_filterCriteria) && _cachedStationFilteredList != null)
                     return _cachedStationFilteredList;
-                IssueManager m = Csla.DataPortal.Fetch<IssueManager>(c);
-                _filterCriteria = c;
+                IssueManager manager = Csla.DataPortal.Fetch<IssueManager>(criteria);
+                _filterCriteria = criteria;
 
-                SQLFilterBuilder f = m.GetBinItemFilter(IssueManager.FilterOptions.None);
-                if (_filterIssue != null && _filterIssue.Equals(f) && _cachedStationFilteredList != null)
+                SQLFilterBuilder filter = manager.GetBinItemFilter(IssueManager.FilterOptions.None);
+                if (_filterIssue != null && _filterIssue.Equals(filter) && _cachedStationFilteredList != null)
                     return _cachedStationFilteredList;
 
-                List<object[]> list = SQLDataListParams.Execute("SELECT STATION.CRIBBIN, STATION.ITEM FROM STATION INNER JOIN INVENTRY ON STATION.Item = INVENTRY.ItemNumber WHERE " + f.GetFilterString(), (object[])f.Parameters);
-                _filterIssue = f;
+                List<object[]> list = SQLDataListParams.Execute("SELECT STATION.CRIBBIN, STATION.ITEM FROM STATION INNER JOIN INVENTRY ON STATION.Item = INVENTRY.ItemNumber WHERE " + filter.GetFilterString(), (object[])filter.Parameters);
+                _filterIssue = filter;
                 _cachedStationFilteredList = list;
 
                 return list;
@@ -696,10 +696,10 @@ namespace ValviVik.ATR.BOL
 
         public bool IsCribAccessible()
         {
-            IEnumerable<Data.STATION> g = GetIssueScreenBins();
+            IEnumerable<Data.STATION> bins = GetIssueScreenBins();
             int count = Data.STATION.Count("ITEM IS NOT NULL");
 
-            return count == g.Count();
+            return count == bins.Count();
         }
     }
 }
