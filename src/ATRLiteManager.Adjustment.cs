@@ -241,7 +241,7 @@ namespace ValviVik.ATR.BOL
                         {
                             if (binQuantityAdjustment.NewBinQuantity <= station.BinQuantity.GetValueOrDefault(0))
                             {
-                                var tlot = LotNumber.Get((int)station.StationLotNo.Value);
+                                var tlot = LotNumber.Get(station.StationLotNo.Value);
                                 if (tlot != null)
                                     binQuantityAdjustment.LotNo = tlot.LotNo;
                                 setOkToChecK = true;
@@ -383,7 +383,7 @@ namespace ValviVik.ATR.BOL
                             //2880...lot activation/deactivation
                             if (GlobalSettingsCache.Get("Options", "LotActivation", false) && lotNumber.LotNo != 0 && lotNumber.LotInactive == true)
                             {
-                                string msg = string.Format(ValviVik.CribMaster.BOL.Properties.Resources.IDS_LOT_0_INACTIVEWILLACTIVATELOT, (object)lotNumber.LotNumberMember);
+                                string msg = string.Format(ValviVik.CribMaster.BOL.Properties.Resources.IDS_LOT_0_INACTIVEWILLACTIVATELOT, lotNumber.LotNumberMember);
                                 if (OnWarningMessage(msg, MessageBoxButtons.OKCancel) ==
                                     DialogResult.OK)
                                 {
@@ -426,7 +426,7 @@ namespace ValviVik.ATR.BOL
                         toBin = ValviVik.CribMaster.Data.STATION.Get(binFrom);
                         if (toBin != null && toBin.StationLotNo.GetValueOrDefault(0) != 0)
                         {
-                            lotNumber = LotNumber.Get((int?)toBin.StationLotNo);
+                            lotNumber = LotNumber.Get(toBin.StationLotNo);
                             lotFromBin = true;
                         }
                     }

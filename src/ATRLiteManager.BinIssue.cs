@@ -177,8 +177,7 @@ namespace ValviVik.ATR.BOL
 
 							if (Settings.Default.RecordChecklistDuration)
 							{
-								var checkListDateEnd = DateTime.Now;
-								checkListDuration = checkListDateEnd.Subtract(checkListDateStart);
+								checkListDuration = DateTime.Now.Subtract(checkListDateStart);
 							}
 						}
 						catch (Exception ex)
@@ -196,8 +195,7 @@ namespace ValviVik.ATR.BOL
 
 					if (cribBin.DateLastReceipt != null && delayIssueInterval != 0)
 					{
-						var curTime = LocalDateTimeHelper.CurrentTime;
-						var totMinutes = (int)curTime.Subtract(cribBin.DateLastReceipt.Value).TotalMinutes;
+						var totMinutes = (int)LocalDateTimeHelper.CurrentTime.Subtract(cribBin.DateLastReceipt.Value).TotalMinutes;
 						if (totMinutes < delayIssueInterval)
 						{
 							msg = string.Format(CommonResources.ATRMessage.Item_0_has_an_1_minutes_left_to_reach_its_issue_delay_time,

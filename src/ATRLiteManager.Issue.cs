@@ -59,7 +59,7 @@ namespace ValviVik.ATR.BOL {
 
                 var withinRedFlagLimits = (_currentIssueManager == null && !Properties.Settings.Default.StopLoginOnDisconnect) ||
                     (_currentIssueManager != null &&
-                     ((Structure.CSLACachableBusinessBase)_currentIssueManager).BrokenRulesCollection.Where(br => br.RuleName.Contains("RedFlagLimit")).Count() == 0);
+                     _currentIssueManager.BrokenRulesCollection.Where(br => br.RuleName.Contains("RedFlagLimit")).Count() == 0);
 
                 OverRedFlagLimits = !withinRedFlagLimits;
                 return withinRedFlagLimits;
@@ -336,8 +336,7 @@ namespace ValviVik.ATR.BOL {
                 if (showPackages) {
                     msg.AppendFormat("{0}={1}", Keywords.PackageQty, cribBin.EffectiveDefaultQty);
                 }
-                var message = msg.ToString();
-                var packages = _askQuantity(message);
+                var packages = _askQuantity(msg.ToString());
                 if (packages == -1) {
                     return false;
                 }
@@ -368,7 +367,7 @@ namespace ValviVik.ATR.BOL {
                 if (itemQty.ContainsKey(tbd.ItemNumber)) {
                     itemQty[tbd.ItemNumber] += tbd.Quantity ?? 0;
                 } else {
-                    itemQty.Add(tbd.ItemNumber, (int)(tbd.Quantity ?? 0));
+                    itemQty.Add(tbd.ItemNumber, tbd.Quantity ?? 0);
                 }
             }
 

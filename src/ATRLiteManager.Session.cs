@@ -406,7 +406,7 @@ namespace ValviVik.ATR.BOL
                         string hours = string.Empty;
                         string mins = string.Empty;
                         string sec = string.Empty;
-                        DateTime lastlog = (DateTime)(netstat.LogTime ?? now);
+                        DateTime lastlog = netstat.LogTime ?? now;
                         if (now < lastlog)
                         {
                             days = "Down Time Cannot Be Determined";

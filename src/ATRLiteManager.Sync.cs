@@ -737,7 +737,7 @@ namespace ValviVik.ATR.BOL
                     var method = new StackFrame(1).GetMethod();
                     string caller = method.Name;
 
-                    if (!_edrawerOnlineCallers.Any(q => caller.Equals(q.ToString(), StringComparison.InvariantCultureIgnoreCase)))
+                    if (!_edrawerOnlineCallers.Any(q => caller.Equals(q, StringComparison.InvariantCultureIgnoreCase)))
                         return false;
 
                 }
@@ -750,7 +750,7 @@ namespace ValviVik.ATR.BOL
                         StackTrace st = new StackTrace();
                         string calstack = st.ToString().ToUpper();
 
-                        if (!_syncModeOnlineCallers.Any(q => calstack.Contains(q.ToString())))
+                        if (!_syncModeOnlineCallers.Any(q => calstack.Contains(q)))
                         {
                             StackFrame sf = st.GetFrame(1);
                             string caller = String.Format("{0}.{1}", 

@@ -48,7 +48,7 @@ namespace ValviVik.ATR.BOL
                 if (_filterIssue != null && _filterIssue.Equals(filter) && _cachedStationFilteredList != null)
                     return _cachedStationFilteredList;
 
-                List<object[]> list = SQLDataListParams.Execute("SELECT STATION.CRIBBIN, STATION.ITEM FROM STATION INNER JOIN INVENTRY ON STATION.Item = INVENTRY.ItemNumber WHERE " + filter.GetFilterString(), (object[])filter.Parameters);
+                List<object[]> list = SQLDataListParams.Execute("SELECT STATION.CRIBBIN, STATION.ITEM FROM STATION INNER JOIN INVENTRY ON STATION.Item = INVENTRY.ItemNumber WHERE " + filter.GetFilterString(), filter.Parameters);
                 _filterIssue = filter;
                 _cachedStationFilteredList = list;
 
