@@ -522,8 +522,8 @@ namespace ValviVik.ATR.BOL
 							t.CribBin = cribBin.CribBin;
 							t.EmployeeID = Global.CurrentEmployeeOrDefault;
 							t.Item = cribBin.Item;
-							t.UpdateStatus = 1;
-							t.Mode = 0;
+							t.UpdateStatus = (byte)UpdateStatus.WaitingForCribMaster;
+							t.Mode = (byte)RFIDTransType.Issue;
 							t.Quantity = quantity;
 							t.TransTime = LocalDateTimeHelper.CurrentTime;
 							t.TypeDescription = "ISSUE";
@@ -545,7 +545,7 @@ namespace ValviVik.ATR.BOL
 							if (Settings.Default.PaymentKiosk)
 							{
 								payment = AuthorizePayment(new List<AtrLiteTrans>(new[] { t }));
-								if (payment == null || payment.Status == 0)
+								if (payment == null || payment.Status == CCAuthArgs.ApprovalStatus.Declined)
 								{
 									RemovePendingTransaction(t);
 									ValviVik.ATR.Data.CCBatchTrans.DeleteAllDirect("ATRLiteTransID = {0}", t.Id);

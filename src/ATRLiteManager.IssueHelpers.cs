@@ -170,8 +170,8 @@ namespace ValviVik.ATR.BOL
 			trans.EmployeeID = Global.CurrentEmployeeOrDefault;
 			trans.Item = cribBin.Item;
 			trans.SerialID = serialId;
-			trans.UpdateStatus = 1;
-			trans.Mode = 0; //Mode.ISSUE
+			trans.UpdateStatus = (byte)UpdateStatus.WaitingForCribMaster;
+			trans.Mode = (byte)RFIDTransType.Issue;
 			trans.Quantity = quantity;
 			trans.TransTime = LocalDateTimeHelper.CurrentTime;
 			trans.TypeDescription = "ISSUE";
@@ -251,14 +251,14 @@ namespace ValviVik.ATR.BOL
 
 			var strList = new List<string>();
 
-			LocalSerialList serialsOut = LocalSerial.GetList("STATUS != {0}", "SERIALID", new object[] { 1 });
+			LocalSerialList serialsOut = LocalSerial.GetList("STATUS != {0}", "SERIALID", new object[] { (int)ItemSerialStatus.CheckedIn });
 
 			foreach (LocalSerial item in serialsOut)
 			{
 				strList.Add(item.CribBin);
 			}
 
-			LocalSerialList serialsIn = LocalSerial.GetList("STATUS = {0}", "SERIALID", new object[] { 1 });
+			LocalSerialList serialsIn = LocalSerial.GetList("STATUS = {0}", "SERIALID", new object[] { (int)ItemSerialStatus.CheckedIn });
 			foreach (LocalSerial item in serialsIn)
 			{
 				strList.RemoveAll(item1 => item1 == item.CribBin);
@@ -275,14 +275,14 @@ namespace ValviVik.ATR.BOL
 
 			var strList = new List<string>();
 
-			LocalSerialList serialsOut = LocalSerial.GetList("STATUS != {0}", "SERIALID", new object[] { 1 });
+			LocalSerialList serialsOut = LocalSerial.GetList("STATUS != {0}", "SERIALID", new object[] { (int)ItemSerialStatus.CheckedIn });
 
 			foreach (LocalSerial item in serialsOut)
 			{
 				strList.Add(item.ItemNumber);
 			}
 
-			LocalSerialList serialsIn = LocalSerial.GetList("STATUS = {0}", "SERIALID", new object[] { 1 });
+			LocalSerialList serialsIn = LocalSerial.GetList("STATUS = {0}", "SERIALID", new object[] { (int)ItemSerialStatus.CheckedIn });
 			foreach (LocalSerial item in serialsIn)
 			{
 				strList.RemoveAll(item1 => item1 == item.ItemNumber);

@@ -144,7 +144,7 @@ namespace ValviVik.ATR.BOL
             {
                 if (Settings.Default.AllowOfflineReturn)
                 {
-                    if (t.ItemObject.ItemType != (byte)0 || t.ItemObject.ItemFODControl.GetValueOrDefault(0) > 0)
+                    if (t.ItemObject.ItemType != (byte)ItemTypes.Expendable || t.ItemObject.ItemFODControl.GetValueOrDefault(0) > 0)
                     {
                         var checkout = ValviVik.ATR.Data.CHECKOUT.Create();
                         checkout.Employee = t.EmployeeID;
@@ -476,7 +476,7 @@ namespace ValviVik.ATR.BOL
             lock (_itemsoutexistLock)
             {
                 bool rtn = false;
-                if (this._pendingTrans.Any(t=>t.Mode==(byte)0) || WORMapperBusinessBase<AtrLiteTrans>.Count("MODE = 1 AND UPDATESTATUS = 1") > 0)
+                if (this._pendingTrans.Any(t=>t.Mode==(byte)RFIDTransType.Issue) || WORMapperBusinessBase<AtrLiteTrans>.Count("MODE = 1 AND UPDATESTATUS = 1") > 0)
                 {
                     rtn=true; 
                 }

@@ -681,7 +681,7 @@ namespace ValviVik.ATR.BOL
                     t => (
                             ((rfidNo != null && t.RFIDNo != null && t.RFIDNo == rfidNo) || 
                                 (t.OtherRfidNo != null && t.OtherRfidNo == localRfidNo)) 
-                                && t.Mode != null && t.Mode.Value == 0)
+                                && t.Mode != null && t.Mode.Value == (byte)RFIDTransType.Issue)
                         );
                 if (match == null)
                     return false;
