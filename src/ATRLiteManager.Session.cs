@@ -30,11 +30,11 @@ namespace ValviVik.ATR.BOL
 {
     public partial class ATRLiteManager : System.ComponentModel.IComponent
     {
-        private Action<string> qa;
+        private Action<string> _currentEmployeeValueChanged;
         public event Action<String> CurrentEmployeeValueChanged
         {
-            add { qa += value; }
-            remove { qa -= value; }
+            add { _currentEmployeeValueChanged += value; }
+            remove { _currentEmployeeValueChanged -= value; }
         }
 
         private void SetPendingTransesToUser5(string val) {
@@ -78,8 +78,8 @@ namespace ValviVik.ATR.BOL
         }
 
         public void OnCurrentUserChanged(string newUser) {
-            if (qa != null)
-                qa(newUser);
+            if (_currentEmployeeValueChanged != null)
+                _currentEmployeeValueChanged(newUser);
         }
 
         public void SavePendingTranses(string employeeId) {
@@ -94,10 +94,10 @@ namespace ValviVik.ATR.BOL
                 var unsaved = new List<AtrLiteTrans>();
                 if (_pendingTrans != null && _pendingTrans.Count > 0)
                 {
-                    for (int o = 0; o < _pendingTrans.Count; o++)
+                    for (int i = 0; i < _pendingTrans.Count; i++)
                     {
-                        if (!(_pendingTrans[o].RFIDNo.HasValue || _pendingTrans[o].OtherRfidNo.HasValue ||
-                            _pendingTrans[o].Quantity.GetValueOrDefault() > 0))
+                        if (!(_pendingTrans[i].RFIDNo.HasValue || _pendingTrans[i].OtherRfidNo.HasValue ||
+                            _pendingTrans[i].Quantity.GetValueOrDefault() > 0))
                         {
                             continue;
                         }
@@ -106,7 +106,7 @@ namespace ValviVik.ATR.BOL
 
                         try
                         {
-                            transSave = _pendingTrans[o];
+                            transSave = _pendingTrans[i];
                             if (!string.IsNullOrEmpty(employeeId) && !string.Equals(transSave.EmployeeID, employeeId, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 transSave.EmployeeID = employeeId;
@@ -119,12 +119,12 @@ namespace ValviVik.ATR.BOL
                             Logger.InfoFormat("Saved transaction {0} locally", transSave);
                         } catch (Exception ex)
                         {
-                            if (transSave == null && _pendingTrans.Count >= o) 
+                            if (transSave == null && _pendingTrans.Count >= i) 
                             {
-                                transSave = _pendingTrans[o];
+                                transSave = _pendingTrans[i];
                             }
                             Logger.Error(string.Format("Unable to save transaction {0} locally", transSave), ex);
-                            unsaved.Add(_pendingTrans[o]);
+                            unsaved.Add(_pendingTrans[i]);
                         }
                     }
                 }
@@ -144,7 +144,7 @@ namespace ValviVik.ATR.BOL
             {
                 if (Settings.Default.AllowOfflineReturn)
                 {
-                    if (t.ItemObject.ItemType != (byte)0 || t.ItemObject.ItemFODControl.GetValueOrDefault(0) > 0)
+                    if (t.ItemObject.ItemType != (byte)ItemTypes.Expendable || t.ItemObject.ItemFODControl.GetValueOrDefault(0) > 0)
                     {
                         var checkout = ValviVik.ATR.Data.CHECKOUT.Create();
                         checkout.Employee = t.EmployeeID;
@@ -256,16 +256,16 @@ namespace ValviVik.ATR.BOL
             UserManager.Global.Logout();
         }
 
-        private Func<Settings> qb;
+        private Func<Settings> _optionsRequired;
         public event Func<Settings> OptionsRequired
         {
-            add { qb += value; }
-            remove { qb -= value; }
+            add { _optionsRequired += value; }
+            remove { _optionsRequired -= value; }
         }
 
         private Settings GetOptions() {
-            if (this.qb != null)
-                return this.qb();
+            if (this._optionsRequired != null)
+                return this._optionsRequired();
             return Settings.Default;
         }
 
@@ -406,7 +406,7 @@ namespace ValviVik.ATR.BOL
                         string hours = string.Empty;
                         string mins = string.Empty;
                         string sec = string.Empty;
-                        DateTime lastlog = (DateTime)(netstat.LogTime ?? now);
+                        DateTime lastlog = netstat.LogTime ?? now;
                         if (now < lastlog)
                         {
                             days = "Down Time Cannot Be Determined";
@@ -476,7 +476,7 @@ namespace ValviVik.ATR.BOL
             lock (_itemsoutexistLock)
             {
                 bool rtn = false;
-                if (this._pendingTrans.Any(t=>t.Mode==(byte)0) || WORMapperBusinessBase<AtrLiteTrans>.Count("MODE = 1 AND UPDATESTATUS = 1") > 0)
+                if (this._pendingTrans.Any(t=>t.Mode==(byte)RFIDTransType.Issue) || WORMapperBusinessBase<AtrLiteTrans>.Count("MODE = 1 AND UPDATESTATUS = 1") > 0)
                 {
                     rtn=true; 
                 }
@@ -542,9 +542,9 @@ namespace ValviVik.ATR.BOL
             }
         }
 
-        bool GlobalManager_MachineError(string obj, string errorDetails, MessageBoxButtons buttons, Exception e)
+        bool GlobalManager_MachineError(string message, string errorDetails, MessageBoxButtons buttons, Exception e)
         {
-            return OnErrorMessage(obj, errorDetails, false, e) == System.Windows.Forms.DialogResult.OK;
+            return OnErrorMessage(message, errorDetails, false, e) == System.Windows.Forms.DialogResult.OK;
         }
 
         public IEnumerable<string> GetCribBinsForCrib(int crib)
@@ -572,9 +572,9 @@ namespace ValviVik.ATR.BOL
         }
 
 
-        void UpgradeChecker_ErrorMessage(string obj)
+        void UpgradeChecker_ErrorMessage(string message)
         {
-            Logger.Error(obj);
+            Logger.Error(message);
         }
     }
 }

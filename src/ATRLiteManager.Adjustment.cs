@@ -147,11 +147,11 @@ namespace ValviVik.ATR.BOL
         }
 
         #endregion
-        private EventHandler qm;
+        private EventHandler _disposedHandlers;
         public event EventHandler Disposed
         {
-            add { qm += value; }
-            remove { qm -= value; }
+            add { _disposedHandlers += value; }
+            remove { _disposedHandlers -= value; }
         }
 
         public ISite Site { get;  set; }
@@ -241,7 +241,7 @@ namespace ValviVik.ATR.BOL
                         {
                             if (binQuantityAdjustment.NewBinQuantity <= station.BinQuantity.GetValueOrDefault(0))
                             {
-                                var tlot = LotNumber.Get((int)station.StationLotNo.Value);
+                                var tlot = LotNumber.Get(station.StationLotNo.Value);
                                 if (tlot != null)
                                     binQuantityAdjustment.LotNo = tlot.LotNo;
                                 setOkToChecK = true;
@@ -293,12 +293,12 @@ namespace ValviVik.ATR.BOL
                     }
                 }
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
                 // 3053 - if this fails we'd better let the user know!
                 success = false;
                 // 5496 - Also probably want to see the exception that caused the problem!
-                Global.OnErrorMessage(ATRMessage.Unable_to_adjust_bin_quantity, ex1.Message, true, ex1);
+                Global.OnErrorMessage(ATRMessage.Unable_to_adjust_bin_quantity, ex.Message, true, ex);
             }
 
 
@@ -383,7 +383,7 @@ namespace ValviVik.ATR.BOL
                             //2880...lot activation/deactivation
                             if (GlobalSettingsCache.Get("Options", "LotActivation", false) && lotNumber.LotNo != 0 && lotNumber.LotInactive == true)
                             {
-                                string msg = string.Format(ValviVik.CribMaster.BOL.Properties.Resources.IDS_LOT_0_INACTIVEWILLACTIVATELOT, (object)lotNumber.LotNumberMember);
+                                string msg = string.Format(ValviVik.CribMaster.BOL.Properties.Resources.IDS_LOT_0_INACTIVEWILLACTIVATELOT, lotNumber.LotNumberMember);
                                 if (OnWarningMessage(msg, MessageBoxButtons.OKCancel) ==
                                     DialogResult.OK)
                                 {
@@ -426,7 +426,7 @@ namespace ValviVik.ATR.BOL
                         toBin = ValviVik.CribMaster.Data.STATION.Get(binFrom);
                         if (toBin != null && toBin.StationLotNo.GetValueOrDefault(0) != 0)
                         {
-                            lotNumber = LotNumber.Get((int?)toBin.StationLotNo);
+                            lotNumber = LotNumber.Get(toBin.StationLotNo);
                             lotFromBin = true;
                         }
                     }
@@ -604,12 +604,12 @@ namespace ValviVik.ATR.BOL
             _upgradeReady = true;
         }
 
-        private static void m_wComm_Logging(object sender, string message)
+        private static void UpgradeChecker_Logging(object sender, string message)
         {
             ATRLiteManager.Logger.Info(message);
         }
 
-        private static void m_wComm_LoggingExtended(object sender, string message)
+        private static void UpgradeChecker_LoggingExtended(object sender, string message)
         {
             ATRLiteManager.Logger.Debug(message);
         }

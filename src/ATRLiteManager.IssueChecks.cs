@@ -89,19 +89,19 @@ public partial class ATRLiteManager : IComponent
 
 	public int AskUserQuantity( string askText )
 	{
-		return qj(askText);
+		return _askQuantity(askText);
 	}
 
-	private Func<ItemLimitOverride, string, bool> ql;
+	private Func<ItemLimitOverride, string, bool> _itemLimitOverrideRequested;
 	public event Func<ItemLimitOverride, string, bool> ItemLimitOverrideRequested
 	{
-		add { ql += value; }
-		remove { ql -= value; }
+		add { _itemLimitOverrideRequested += value; }
+		remove { _itemLimitOverrideRequested -= value; }
 	}
 
 	private Func<ItemLimitOverride, string, bool> PromptForIssueOverride
 	{
-		get { return ql; }
+		get { return _itemLimitOverrideRequested; }
 	}
 
 	/// <summary>
@@ -201,9 +201,9 @@ public partial class ATRLiteManager : IComponent
 	public bool BulkIssue(STATION cribBin, Inventry inv)
 	{
 		#region Preconditions
-		var olObject = cribBin as IChild;
+		var child = cribBin as IChild;
 
-		if (olObject != null && olObject.IsChild) {
+		if (child != null && child.IsChild) {
 			cribBin = cribBin.Refresh();
 		}
 
