@@ -20,8 +20,6 @@ using System.Collections;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using ValviVik.CribMaster.Data.Util;
-using System.Windows.Forms;
-using ValviVik.ATR.Data;
 using ValviVik.CribMaster.Util;
 using STATION = ValviVik.ATR.Data.STATION;
 
